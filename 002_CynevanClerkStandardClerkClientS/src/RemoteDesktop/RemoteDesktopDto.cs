@@ -1,0 +1,3 @@
+namespace Cynevan.Clerk.Standard.ClerkClient.Services.RemoteDesktop
+{
+}
