@@ -442,7 +442,7 @@ public readonly struct RdTiles
         var count = BinaryPrimitives.ReadUInt16LittleEndian(payload);
         // Initial capacity is capped at 64, so a large count read from the payload does not
         // reserve a large list up front.
-        var list = new List<RdTileRect>(Math.Min(count, 64));
+        var list = new List<RdTileRect>(Math.Min((int)count, 64));
         var o = 2;
         // Stops at the declared count or once fewer than 12 bytes remain, so a truncated payload
         // yields fewer tiles instead of failing on a partial header.

@@ -157,4 +157,33 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Models
         public RecEventType Type { get; set; }
         public Dictionary<string, string>? Payload { get; set; }
     }
+
+    /// <summary>Kinds of recorded desktop events.</summary>
+    public enum RecEventType
+    {
+        WindowFocus,
+        MouseClick,
+        KeyPress,
+        TextInput,
+        Scroll,
+        Screenshot
+    }
+
+    /// <summary>The signed-in user's account profile.</summary>
+    public class UserProfile
+    {
+        public string Username { get; set; } = "";
+        public string Email { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Surname { get; set; } = "";
+        /// <summary>Surname and name as one (Chinese order), else the username.</summary>
+        public string DisplayName
+        {
+            get
+            {
+                var full = ((Surname ?? "") + (Name ?? "")).Trim();
+                return full.Length > 0 ? full : Username ?? "";
+            }
+        }
+    }
 }
