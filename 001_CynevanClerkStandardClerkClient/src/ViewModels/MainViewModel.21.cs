@@ -272,7 +272,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         public List<LocalSkillInfo> ListLocalSkills() => SkillLocalStore.ListLocalSkills();
 
         /// <summary>参考技能列表。</summary>
-        public List<LocalSkillInfo> ListReferenceSkills() => SkillLocalStore.ListLocalSkills(reference: true);
+        public List<LocalSkillInfo> ListReferenceSkills() => SkillLocalStore.ListLocalSkills(includeManaged: true);
 
         public LocalSkillDetail GetLocalSkillDetail(string slug) => SkillLocalStore.GetDetail(slug);
 
@@ -423,7 +423,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 // Extraction comes first, and the slug is marked as a market skill with this id
                 // only after it succeeds, followed by the user-level skill sync.
                 SkillLocalStore.ExtractSkill(data, slug);
-                Services.SkillSyncStore.MarkMarket(slug, id);
+                Services.SkillSyncStore.MarkMarket(slug, id, null);
                 // 下载市场技能后，立刻触发用户级技能同步。
                 TriggerUserSkillSync("market-install");
                 return (true, "已下载到本地：" + slug);

@@ -105,7 +105,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // If SKILL.md is missing, this throws after deleting the folder. The skill is then
             // never recorded in the sync store.
             EnsureExtractedSkill(slug);
-            SkillSyncStore.MarkMarket(slug, id, null, sourceName: hasRealName ? name : null, policyMode: null,
+            SkillSyncStore.MarkMarket(slug, id, null, displayName: hasRealName ? name : null, policyMode: null,
                 category: item?.Category, version: item?.Version);
             // The sync runs only after the sync store has the market source, so the new skill is
             // known with its id.
@@ -269,7 +269,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                         EnsureExtractedSkill(slug);
                         // The queued policy mode is recorded here; the direct download path always
                         // records null.
-                        SkillSyncStore.MarkMarket(slug, p.Id, null, sourceName: hasRealName ? displayName : null,
+                        SkillSyncStore.MarkMarket(slug, p.Id, null, displayName: hasRealName ? displayName : null,
                             policyMode: p.PolicyMode, category: mkt?.Category, version: mkt?.Version);
                         installedNames.Add(label);
                         DebugLog($"Market install done: {slug}");

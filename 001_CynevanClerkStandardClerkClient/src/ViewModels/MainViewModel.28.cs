@@ -570,6 +570,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             }
         }
 
+        /// <summary>Letters and digits only, lower case, so "Invoice Lookup" and "invoice-lookup" match; null gives "".</summary>
+        static string NormalizeSkillName(string? name)
+            => new string((name ?? "").Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+
+        /// <summary>Trimmed and lower case, the form the local slugs are compared in; null gives "".</summary>
+        static string NormalizeSkillSlug(string? slug) => (slug ?? "").Trim().ToLowerInvariant();
+
         Task MarkStep(int index, string state, string detail)
         {
             // Returns the task from `MarkStepAsync` unchanged, so callers await the same

@@ -158,14 +158,19 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Models
         public Dictionary<string, string>? Payload { get; set; }
     }
 
-    /// <summary>Kinds of recorded desktop events.</summary>
+    /// <summary>
+    /// Kinds of recorded desktop events. Payload keys: WindowFocus app, title and url (browsers
+    /// only); MouseClick button, x, y; KeyPress key (empty for plain typing, else a key or
+    /// shortcut name such as Enter or Ctrl+C; typed characters are never kept); Scroll delta;
+    /// Clipboard text (a short preview); Screenshot file (the frame's file name).
+    /// </summary>
     public enum RecEventType
     {
         WindowFocus,
         MouseClick,
         KeyPress,
-        TextInput,
         Scroll,
+        Clipboard,
         Screenshot
     }
 
