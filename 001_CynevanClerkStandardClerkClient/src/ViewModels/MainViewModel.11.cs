@@ -161,11 +161,17 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         // —— 远程桌面（控制端）——
         // 控制端通过 relay 连接加入远程会话，
         // 并把远端事件推回页面的 window.clerk.remoteEvent(...)。
+        /// <summary>
+        /// Server API used here to ping, create, close and mark remote sessions ready.
+        /// </summary>
         private RemoteApiService RemoteApi
         {
             get => _remoteApi ?? (_remoteApi = new RemoteApiService(_tokenService, SiteUrl));
         }
 
+        /// <summary>
+        /// When true, leaving a remote session never restores a local one.
+        /// </summary>
         public bool IsRemoteController => _remoteSid != Guid.Empty;
 
         // ---------------- 控制端 ----------------

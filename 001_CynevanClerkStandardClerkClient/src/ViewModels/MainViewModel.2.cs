@@ -289,6 +289,10 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
     public bool IsSessionsLoading { get => _isSessionsLoading; set { _isSessionsLoading = value; OnPropertyChanged(); } }
 
+    /// <summary>
+    /// Its Id, ProviderId, DisplayName and SupportsImage are copied into each new RemoteHost
+    /// when hosting starts.
+    /// </summary>
     public ModelInfo? SelectedModel
     {
         get => _selectedModel;

@@ -153,6 +153,10 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         });
     }
 
+    /// <summary>
+    /// Second fallback in RestoreLocalSessionAsync, after the workspace's last remembered
+    /// session.
+    /// </summary>
     private string _sessionId = "";
     private string _updateLatestVersion = "";
     private string _syncedSessionId = "";
@@ -170,6 +174,10 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private string _lastPromptSessionId = "";
     private string _lastUserMessageId = "";
     private string _inputText = "";
+    /// <summary>
+    /// Workspace used to look up the last local session on restore, and the first fallback when
+    /// a remote request carries no workspace.
+    /// </summary>
     private string _workspacePath = "";
     private string _messageFilter = "instant";
     private string _workDir = "";
@@ -250,12 +258,20 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private readonly object _localQuestionGate = new();
     private Guid _remoteSid = Guid.Empty;
     private string _remoteMachine = "";
+    /// <summary>
+    /// Compared with the requested root to decide whether browsing is allowed. Also reused, or
+    /// passed as null if blank, when the wait loop recreates the session.
+    /// </summary>
     private string _remoteWorkspace = "";
     private string _remoteCurrentSessionId = "";
     private bool _remoteModelSupportsImage = true;
     private string _remoteModelName = "";
     private Guid _remoteWorkerId = Guid.Empty;
     private string _remotePeerState = "";
+    /// <summary>
+    /// Keyed by RemoteFsKey(root, path). An entry is created before ws_download is sent and
+    /// removed again only if that send throws.
+    /// </summary>
     private readonly Dictionary<string, RemoteDownloadState> _rdDownloads = new(StringComparer.Ordinal);
     private readonly Dictionary<Guid, RemoteHost> _remoteHosts = new();
     private readonly Dictionary<Guid, Services.RemoteDesktop.RemoteDesktopHost> _rdHosts = new();

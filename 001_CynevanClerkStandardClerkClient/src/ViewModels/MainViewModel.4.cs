@@ -102,19 +102,6 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable {
         _ = MarkStepAsync(3, "running", text);
     }
 
-    private async Task StartServerAsync(string reuseSessionId = null) {
-        Stopwatch sw = Stopwatch.StartNew();
-        try {
-            // Failures are recorded and logged here and then rethrown, so callers still see the
-            // exception; a null reuseSessionId means a new session is created.
-            await StartServerCoreAsync(reuseSessionId, sw);
-        } catch (Exception e) {
-            _lastServerStartError = e.Message;
-            DebugLog("[Start] FAILED: " + e);
-            throw;
-        }
-    }
-
     /// <summary>
     /// The order matters: the Dify proxy writes its port through ConfigService first, then the
     /// executable path and runtime PATH folders are set on _server before any restart. Each log
@@ -301,8 +288,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable {
         // disposed manager and later calls such as the session list go through _http.
         _server=CreateServerManager();
         _http=_server.HttpClient;
-        // If startup throws, SSE reconcile and the restore of question queues are skipped and the
-        // exception goes to the caller.
+        // A failed start is logged by StartServerAsync; SSE reconcile and the restore of question
+        // queues still run.
         await StartServerAsync(sid);
         await ReconcileSseAsync();
         RestoreQuestionQueuesFromStore();

@@ -35,6 +35,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Local agent server. IsRunning gates opening attachments, and GetEventUrl builds each
     /// folder's event stream address.
+    /// Creates the local session for a workspace when no reusable one exists, and supplies the
+    /// event URL each host's stream connects to.
     /// </summary>
     private ServerManager _server;
     /// <summary>
@@ -97,6 +99,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private int _llmAutoRetryCount;
     private const int MaxLlmAutoRetries = 3;
     private object[] _lastPromptParts;
+    /// <summary>
+    /// When true, RestoreLocalSessionAsync does nothing.
+    /// </summary>
     private bool _messageSpace;
     private bool _selectFirstOnApply;
     private bool _selectFirstSessionHint;
@@ -127,6 +132,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     internal const long ImMaxFileBytes = 10L * 1024 * 1024;
     private const string ImKindImage = "image";
+    /// <summary>
+    /// Part type given to each attachment in a prompt's parts list.
+    /// </summary>
     private const string ImKindFile = "file";
     /// <summary>
     /// Chinese instruction for a handoff summary. It asks for summary text only, in fixed sections:
@@ -173,11 +181,26 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private const int MaxPopoutWindows = 5;
     private bool _legacyBackfillStarted;
     private RemoteApiService _remoteApi;
+    /// <summary>
+    /// When null, every controller op below returns without doing anything.
+    /// </summary>
     private RemoteRelayClient _remoteRelay;
+    /// <summary>
+    /// Pre-incremented before each op, so the first op after a join or recreate (which reset it
+    /// to 0) carries 1.
+    /// </summary>
     private long _remoteOpSeq;
+    /// <summary>
+    /// While false, RemoteSendAsync refuses to send and the wait loop keeps running. Join,
+    /// switch and leave all set it back to false.
+    /// </summary>
     private bool _remoteReady;
     private bool _remoteAllowRemoteDesktop;
     private CancellationTokenSource _remoteWaitCts;
+    /// <summary>
+    /// When false, RemoteRootUnsupported allows only the current remote workspace (or an empty
+    /// root) to be browsed.
+    /// </summary>
     private bool _remoteWsRoots;
     private RemoteDesktopApiService _rdApi;
     private WpfRemoteDesktopUi _rdUi;
