@@ -162,10 +162,10 @@ public static class SessionResumeStore
    public static void MarkRunning(
       string id,
       string dir,
-      string title,
-      string kind,
-      string agent,
-      string lastPrompt,
+      string title = "",
+      string kind = "",
+      string agent = "",
+      string lastPrompt = "",
       bool clearStopped = false)
    {
       if (string.IsNullOrEmpty(id))

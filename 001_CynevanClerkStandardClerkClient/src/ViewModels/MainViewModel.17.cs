@@ -519,8 +519,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                                 : $"window.clerk && window.clerk.startFreshAssistant && window.clerk.startFreshAssistant({JsStr(token)},{liveStart})");
                             DebugLog($"[History] {sessionId}: attach live tail start={liveStart} rendered={rendered.Count}");
                             // Ids already present in the appended timeline are passed with the
-                            // snapshot, which is applied as non-final.
-                            ApplyLiveSnapshot(st, final: false, rendered: rendered, target: target);
+                            // snapshot, which goes into the container just started.
+                            ApplyLiveSnapshot(st, resetContainer: false, rendered: rendered, surface: target);
                         }
                     }
                     else if (interrupted)

@@ -601,7 +601,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             _tokenService != null ? new SecurityPolicyApiService(_tokenService, SiteUrl) : null;
 
         /// <param name="restartIfChanged">策略有变化时是否按需重启 opencode-serve</param>
-        private async Task RefreshSecurityPolicyAsync(bool restartIfChanged)
+        private async Task RefreshSecurityPolicyAsync(bool restartIfChanged = true)
         {
             // SecurityApi builds a new service on each access and is null when not signed in.
             var api = SecurityApi;

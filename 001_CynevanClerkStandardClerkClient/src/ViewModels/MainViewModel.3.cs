@@ -597,7 +597,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         private StartupStepRunner StepRunner =>
             _stepRunner ??= new StartupStepRunner(
                 (index, state, detail) => MarkStepAsync(index, state, detail),
-                initialState: "Start",
+                logTag: "Start",
                 log: DebugLog);
 
         private Task RunStartupStepAsync(int index, Func<Task> work) =>

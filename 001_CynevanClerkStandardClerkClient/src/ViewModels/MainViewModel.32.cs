@@ -226,7 +226,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         RestoreQuestionQueuesFromStore();
     }
 
-    private async Task RestartServerForLlmKeyAsync(bool reloadMessages, bool notify)
+    private async Task RestartServerForLlmKeyAsync(bool reloadMessages = true, bool notify = true)
     {
         // Skips when the server isn't ready or a restart is already running; the flag is cleared
         // in finally.

@@ -271,7 +271,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         /// binding is refreshed only when messenger use is allowed; otherwise the current binding
         /// state is left unchanged. Errors are only logged.
         /// </summary>
-        private async Task RefreshTaskCapabilityAsync(bool manageWorker)
+        private async Task RefreshTaskCapabilityAsync(bool manageWorker = true)
         {
             try
             {

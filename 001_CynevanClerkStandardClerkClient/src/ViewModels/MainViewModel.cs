@@ -544,7 +544,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>把会话记为运行中，供中断后续跑。</summary>
-    private void MarkSessionRunning(string sid, string agent, string promptText)
+    private void MarkSessionRunning(string sid, string agent = null, string promptText = null)
     {
         if (string.IsNullOrEmpty(sid)) return;
         try
