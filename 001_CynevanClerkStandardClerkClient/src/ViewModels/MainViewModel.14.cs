@@ -27,8 +27,7 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using ClerkServices;
-using Cynevan.Clerk.Standard.ClerkClient.Commands;
+using static Cynevan.Clerk.Standard.ClerkClient.ClerkServices;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Services.Remote;
 

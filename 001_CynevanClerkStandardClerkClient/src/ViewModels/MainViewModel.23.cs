@@ -17,7 +17,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using Cynevan.Clerk.Standard.ClerkClient.Models;
-using Cynevan.Clerk.Standard.ClerkClient.Native;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Views;
 using ClerkApp = System.Windows.Application;

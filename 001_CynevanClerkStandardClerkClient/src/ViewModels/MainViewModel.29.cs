@@ -21,8 +21,6 @@ using System.Windows.Forms;
 using Cynevan.Clerk.Standard.ClerkClient.Models;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Microsoft.Web.WebView2.Core;
-using Server.Storage;
-using MaterialDesignThemes.Wpf;
 namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels;
 
 public partial class MainViewModel : INotifyPropertyChanged, IDisposable

@@ -31,7 +31,6 @@ using Cynevan.Clerk.Standard.ClerkClient.Models;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Views;
 using Microsoft.Win32;
-using MaterialDesignThemes.Wpf;
 using Forms = System.Windows.Forms;
 
 namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels

@@ -25,9 +25,6 @@ using Cynevan.Clerk.Standard.ClerkClient.Models;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Services.Extensions;
 using Cynevan.Clerk.Standard.ClerkClient.Views;
-using Cynevan.Clerk.Standard.ClerkClient.ViewModels.Helpers;
-using Cynevan.Clerk.Standard.ClerkClient.Models.App.Agents;
-using static Cynevan.Clerk.Standard.ClerkClient.Services.Constants;
 using Cynevan.Clerk.Standard.Secrets;
 
 namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels

@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Windows;
 using Microsoft.Win32;
-using Cynevan.Clerk.Standard.ClerkClient.Controls;
 using Cynevan.Clerk.Standard.ClerkClient.Models;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Views;

@@ -25,7 +25,6 @@ using System.Windows;
 using Cynevan.Clerk.Standard.ClerkClient.Models;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Views;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 

@@ -8,7 +8,6 @@
  * MarkInterruptSuppression lets expected aborts be absorbed.
  */
 using Cynevan.Clerk.Standard.ClerkClient.Models;
-using Cynevan.Clerk.Standard.ClerkClient.Resources;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Services.Remote;
 using Cynevan.Clerk.Standard.ClerkClient.Services.RemoteDesktop;
