@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Cynevan.Clerk.Standard.ClerkClient.Commands;
 using Cynevan.Clerk.Standard.ClerkClient.Models;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Views;
@@ -289,6 +288,10 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
     public bool IsSessionsLoading { get => _isSessionsLoading; set { _isSessionsLoading = value; OnPropertyChanged(); } }
 
+    /// <summary>
+    /// Its Id, ProviderId, DisplayName and SupportsImage are copied into each new RemoteHost
+    /// when hosting starts.
+    /// </summary>
     public ModelInfo? SelectedModel
     {
         get => _selectedModel;

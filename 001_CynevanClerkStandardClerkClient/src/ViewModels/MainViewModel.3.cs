@@ -31,7 +31,6 @@ using Cynevan.Clerk.Standard.ClerkClient.Models;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Views;
 using Microsoft.Win32;
-using MaterialDesignThemes.Wpf;
 using Forms = System.Windows.Forms;
 
 namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
@@ -597,7 +596,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         private StartupStepRunner StepRunner =>
             _stepRunner ??= new StartupStepRunner(
                 (index, state, detail) => MarkStepAsync(index, state, detail),
-                initialState: "Start",
+                logTag: "Start",
                 log: DebugLog);
 
         private Task RunStartupStepAsync(int index, Func<Task> work) =>

@@ -8,7 +8,6 @@
  * MarkInterruptSuppression lets expected aborts be absorbed.
  */
 using Cynevan.Clerk.Standard.ClerkClient.Models;
-using Cynevan.Clerk.Standard.ClerkClient.Resources;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Cynevan.Clerk.Standard.ClerkClient.Services.Remote;
 using Cynevan.Clerk.Standard.ClerkClient.Services.RemoteDesktop;
@@ -35,6 +34,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Local agent server. IsRunning gates opening attachments, and GetEventUrl builds each
     /// folder's event stream address.
+    /// Creates the local session for a workspace when no reusable one exists, and supplies the
+    /// event URL each host's stream connects to.
     /// </summary>
     private ServerManager _server;
     /// <summary>
@@ -97,6 +98,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private int _llmAutoRetryCount;
     private const int MaxLlmAutoRetries = 3;
     private object[] _lastPromptParts;
+    /// <summary>
+    /// When true, RestoreLocalSessionAsync does nothing.
+    /// </summary>
     private bool _messageSpace;
     private bool _selectFirstOnApply;
     private bool _selectFirstSessionHint;
@@ -127,6 +131,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     internal const long ImMaxFileBytes = 10L * 1024 * 1024;
     private const string ImKindImage = "image";
+    /// <summary>
+    /// Part type given to each attachment in a prompt's parts list.
+    /// </summary>
     private const string ImKindFile = "file";
     /// <summary>
     /// Chinese instruction for a handoff summary. It asks for summary text only, in fixed sections:
@@ -173,11 +180,26 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private const int MaxPopoutWindows = 5;
     private bool _legacyBackfillStarted;
     private RemoteApiService _remoteApi;
+    /// <summary>
+    /// When null, every controller op below returns without doing anything.
+    /// </summary>
     private RemoteRelayClient _remoteRelay;
+    /// <summary>
+    /// Pre-incremented before each op, so the first op after a join or recreate (which reset it
+    /// to 0) carries 1.
+    /// </summary>
     private long _remoteOpSeq;
+    /// <summary>
+    /// While false, RemoteSendAsync refuses to send and the wait loop keeps running. Join,
+    /// switch and leave all set it back to false.
+    /// </summary>
     private bool _remoteReady;
     private bool _remoteAllowRemoteDesktop;
     private CancellationTokenSource _remoteWaitCts;
+    /// <summary>
+    /// When false, RemoteRootUnsupported allows only the current remote workspace (or an empty
+    /// root) to be browsed.
+    /// </summary>
     private bool _remoteWsRoots;
     private RemoteDesktopApiService _rdApi;
     private WpfRemoteDesktopUi _rdUi;
@@ -521,7 +543,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>把会话记为运行中，供中断后续跑。</summary>
-    private void MarkSessionRunning(string sid, string agent, string promptText)
+    private void MarkSessionRunning(string sid, string agent = null, string promptText = null)
     {
         if (string.IsNullOrEmpty(sid)) return;
         try
