@@ -26,7 +26,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// Each teardown step is wrapped on its own, so one failure does not stop the rest; the final
     /// session sync runs before the token service is disposed below.
     /// </summary>
-    private async Task OnLogoutRequested()
+    public async Task LogoutAndReauthAsync()
     {
         // 退出登录：完整清掉当前登录态与界面。
         try { CloseAllPopouts(); } catch { }
@@ -201,7 +201,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         finally { Interlocked.Exchange(ref _reLoginBusy, 0); }
     }
 
-    private async Task RefreshCreditsAsync(bool force = false)
+    private async Task PushCreditsAsync(bool force = false)
     {
         if (_tokenService == null) return;
         // Cap to once per 60s unless forced.

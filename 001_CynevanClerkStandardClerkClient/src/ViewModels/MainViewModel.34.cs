@@ -2,7 +2,7 @@
  * Handles three actions of the main view model: sharing a published skill with another user,
  * starting the agent server, and sending a chat message. StartServerAsync retries only when the
  * port is taken, and rebuilds the server manager and its HttpClient before each retry. Once the
- * server is ready it starts model loading and stream and dispatch reconciliation. SendMessageAsync
+ * server is ready it starts model loading and stream and dispatch reconciliation. SendTextAsync
  * picks the target session and runs its readiness, block and secret checks, creating a session if
  * needed. It then shows the user bubble, builds prompt parts from the text and uploads, and posts
  * them. Any failure after the bubble appears resets the per-session stream state and ends the
@@ -111,7 +111,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         }
     }
 
-    public async Task SendMessageAsync(string text, string? hiddenDirective = null, string? sessionId = null)
+    public async Task SendTextAsync(string text, string? hiddenDirective = null, string? sessionId = null)
     {
         // A null or empty sessionId targets the active session.
         var sid = string.IsNullOrEmpty(sessionId) ? _sessionId : sessionId!;

@@ -99,13 +99,14 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         }
 
         // === 市场版本号检查：本地已装且来源是市场的 skill，版本号低于服务端则自动下新包更新 ===
-        private async Task<int> SyncMarketVersionsAsync()
+        private async Task<int> SyncLocalMarketVersionsAsync()
         {
             // With no token the method returns 0 and does not stamp `_lastMarketVersionSyncUtc`.
             // Otherwise the stamp is set before any work, even if every skill then fails.
             if (_tokenService == null) return 0;
             _lastMarketVersionSyncUtc = DateTime.UtcNow;
             var api = new SkillApiService(_tokenService, "https://admin.skillhub.example");
+            var lookup = new MarketSkillLookup { Api = api };
             int updated = 0;
             // 我的提交缓存 + 加载标记在一次检查内共用。
             Dictionary<string, MySkillSubmissionItem> submissions = null;
@@ -140,7 +141,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     if (item == null)
                     {
                         // 记录的市场来源在市场里查不到了：先看能不能把本地 skill 重新关联回市场条目。
-                        MarketSkillItem byName = await FindCatalogMatchAsync(sync, skill);
+                        MarketSkillItem byName = await lookup.FindCatalogItemAsync(sync, skill);
                         if (byName != null && !string.IsNullOrWhiteSpace(byName.Id))
                         {
                             sync.SourceSkillId = byName.Id;
@@ -162,7 +163,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     if (item == null)
                     {
                         // 已下架或被退回：把本地记录改为「只自己用」，并据我的提交更新列表里的状态。
-                        var (found, sub) = await FindMySubmissionAsync(sync.SourceSkillId);
+                        var (found, sub) = await lookup.FindSubmissionAsync(sync.SourceSkillId);
                         var status = !found
                             ? "removed"
                             : sub == null ? "removed"
@@ -306,7 +307,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
 
         // ==================== 技能抽屉：保存录制槽 ====================
 
-        private async Task UploadRecordedSkillAsync(string category)
+        public async Task UploadRecordAsync(string category)
         {
             try
             {
