@@ -21,6 +21,8 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Views
             // The installer reports from the UI thread's continuation or from the download, so the
             // status goes through the dispatcher.
             bool ok = await WebView2Installer.InstallAsync(s => Dispatcher.Invoke(() => StatusText.Text = s));
+            // Closed by the user while installing: the dialog has already answered false.
+            if (!IsVisible) return;
             if (ok && WebView2Installer.IsRuntimeInstalled())
             {
                 DialogResult = true;
