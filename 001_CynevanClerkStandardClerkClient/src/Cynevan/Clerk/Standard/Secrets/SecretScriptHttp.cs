@@ -24,7 +24,7 @@ namespace Cynevan.Clerk.Standard.Secrets
 
             HttpMessageHandler handler = new HttpClientHandler { UseDefaultCredentials = false };
             if (allowUntrusted)
-                handler = new WebRequestHandler { UseDefaultCredentials = false, ServerCertificateValidationCallback = (_, __, ___, errors) => errors == System.Net.Security.SslPolicyErrors.None };
+                handler = new HttpClientHandler { UseDefaultCredentials = false, ServerCertificateCustomValidationCallback = (_, __, ___, errors) => errors == System.Net.Security.SslPolicyErrors.None };
 
             using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
             using var request = new HttpRequestMessage(new HttpMethod(method), uri);
