@@ -3,6 +3,7 @@
  * target and the adapters and commands the credential will be allowed, and takes a username and
  * password (prefilled from the vault when one is saved), whether to save it, and whether to use
  * saved credentials without asking next time. The model never sees what is typed here.
+ * SecretPromptWindow.Show opens it on the UI thread.
  */
 using System;
 using System.Windows;
@@ -10,12 +11,12 @@ using Cynevan.Clerk.Standard.Secrets;
 
 namespace Cynevan.Clerk.Standard.ClerkClient.Views
 {
-    public partial class SecretPromptWindow : Window
+    public partial class SecretPromptDialog : Window
     {
         private readonly SecretRequestInput _input;
         private SecretPromptResult _result = new SecretPromptResult { Cancelled = true };
 
-        private SecretPromptWindow(SecretRequestInput input)
+        private SecretPromptDialog(SecretRequestInput input)
         {
             InitializeComponent();
             _input = input;
@@ -31,20 +32,12 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Views
             AutoUseBox.IsChecked = input.AutoUseSaved;
         }
 
-        /// <summary>
-        /// Shows the window modally on the UI thread, from whatever thread the tool call runs on.
-        /// Without a running application the request counts as cancelled.
-        /// </summary>
-        public static SecretPromptResult Show(SecretRequestInput input)
+        /// <summary>Shows the dialog modally and returns the answer; closing it counts as cancelled.</summary>
+        public static SecretPromptResult Ask(SecretRequestInput input)
         {
-            var app = Application.Current;
-            if (app == null || input == null) return new SecretPromptResult { Cancelled = true };
-            return app.Dispatcher.Invoke(() =>
-            {
-                var window = new SecretPromptWindow(input);
-                window.ShowDialog();
-                return window._result;
-            });
+            var window = new SecretPromptDialog(input);
+            window.ShowDialog();
+            return window._result;
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)
