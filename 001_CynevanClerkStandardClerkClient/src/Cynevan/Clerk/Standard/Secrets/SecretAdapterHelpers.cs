@@ -101,7 +101,7 @@ namespace Cynevan.Clerk.Standard.Secrets
             var method = Param(ctx, "method", "POST").ToUpperInvariant();
 
             using var handler = new HttpClientHandler { UseDefaultCredentials = false, CookieContainer = new CookieContainer() };
-            using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(IntParam(ctx, "timeoutSeconds", 30)) };
+            using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(Math.Clamp(IntParam(ctx, "timeoutSeconds", 30), 1, 300)) };
             using var request = new HttpRequestMessage(new HttpMethod(method), uri);
             if (asForm)
             {
@@ -120,7 +120,6 @@ namespace Cynevan.Clerk.Standard.Secrets
                 Ok = response.IsSuccessStatusCode,
                 Code = response.IsSuccessStatusCode ? "" : "HTTP_" + status,
                 Message = "HTTP " + status,
-                ExitCode = status,
                 StdOut = text,
             };
         }

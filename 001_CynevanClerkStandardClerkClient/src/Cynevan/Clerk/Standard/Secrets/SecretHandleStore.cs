@@ -53,7 +53,7 @@ namespace Cynevan.Clerk.Standard.Secrets
                 var all = Live(stored);
                 var rec = all.FirstOrDefault(x => string.Equals(x.Handle, handle.Trim(), StringComparison.Ordinal));
                 if (rec != null && consumeUse) rec.UsesLeft--;
-                if (rec != null && consumeUse || all.Count != stored.Count) SecretStoreFile.Write(_path, Live(all));
+                if ((rec != null && consumeUse) || all.Count != stored.Count) SecretStoreFile.Write(_path, Live(all));
                 return rec;
             }
         }
