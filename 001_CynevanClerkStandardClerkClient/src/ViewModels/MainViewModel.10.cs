@@ -53,11 +53,11 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 // The throttle time is recorded before any network call, so an unreachable policy
                 // endpoint is not retried until the 30 seconds have passed.
                 _lastSessionSyncAt = DateTime.UtcNow;
-                batch.api = new AgentSessionApiService(_tokenService, "https://admin.portal.example");
+                batch.Api = new AgentSessionApiService(_tokenService, "https://admin.portal.example");
                 // The policy decides the level and whether machine token usage is sent. A null
                 // policy stops the run before any local data is read.
-                batch.policy = await batch.api.GetPolicyAsync();
-                if (batch.policy == null)
+                batch.Policy = await batch.Api.GetPolicyAsync();
+                if (batch.Policy == null)
                 {
                     DebugLog("Session sync skipped: policy unavailable");
                     return;
@@ -73,30 +73,30 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     if (sessions == null)
                         return;
 
-                    batch.cursor = SessionSyncStore.Load();
-                    batch.lastSyncedUpdated = SessionSyncStore.LoadUpdated();
+                    batch.Cursor = SessionSyncStore.Load();
+                    batch.LastSyncedUpdated = SessionSyncStore.LoadUpdated();
                     // When the stored level differs from the policy level, both cursors are
                     // cleared and saved along with the new level. Every session is then treated as
                     // new and re-sent under the new level's rules.
-                    if (SessionSyncStore.LoadLevel() != batch.policy.Level)
+                    if (SessionSyncStore.LoadLevel() != batch.Policy.Level)
                     {
-                        batch.cursor = new Dictionary<string, string>(StringComparer.Ordinal);
-                        batch.lastSyncedUpdated = new Dictionary<string, long>(StringComparer.Ordinal);
-                        SessionSyncStore.Save(batch.cursor);
-                        SessionSyncStore.SaveUpdated(batch.lastSyncedUpdated);
-                        SessionSyncStore.SaveLevel(batch.policy.Level);
-                        DebugLog($"Agent data level -> {batch.policy.Level}; sync cursors reset");
+                        batch.Cursor = new Dictionary<string, string>(StringComparer.Ordinal);
+                        batch.LastSyncedUpdated = new Dictionary<string, long>(StringComparer.Ordinal);
+                        SessionSyncStore.Save(batch.Cursor);
+                        SessionSyncStore.SaveUpdated(batch.LastSyncedUpdated);
+                        SessionSyncStore.SaveLevel(batch.Policy.Level);
+                        DebugLog($"Agent data level -> {batch.Policy.Level}; sync cursors reset");
                     }
 
-                    batch.tokenDaysJson = new JsonArray();
-                    if (batch.policy.MachineUsageUpload)
+                    batch.TokenDaysJson = new JsonArray();
+                    if (batch.Policy.MachineUsageUpload)
                     {
                         // Each day's value is expected to hold input and output counts. A null
                         // array or one with fewer than two entries is sent as zeros, not skipped.
                         foreach (var tokenDay in TokenUsageStore.GetDays())
                         {
                             long[] counts = tokenDay.Value;
-                            batch.tokenDaysJson.Add(new JsonObject
+                            batch.TokenDaysJson.Add(new JsonObject
                             {
                                 ["date"] = tokenDay.Key,
                                 ["input"] = counts != null && counts.Length >= 2 ? counts[0] : 0L,
@@ -110,22 +110,22 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     // text and parts JSON all go through RedactKnown with this same list.
                     IReadOnlyList<KeyValuePair<string, string>> knownSecrets = SecretRedactionProvider.KnownValues(vault);
 
-                    batch.batchSessions = new JsonArray();
-                    batch.batchMessages = new JsonArray();
-                    batch.batchSessionDays = new JsonArray();
-                    batch.batchOverlayIds = new List<string>();
-                    // batchCursor and batchUpdated collect the new cursor values for this run.
+                    batch.Sessions = new JsonArray();
+                    batch.Messages = new JsonArray();
+                    batch.SessionDays = new JsonArray();
+                    batch.OverlayIds = new List<string>();
+                    // BatchCursor and BatchUpdated collect the new cursor values for this run.
                     // They are kept apart from the loaded cursor and lastSyncedUpdated, which this
                     // method only reads after the reset step.
-                    batch.batchCursor = new Dictionary<string, string>(StringComparer.Ordinal);
-                    batch.batchUpdated = new Dictionary<string, long>(StringComparer.Ordinal);
-                    batch.batchSessionIds = new HashSet<string>(StringComparer.Ordinal);
-                    batch.batchChars = 0L;
-                    batch.tokenSent = false;
+                    batch.BatchCursor = new Dictionary<string, string>(StringComparer.Ordinal);
+                    batch.BatchUpdated = new Dictionary<string, long>(StringComparer.Ordinal);
+                    batch.SessionIds = new HashSet<string>(StringComparer.Ordinal);
+                    batch.Chars = 0L;
+                    batch.TokenSent = false;
                     int totalSessions = 0;
                     int totalMessages = 0;
                     int totalDays = 0;
-                    batch.batchCount = 0;
+                    batch.Count = 0;
 
                     foreach (var session in sessions)
                     {
@@ -138,7 +138,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         SetSessionDir(sid, session?["directory"]?.GetValue<string>());
                         var overlayPending = ConciergeOverlayStore.GetUnsyncedForSession(sid);
                         long updatedMs = session?["time"]?["updated"]?.GetValue<long>() ?? 0L;
-                        batch.lastSyncedUpdated.TryGetValue(sid, out long lastUpdatedMs);
+                        batch.LastSyncedUpdated.TryGetValue(sid, out long lastUpdatedMs);
                         // A session is skipped only when its updated time is known and is no later
                         // than the last synced one, and it has no pending overlay entries. A
                         // session with no updated time (0) is always fetched.
@@ -161,7 +161,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                             if (messages.Count == 0 && overlayPending.Count == 0)
                                 continue;
 
-                            batch.cursor.TryGetValue(sid, out string lastMessageId);
+                            batch.Cursor.TryGetValue(sid, out string lastMessageId);
                             int startIndex = 0;
                             if (!string.IsNullOrEmpty(lastMessageId))
                             {
@@ -211,9 +211,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                             // Level 0 sends only counts and flags. Level 1 adds the redacted
                             // title, and level 2 also adds the last folder name of the project
                             // directory.
-                            if (batch.policy.Level >= 1)
+                            if (batch.Policy.Level >= 1)
                                 sessionObj["title"] = SecretRedactor.RedactKnown(session?["title"]?.GetValue<string>() ?? "", knownSecrets);
-                            if (batch.policy.Level >= 2)
+                            if (batch.Policy.Level >= 2)
                                 sessionObj["projectDir"] = LastSegment(session?["directory"]?.GetValue<string>());
 
                             DateTime? created = ParseTs(session?["time"]?["created"]);
@@ -223,7 +223,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                             if (updated.HasValue)
                                 sessionObj["endedAt"] = updated.Value.ToString("o");
 
-                            batch.AddSession(sessionObj, sid);
+                            batch.AddSessionMeta(sessionObj, sid);
                             totalSessions++;
 
                             // Overlay entries are merged into the per-day buckets built from the
@@ -255,11 +255,11 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                             {
                                 // A clone is added because a JsonNode can belong to only one
                                 // parent.
-                                batch.batchSessionDays.Add(dayJson?.DeepClone());
+                                batch.SessionDays.Add(dayJson?.DeepClone());
                                 totalDays++;
                             }
 
-                            if (batch.policy.Level >= 2)
+                            if (batch.Policy.Level >= 2)
                             {
                                 // Message rows are sent only at level 2 and above, starting at
                                 // startIndex, so messages before it are not sent again. Messages
@@ -303,19 +303,19 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                                     if (messageCreated.HasValue)
                                         messageObj["createdAt"] = messageCreated.Value.ToString("o");
 
-                                    batch.batchMessages.Add(messageObj);
+                                    batch.Messages.Add(messageObj);
                                     totalMessages++;
                                     // Each row is counted as its content plus parts JSON plus 256
                                     // characters of overhead. For example, 1,000 characters of
                                     // content and 3,000 of parts JSON add 4,256.
-                                    batch.batchChars += content.Length + partsJson.Length + 256;
-                                    if (batch.batchChars >= 2000000L)
+                                    batch.Chars += content.Length + partsJson.Length + 256;
+                                    if (batch.Chars >= 2000000L)
                                     {
                                         // After a mid-session flush, the current session object is
                                         // registered with the batch again before more of its
                                         // messages are added.
                                         await batch.FlushAsync(true);
-                                        batch.AddSession(sessionObj, sid);
+                                        batch.AddSessionMeta(sessionObj, sid);
                                     }
                                 }
 
@@ -324,7 +324,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                                     // An overlay message has no parts, so its redacted text is the
                                     // whole row, and a missing role is sent as assistant.
                                     string redacted = SecretRedactor.RedactKnown(overlay.Text ?? "", knownSecrets);
-                                    batch.batchMessages.Add(new JsonObject
+                                    batch.Messages.Add(new JsonObject
                                     {
                                         ["sessionId"] = sid,
                                         ["messageId"] = overlay.Id,
@@ -334,13 +334,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                                         ["toolName"] = "",
                                         ["createdAt"] = DateTimeOffset.FromUnixTimeMilliseconds(overlay.Ts).UtcDateTime.ToString("o"),
                                     });
-                                    batch.batchOverlayIds.Add(overlay.Id);
+                                    batch.OverlayIds.Add(overlay.Id);
                                     totalMessages++;
-                                    batch.batchChars += redacted.Length + 256;
-                                    if (batch.batchChars >= 2000000L)
+                                    batch.Chars += redacted.Length + 256;
+                                    if (batch.Chars >= 2000000L)
                                     {
                                         await batch.FlushAsync(true);
-                                        batch.AddSession(sessionObj, sid);
+                                        batch.AddSessionMeta(sessionObj, sid);
                                     }
                                 }
                             }
@@ -348,7 +348,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                             {
                                 // Below level 2, overlay text is not uploaded, but the ids are
                                 // still gathered into batchOverlayIds like those of sent overlays.
-                                batch.batchOverlayIds.AddRange(overlayPending.Select(o => o.Id));
+                                batch.OverlayIds.AddRange(overlayPending.Select(o => o.Id));
                             }
 
                             if (messages.Count > 0)
@@ -357,19 +357,19 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                                 // below 2, where no message rows were sent.
                                 string lastId = messages[messages.Count - 1]?["info"]?["id"]?.GetValue<string>();
                                 if (!string.IsNullOrEmpty(lastId))
-                                    batch.batchCursor[sid] = lastId;
+                                    batch.BatchCursor[sid] = lastId;
                             }
                             if (updatedMs > 0L)
-                                batch.batchUpdated[sid] = updatedMs;
+                                batch.BatchUpdated[sid] = updatedMs;
                         }
                     }
 
                     // The final flush runs if any rows are pending or tokenSent is still false. So
                     // a run in which no session changed still flushes once.
-                    if (batch.batchMessages.Count > 0 || batch.batchSessions.Count > 0 || batch.batchSessionDays.Count > 0 || !batch.tokenSent)
+                    if (batch.Messages.Count > 0 || batch.Sessions.Count > 0 || batch.SessionDays.Count > 0 || !batch.TokenSent)
                         await batch.FlushAsync(true);
 
-                    DebugLog($"Session sync: level={batch.policy.Level}, sessions={totalSessions}, newMessages={totalMessages}, days={totalDays}, batches={batch.batchCount}");
+                    DebugLog($"Session sync: level={batch.Policy.Level}, sessions={totalSessions}, newMessages={totalMessages}, days={totalDays}, batches={batch.Count}");
                 }
             }
             catch (Exception ex)
@@ -383,45 +383,6 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             {
                 Interlocked.Exchange(ref _sessionSyncRunning, 0);
             }
-        }
-
-        private sealed partial class SessionSyncBatch
-        {
-            /// <summary>
-            /// One instance carries all state for a single run, so FlushAsync and AddSession can
-            /// work on the same collections and counters that SyncAgentSessionsAsync fills.
-            /// </summary>
-            internal AgentSessionApiService api;
-            internal AgentDataPolicySnapshot policy;
-            /// <summary>
-            /// cursor holds, per session id, the last message id already synced, and
-            /// lastSyncedUpdated holds the session's updated time in milliseconds. Both use ordinal
-            /// string keys.
-            /// </summary>
-            internal Dictionary<string, string> cursor;
-            internal Dictionary<string, long> lastSyncedUpdated;
-            internal JsonArray tokenDaysJson;
-            internal JsonArray batchSessions;
-            internal JsonArray batchMessages;
-            internal JsonArray batchSessionDays;
-            /// <summary>
-            /// These are overlay entry ids gathered during the run, whether or not their text was
-            /// sent.
-            /// </summary>
-            internal List<string> batchOverlayIds;
-            internal Dictionary<string, string> batchCursor;
-            internal Dictionary<string, long> batchUpdated;
-            /// <summary>
-            /// These are the session ids added through AddSession in the current batch.
-            /// </summary>
-            internal HashSet<string> batchSessionIds;
-            /// <summary>
-            /// batchChars is the estimated size of the pending message rows, checked against
-            /// 2,000,000 after each row is added.
-            /// </summary>
-            internal long batchChars;
-            internal bool tokenSent;
-            internal int batchCount;
         }
 
         private static string LastSegment(string dir)

@@ -602,36 +602,36 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 // readiness, the three required inputs, no attachments, then the session; the
                 // first failure returns an error JSON.
                 if (!ConfigService.CanUseTask.GetValueOrDefault())
-                    return DispatchErrorJson("当前账号没有任务执行权限（TaskRunner）。");
+                    return ErrorJson("当前账号没有任务执行权限（TaskRunner）。");
                 if (_tokenService == null || !IsReady)
-                    return DispatchErrorJson("本地服务尚未就绪，请稍后再试。");
+                    return ErrorJson("本地服务尚未就绪，请稍后再试。");
 
                 var machine = (machineName ?? "").Trim();
                 var message = (text ?? "").Trim();
                 var workspace = (workspacePath ?? "").Trim();
                 if (machine.Length == 0)
-                    return DispatchErrorJson("请先选择目标机器。");
+                    return ErrorJson("请先选择目标机器。");
                 if (message.Length == 0)
-                    return DispatchErrorJson("消息内容为空。");
+                    return ErrorJson("消息内容为空。");
                 if (workspace.Length == 0)
-                    return DispatchErrorJson("请先选择执行目录。");
+                    return ErrorJson("请先选择执行目录。");
                 // Dispatch is refused while any file is attached, because only text is sent to the
                 // other machine.
                 if (UploadedFiles.Count > 0)
-                    return DispatchErrorJson("暂不支持向其它机器派发附件，请先移除附件。");
+                    return ErrorJson("暂不支持向其它机器派发附件，请先移除附件。");
 
                 var sid = string.IsNullOrWhiteSpace(sessionId) ? _sessionId : sessionId;
                 if (string.IsNullOrEmpty(sid))
-                    return DispatchErrorJson("没有活动会话。");
+                    return ErrorJson("没有活动会话。");
                 // An explicit sessionId must equal the current session, so dispatching from a
                 // background session is rejected.
                 if (!string.Equals(sid, _sessionId, StringComparison.Ordinal))
-                    return DispatchErrorJson("只能在当前会话里派发。");
+                    return ErrorJson("只能在当前会话里派发。");
 
                 var dispatch = await new WorkerApiService(_tokenService, SiteUrl).ChatDispatchAsync(machine, message, workspace, sid);
                 // A dispatch without a task id is reported as an error and is not recorded.
                 if (string.IsNullOrWhiteSpace(dispatch.TaskId))
-                    return DispatchErrorJson("服务端未返回任务 Id。");
+                    return ErrorJson("服务端未返回任务 Id。");
 
                 var sessionDir = SessionDirOf(sid);
                 if (string.IsNullOrEmpty(sessionDir))
@@ -681,7 +681,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 DebugLog("[dispatch] failed: " + ex.Message);
                 // Any exception, including from the API call, becomes an error JSON carrying its
                 // message, so this method never throws.
-                return DispatchErrorJson(ex.Message);
+                return ErrorJson(ex.Message);
             }
         }
     }
