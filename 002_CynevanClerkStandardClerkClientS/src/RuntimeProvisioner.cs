@@ -419,14 +419,22 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
             bool allowDownload,
             bool forceProvision = false,
             IProgress<ValueTuple<long, long>> progress = null,
-            Action<string> status = null,
+            Action<string> onStatus = null,
             CancellationToken ct = default)
         {
             // Cache-free path: the status cache is neither read nor updated here.
-            var res = await ResolveCoreAsync(kind, allowDownload, forceProvision, progress, status, ct);
+            var res = await ResolveCoreAsync(kind, allowDownload, forceProvision, progress, onStatus, ct);
             PostResolve(res);
             return res;
         }
+
+        /// <summary>
+        /// The view model's call form: download defaults to the auto-download policy, and
+        /// downloadNow (the user asked for the install) allows the download whatever the policy.
+        /// </summary>
+        public static Task<RuntimeResolution> ResolveAsync(RuntimeKind kind, bool? download = null, bool downloadNow = false,
+            IProgress<ValueTuple<long, long>> progress = null, Action<string> log = null, CancellationToken ct = default) =>
+            ResolveAsync(kind, downloadNow || (download ?? AutoDownloadAllowed), false, progress, log, ct);
 
         /// <summary>
         /// Runs for every available result, including env and system sources, so a system Python

@@ -288,7 +288,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
         public static async Task<string> EnsureAsync(
             ServerReleaseInfo latest,
             Action<long, long>? progress,
-            CancellationToken ct)
+            CancellationToken ct = default)
         {
             if (string.IsNullOrEmpty(latest.Url))
             {

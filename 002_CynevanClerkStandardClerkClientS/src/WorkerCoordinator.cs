@@ -343,11 +343,11 @@ public class WorkerCoordinator : IDisposable
             LocalSkillReport(),
             today,
             total,
-            forceRotate: needsTokenRepair,
+            requestNewToken: needsTokenRepair,
             workspaces: _workspacesProvider?.Invoke(),
             allowRemoteControl: ConfigService.AllowRemoteControl,
             allowRemoteDesktop: ConfigService.AllowRemoteDesktop,
-            os: ClientOsInfo.Describe());
+            osVersion: ClientOsInfo.Describe());
         // Keeps the previous id when the reply has none.
         _workerId = r.WorkerId ?? _workerId;
         // A returned token is saved with the id; without one, the stored token is saved again only
@@ -451,7 +451,7 @@ public class WorkerCoordinator : IDisposable
         var list = new List<WorkerSkillReport>();
         try
         {
-            foreach (var s in SkillLocalStore.ListLocalSkills(includeDisabled: true))
+            foreach (var s in SkillLocalStore.ListLocalSkills(includeManaged: true))
             {
                 if (SkillSyncStore.IsLocalOnly(s.Slug)) continue;   // 本地管控中的技能不上报
                 var origin = SkillSyncStore.Get(s.Slug);
@@ -493,7 +493,7 @@ public class WorkerCoordinator : IDisposable
         // Sends the session snapshot every tick, so the server sees Dispatched, Busy, Idle or
         // Error as the run progresses.
         var reply = await _api.HeartbeatAsync(_workerId.Value, ConfigService.ReportMachineName, ClientVersion(), _running > 0 ? "Busy" : "Online",
-            sTaskId, LocalSkillReport(), today, total, sSessionId, sState, sActivity, _workspacesProvider?.Invoke(), allowRemoteControl: ConfigService.AllowRemoteControl, allowRemoteDesktop: ConfigService.AllowRemoteDesktop, os: ClientOsInfo.Describe());
+            sTaskId, LocalSkillReport(), today, total, sSessionId, sState, sActivity, _workspacesProvider?.Invoke(), allowRemoteControl: ConfigService.AllowRemoteControl, allowRemoteDesktop: ConfigService.AllowRemoteDesktop, osVersion: ClientOsInfo.Describe());
         // The server may return a different id than the one sent; it replaces the local id and is
         // saved with the existing token.
         if (reply.HasValue && reply.Value != _workerId!.Value)
