@@ -45,7 +45,7 @@ public static class SoundService
         catch { }
     }
 
-    private static byte[] GetWav(SoundKind kind)
+    internal static byte[] GetWav(SoundKind kind)
     {
         lock (Gate)
         {

@@ -259,7 +259,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     var byId = entries.ToDictionary(e => e.info.Id, StringComparer.Ordinal);
                     // Flags are computed once per id from lastUserAt and the running set, and the
                     // sort only looks them up.
-                    var flags = entries.ToDictionary(e => e.info.Id, e => SessionListRules.BuildRemoteStreamFlags(e.lastUserAt, runningSet), StringComparer.Ordinal);
+                    var flags = entries.ToDictionary(e => e.info.Id, e => ToStreamFlags(e, runningSet), StringComparer.Ordinal);
                     foreach (var s in SessionListRules.Sort(entries.Select(e => e.info), pinnedIds, id => flags[id]))
                     {
                         // Output order comes from Sort, while each element reuses the JSON built

@@ -423,60 +423,45 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             resp.EnsureSuccessStatusCode();
             var json = await resp.Content.ReadAsStringAsync();
 
-            // 解析 + 上色 + 追加：状态集中在下面的 HistoryParseJob 里
+            // 解析 + 上色 + 追加：状态集中在下面的 HistorySnapshot 里
             var st = StreamsFor(sessionId);
             var skipProcess = ConfigService.SkipHistoryProcess;
-            // The job starts from zeroed fields; Run fills in the timeline, the message array, the
-            // tail flags, the timestamps and the token totals.
-            var ctx = new HistoryParseJob
-            {
-                json = json,
-                skipProcess = skipProcess,
-                timeline = null,
-                serverRunning = false,
-                tailIncomplete = false,
-                tailToolRunning = false,
-                lastCompleted = 0L,
-                lastActivityMs = 0L,
-                sessIn = 0L,
-                sessOut = 0L,
-                turnStart = 0L,
-                arr = null,
-            };
-            await Task.Run(ctx.Run);
+            // The snapshot starts from zeroed fields; Parse fills in the message array, the tail
+            // flags, the timestamps and the token totals, and BuildTimeline the timeline.
+            var ctx = new HistorySnapshot { Json = json, SkipProcess = skipProcess };
+            await Task.Run(ctx.Parse);
 
             // Seconds since the last activity, clamped at 0 against clock skew; e.g. 4500 ms ago
             // gives 4.5. Without an activity timestamp the value is infinity.
-            var secsSinceActivity = ctx.lastActivityMs > 0
-                ? Math.Max(0, (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - ctx.lastActivityMs) / 1000.0)
+            var secsSinceActivity = ctx.LastActivityMs > 0
+                ? Math.Max(0, (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - ctx.LastActivityMs) / 1000.0)
                 : double.PositiveInfinity;
-            var live = await ResolveSessionLiveStateAsync(sessionId, ctx.serverRunning, st, secsSinceActivity, ctx.tailToolRunning);
+            var live = await ResolveSessionLiveStateAsync(sessionId, ctx.ServerRunning, st, secsSinceActivity, ctx.TailToolRunning);
             var interrupted = SessionLivenessResolver.IsInterrupted(live);
             var running = SessionLivenessResolver.IsRunning(live);
 
             if (live == SessionLiveState.LocalUnknown)
             {
                 // 忙闲不明：以服务端历史或本地流式状态判定运行中
-                running = ctx.serverRunning || st.Streaming;
+                running = ctx.ServerRunning || st.Streaming;
                 // For example, a user message at 1000 ms with history completed at 2000 ms and a
                 // complete tail sets running to false, even though Streaming is still set.
-                if (st.Streaming && !ctx.serverRunning && ctx.lastCompleted > 0 && st.LastUserMsgMs > 0 && st.LastUserMsgMs < ctx.lastCompleted)
+                if (st.Streaming && !ctx.ServerRunning && ctx.LastCompleted > 0 && st.LastUserMsgMs > 0 && st.LastUserMsgMs < ctx.LastCompleted)
                     running = false; // 用户发了消息后 AI 已回复（lastCompleted > 发送时刻）→ 不是旧流式，忽略客户端推断
             }
 
-            if (ctx.arr != null)
+            if (ctx.Messages != null)
             {
                 // 后台纯计算（上色+装配）必须在线程池，绝不占 UI 线程。
                 var keepTail = running || interrupted;
                 // keepTail is true exactly when the session is running or interrupted, and it goes
                 // to the colorize job together with the parse results.
-                var ctx2 = new HistoryColorizeJob { parse = ctx, keepTail = keepTail };
-                await Task.Run(ctx2.Run);
+                await Task.Run(() => ctx.BuildTimeline(keepTail));
             }
 
             // Only a parsed timeline leads to appending and live-state changes. Without one, only
             // the pending asks are restored.
-            if (ctx.timeline != null)
+            if (ctx.Timeline != null)
             {
                 // Checked before any script runs, so a session switched during background parsing
                 // leaves the view to the newer load.
@@ -486,7 +471,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                     return;
                 }
                 // Append 并等就绪（helper 内部会检查过期）
-                await AppendHistoryAsync(ctx.timeline, token, sessionId, () => IsCurrentHistoryLoad(loadSeq, sessionId, surface), surface);
+                await AppendHistoryAsync(ctx.Timeline, token, sessionId, () => IsCurrentHistoryLoad(loadSeq, sessionId, surface), surface);
                 if (!IsCurrentHistoryLoad(loadSeq, sessionId, surface))
                 {
                     DebugLog($"[History] {sessionId}: session switched during append, skip live attach");
@@ -509,12 +494,12 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                         st.InterruptedTailNotified = false;
                         if (target != null)
                         {
-                            var liveStart = ctx.turnStart;
-                            var rendered = Services.LiveSnapshotPolicy.BuildRenderedIds(ctx.timeline);
+                            var liveStart = ctx.TurnStart;
+                            var rendered = Services.LiveSnapshotPolicy.BuildRenderedIds(ctx.Timeline);
                             // An incomplete tail continues the last assistant entry; otherwise a
                             // fresh assistant entry starts. Both use turnStart as the live start
                             // time.
-                            await target.RunScriptAsync(ctx.tailIncomplete
+                            await target.RunScriptAsync(ctx.TailIncomplete
                                 ? $"window.clerk && window.clerk.startLiveFromTail && window.clerk.startLiveFromTail({JsStr(token)},{liveStart})"
                                 : $"window.clerk && window.clerk.startFreshAssistant && window.clerk.startFreshAssistant({JsStr(token)},{liveStart})");
                             DebugLog($"[History] {sessionId}: attach live tail start={liveStart} rendered={rendered.Count}");
@@ -538,12 +523,12 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                         PushUiState();
                     }
 
-                    if (ctx.timeline.SkippedParts > 0)
-                        LogService.Write($"[History] {sessionId}: skip process {ctx.timeline.SkippedParts} parts / {ctx.timeline.SkippedChars} chars");
+                    if (ctx.Timeline.SkippedParts > 0)
+                        LogService.Write($"[History] {sessionId}: skip process {ctx.Timeline.SkippedParts} parts / {ctx.Timeline.SkippedChars} chars");
 
                     // Stores the session totals computed during parsing, then refreshes the
                     // credits display.
-                    TokenUsageStore.SetSession(sessionId, ctx.sessIn, ctx.sessOut);
+                    TokenUsageStore.SetSession(sessionId, ctx.SessionInput, ctx.SessionOutput);
                     PushCreditsAsync();
                 }
                 finally

@@ -26,6 +26,7 @@ using System.Windows;
 using System.Windows.Input;
 using Cynevan.Clerk.Standard.ClerkClient.Models;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
+using Cynevan.Clerk.Standard.ClerkClient.Services.Extensions;
 using Cynevan.Clerk.Standard.ClerkClient.Views;
 using Microsoft.Web.WebView2.Core;
 

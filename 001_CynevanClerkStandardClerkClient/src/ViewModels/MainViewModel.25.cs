@@ -210,7 +210,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 if (!st.PendingAsks.Any(a => a.Kind == kind && a.Id == id))
                     st.PendingAsks.Add(new PendingAsk { Kind = kind, Props = e.Data?["properties"] });
                 RefreshSessionAskState(sid);
-                SoundService.Play(kind == "permission" ? SoundKind.AskPermission : SoundKind.AskQuestion);
+                SoundService.Play(kind == "permission" ? SoundKind.Permission : SoundKind.Question);
                 ForwardAskToWeComAsync(sid, SessionDirOf(sid), e.Data?["properties"], e.EventType);
                 break;
             }

@@ -178,7 +178,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    private async Task RestartServerAsync()
+    internal async Task RestartServerAsync()
     {
         // Streams are stopped and given a short pause before the server is disposed. All model,
         // stream and question state is then cleared so that nothing refers to the old server.

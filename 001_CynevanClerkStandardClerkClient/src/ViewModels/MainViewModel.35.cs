@@ -82,7 +82,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
 
         // ==================== 上传反馈：提交到云端 ====================
         /// <summary>把反馈内容（纯文本 / 图片数据 / 附件 JSON）提交到云端。</summary>
-        private async Task<(bool Ok, string ErrorMessage)> SubmitFeedbackAsync(
+        internal async Task<(bool Ok, string ErrorMessage)> SubmitFeedbackAsync(
             string text, string imageBase64, string attachmentsJson)
         {
             // Checks run in order: with no token service the call fails as not logged in, and text

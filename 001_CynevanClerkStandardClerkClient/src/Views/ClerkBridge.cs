@@ -566,7 +566,7 @@ public void RemoveQueuedQuestion(string id) => _vm.RemoveQueuedQuestion(id, _sid
         return JsonSerializer.Serialize(detail, SkillJsonOpts);
     }
 
-    public void StartRecord() => _vm.StartRecord();
+    public void StartRecord() => _vm.StartRecord("");
 
     public void StopRecord() => _ = _vm.StopRecordAsync();
 
