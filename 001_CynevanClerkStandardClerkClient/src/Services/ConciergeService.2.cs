@@ -9,6 +9,7 @@
  * guarded by _gate link sessions to chats, execution sessions to topics, and in-flight calls to
  * the stall watchdog and the debounced interrupt redelivery.
  */
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
