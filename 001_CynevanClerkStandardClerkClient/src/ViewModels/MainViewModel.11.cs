@@ -174,13 +174,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         {
             try
             {
-                if (_tokenService == null) return JsonFail("尚未登录，请先登录。");
+                if (_tokenService == null) return FailJson("尚未登录，请先登录。");
                 if (!Guid.TryParse(workerId, out var wid))
-                    return JsonFail("机器标识无效，请刷新列表后重试。");
+                    return FailJson("机器标识无效，请刷新列表后重试。");
                 // 禁止把本机设为被控端。
                 if (string.Equals(machineName, ConfigService.ReportMachineName,
                     StringComparison.OrdinalIgnoreCase))
-                    return JsonFail("不能把本机设为被控端，请选择其它机器。");
+                    return FailJson("不能把本机设为被控端，请选择其它机器。");
 
                 // 建立新会话前先清理本机旧的残留自连接，
                 // 防止旧占位会话仍以本机为 target 而阻塞清理新会话。
@@ -198,7 +198,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
 
                 // 3) 创建服务器会话
                 var info = await RemoteApi.CreateAsync(wid, null, ConfigService.ReportMachineName , ConfigService.WorkerId);
-                if (info == null) return JsonFail("建立控制会话失败。");
+                if (info == null) return FailJson("建立控制会话失败。");
 
                 _remoteSid = info.Id;
                 _remoteMachine = machineName;
@@ -215,13 +215,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
 
                 StartRemoteWaitLoop(info.Id);
                 DebugLog($"[remote] controller begin sid={info.Id} -> {machineName} @ {info.WorkspacePath}");
-                return JsonOk("已连接后台，等待对端上线…");
+                return SuccessJson("已连接后台，等待对端上线…");
             }
             catch (Exception ex)
             {
                 DebugLog("[remote] begin failed: " + ex.Message);
                 await RemoteLeaveAsync("error");
-                return JsonFail(ex.Message);
+                return FailJson(ex.Message);
             }
         }
 

@@ -241,14 +241,14 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         try
         {
         DebugLog($"[rd] open begin worker={workerId} machine={machineName} token={(_tokenService != null)} hosts={_rdHosts.Count} client={(_rdClient != null)}");
-        if (_tokenService is null) return Fail("尚未登录，请先登录。");
+        if (_tokenService is null) return NotOkJson("尚未登录，请先登录。");
         // A non-null _rdClient means a controller session already exists; only one is allowed at a
         // time.
-        if (_rdClient is not null) return Fail("已有一个远端桌面会话，请先关闭。");
-        if (!Guid.TryParse(workerId, out var wid)) return Fail("目标机器标识无效，请刷新列表后重试。");
+        if (_rdClient is not null) return NotOkJson("已有一个远端桌面会话，请先关闭。");
+        if (!Guid.TryParse(workerId, out var wid)) return NotOkJson("目标机器标识无效，请刷新列表后重试。");
         // Opening a session to this machine's own reported name is refused.
         if (string.Equals(machineName, ConfigService.ReportMachineName, StringComparison.OrdinalIgnoreCase))
-            return Fail("不能查看本机桌面，请选择其它机器。");
+            return NotOkJson("不能查看本机桌面，请选择其它机器。");
         DebugLog("[rd] open step=create-begin");
         var resp = await RdApi.CreateAsync(wid, false, 0, ConfigService.ReportMachineName, ConfigService.WorkerId, ClientVersion);
         DebugLog($"[rd] open step=create-ok sid={resp.Id}");
@@ -265,11 +265,11 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         for (int i = 0; i < acceptTimeoutSeconds; i++)
         {
             await Task.Delay(1000);
-            if (_rdControllerSid == Guid.Empty) return Fail("会话已取消。");
+            if (_rdControllerSid == Guid.Empty) return NotOkJson("会话已取消。");
             var info = await RdApi.GetAsync(_rdControllerSid);
             if (info is null) continue;
             if (info.State == RdState.Active) { accepted = true; _rdViewOnly = info.ViewOnly; break; }
-            if (info.State == RdState.Rejected || info.State == RdState.Closed) return Fail("对端拒绝了远程桌面会话。");
+            if (info.State == RdState.Rejected || info.State == RdState.Closed) return NotOkJson("对端拒绝了远程桌面会话。");
         }
         if (!accepted)
         {
@@ -277,7 +277,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // cleared.
             try { await RdApi.CloseAsync(_rdControllerSid, "accept-timeout"); } catch { }
             _rdControllerSid = Guid.Empty;
-            return Fail($"等待对端接受超时（{acceptTimeoutSeconds}s）。");
+            return NotOkJson($"等待对端接受超时（{acceptTimeoutSeconds}s）。");
         }
 
         string wsUrl = $"{ToWsUrl(SiteUrl)}/ws/rd?sid={_rdControllerSid}&role=controller";
@@ -286,7 +286,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         // because a close may have happened during the await.
         var ticketInfo = await RdApi.TicketAsync(_rdControllerSid, "controller"); // 一次性票据
         DebugLog($"[rd] open step=ticket-ok");
-        if (_rdControllerSid == Guid.Empty) return Fail("会话已取消。");
+        if (_rdControllerSid == Guid.Empty) return NotOkJson("会话已取消。");
         var client = new RemoteDesktopClient();
         client.OnMessage += OnRdControllerMessage;
         client.OnClosed += OnRdControllerClosed;
@@ -305,7 +305,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         if (_rdControllerSid == Guid.Empty) // 控制端开窗期间刚被关掉：别让刚连上的隧道孤零零地留下
         {
             try { await RemoteDesktopCloseAsync(); } catch { } // 已有会话 → 走关闭流程（发 rd-state:closed 给网页）
-            return Fail("会话已取消。");
+            return NotOkJson("会话已取消。");
         }
         DebugLog($"[rd] controller connected sid={_rdControllerSid} -> {machineName}");
         // The unlock calls need this target name; RemoteDesktopUnlockAsync refuses to run while it
@@ -319,7 +319,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // page state.
             LogService.Warn("[rd] controller open failed: " + ex.Message);
             await RemoteDesktopCloseAsync();
-            return Fail(DescribeOpenFailure(ex));
+            return NotOkJson(DescribeOpenFailure(ex));
         }
     }
 
@@ -385,7 +385,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                             (byte)ReadInt(n, "ext"),
                             (byte)ReadInt(n, "down")).Encode(),
                 "text" => new RdText(n?["s"]?.GetValue<string>() ?? "").Encode(),
-                "release" => RdProtocol.Encode(RdMsgType.ReleaseAll, 0),
+                "release" => RdProtocol.Encode(RdMsgType.ReleaseAll, 0, default),
                 "ctrl" => new RdCtrlMessage((byte)ReadInt(n, "cmd"), ReadArgs(n?["args"])).Encode(),
                 _ => null,
             };

@@ -4,7 +4,7 @@
  * RecoverFromExpiredLlmKeyAsync calls RestartServerForLlmKeyAsync, which wraps RestartServerAsync
  * and, once the server is ready again, marks the loaded config fingerprint as applied. Comparing
  * that applied fingerprint with the loaded one is what stops recovery when no new config arrived.
- * SwitchRemoteWorkspaceAsync tears down the current remote session and opens one for the new path
+ * RemoteSwitchWorkspaceAsync tears down the current remote session and opens one for the new path
  * on the same active worker. If that fails, it tries to reopen the old path before reporting the
  * remote as closed.
  */
@@ -71,11 +71,11 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    private async Task<string> SwitchRemoteWorkspaceAsync(string path)
+    public async Task<string> RemoteSwitchWorkspaceAsync(string path)
     {
         if (_remoteSid == Guid.Empty || string.IsNullOrWhiteSpace(path))
         {
-            return bdz("没有正在进行的远程会话。");
+            return FailJson("没有正在进行的远程会话。");
         }
         // The same path, compared ignoring case, reports success without reconnecting.
         if (string.Equals(path, _remoteWorkspace, StringComparison.OrdinalIgnoreCase))
@@ -93,7 +93,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             Guid oldSid = _remoteSid;
             if (_tokenService == null)
             {
-                return bdz("尚未登录。");
+                return FailJson("尚未登录。");
             }
             string json = await new Services.WorkerApiService(_tokenService, SiteUrl).GetWorkersJsonAsync();
             JsonArray workers = JsonNode.Parse(json) as JsonArray;
@@ -102,7 +102,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             JsonNode worker = workers?.FirstOrDefault((JsonNode x) => string.Equals(x["status"]?.GetValue<string>() ?? "", "active", StringComparison.OrdinalIgnoreCase) && string.Equals(x["name"]?.GetValue<string>() ?? "", machine, StringComparison.OrdinalIgnoreCase));
             if (!Guid.TryParse(worker?["id"]?.GetValue<string>() ?? "", out Guid wid))
             {
-                return bdz("目标机器已不可用。");
+                return FailJson("目标机器已不可用。");
             }
             string oldWorkspace = _remoteWorkspace;
             // Remote state is cleared before leaving; leave and close errors are swallowed because
@@ -168,14 +168,27 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 {
                     await RunUi("window.clerk.remoteClosed(" + JsonSerializer.Serialize("切换工作区失败，已断开") + ")");
                 }
-                return bdz("切换工作区失败：" + ex.Message);
+                return FailJson("切换工作区失败：" + ex.Message);
             }
         }
         catch (Exception ex)
         {
             DebugLog("[remote] switch workspace failed: " + ex.Message);
-            return bdz(ex.Message);
+            return FailJson(ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Opens a control session on the target worker for the workspace (blank goes as null, which
+    /// lets the target pick its default). machine is only logged. No answer counts as a failure.
+    /// </summary>
+    private async Task<Services.Remote.RemoteSessionInfo> CreateRemoteSessionAsync(Guid targetWorkerId, string machine, string workspace)
+    {
+        var info = await RemoteApi.CreateAsync(targetWorkerId, string.IsNullOrWhiteSpace(workspace) ? null : workspace,
+            Services.ConfigService.ReportMachineName, Services.ConfigService.WorkerId);
+        if (info == null) throw new InvalidOperationException("建立控制会话失败。");
+        DebugLog($"[remote] session created sid={info.Id} -> {machine} @ {info.WorkspacePath}");
+        return info;
     }
 
     private async Task RestartServerAsync()

@@ -192,7 +192,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         }
 
         /// <summary>Request history for a remote host and relay to client.</summary>
-        private async Task SendRemoteHostHistoryAsync(RemoteHost host)
+        private async Task SendHostHistoryAsync(RemoteHost host)
         {
             try
             {
