@@ -71,16 +71,6 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    /// <summary>
-    /// Opens a controller session for path on the target worker, as RemoteBeginAsync does; a
-    /// refused create throws so the switch can roll back.
-    /// </summary>
-    private async Task<Services.Remote.RemoteSessionInfo> CreateRemoteSessionAsync(Guid workerId, string machine, string path)
-    {
-        var info = await RemoteApi.CreateAsync(workerId, path, ConfigService.ReportMachineName, ConfigService.WorkerId);
-        return info ?? throw new InvalidOperationException("无法在 " + machine + " 上建立控制会话。");
-    }
-
     public async Task<string> RemoteSwitchWorkspaceAsync(string path)
     {
         if (_remoteSid == Guid.Empty || string.IsNullOrWhiteSpace(path))
@@ -186,6 +176,19 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             DebugLog("[remote] switch workspace failed: " + ex.Message);
             return FailJson(ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Opens a control session on the target worker for the workspace (blank goes as null, which
+    /// lets the target pick its default). machine is only logged. No answer counts as a failure.
+    /// </summary>
+    private async Task<Services.Remote.RemoteSessionInfo> CreateRemoteSessionAsync(Guid targetWorkerId, string machine, string workspace)
+    {
+        var info = await RemoteApi.CreateAsync(targetWorkerId, string.IsNullOrWhiteSpace(workspace) ? null : workspace,
+            Services.ConfigService.ReportMachineName, Services.ConfigService.WorkerId);
+        if (info == null) throw new InvalidOperationException("建立控制会话失败。");
+        DebugLog($"[remote] session created sid={info.Id} -> {machine} @ {info.WorkspacePath}");
+        return info;
     }
 
     internal async Task RestartServerAsync()
