@@ -255,27 +255,16 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 var fetched = await PinnedSessionBackfill.FetchAsync(_http, ConfigService.PinnedSessionIds, listIds, displayedIds, currentDir, id => SessionDirOf(id), (id, d) => SetSessionDir(id, d), id => ConfigService.ForgetSession(id), s => DebugLog(s), TimeSpan.FromSeconds(3));
                 var pinnedBackfill = fetched; // (KeepIds, Nodes, Missing)
                 if (pinnedBackfill.Missing > 0) DebugLog("[Sessions] pinned outside page=" + pinnedBackfill.Missing + " backfilled=" + pinnedBackfill.Nodes.Count);
-                var pinnedExtras = new List<SessionInfo>();
-                if (pinnedBackfill.Nodes.Count > 0)
+                // The page's rows and the pinned backfill become SessionInfo rows through
+                // SessionListBuilder and are merged into Sessions on the UI thread.
+                var builder = new SessionListBuilder
                 {
-                    // UI 线程：Directory.Exists（各会话独立目录可能过万，逐项 stat，需截止时间）→ 注入 pinnedExtras
-                    await Application.Current.Dispatcher.InvokeAsync(() =>
-                    {
-                        // One 2-second deadline covers all nodes. After it passes, built rows are
-                        // no longer added, and task rows or rows without an id are always left
-                        // out.
-                        var dl = DateTime.UtcNow.AddMilliseconds(2000);
-                        foreach (var node in pinnedBackfill.Nodes)
-                        {
-                            var built = BuildSessionInfo(node, dl);
-                            if (!built.IsTask && !String.IsNullOrEmpty(built.Id) && DateTime.UtcNow < dl)
-                            {
-                                built.ProjectDir = ResolveProjectDir(built.ProjectDir);
-                                pinnedExtras.Add(built);
-                            }
-                        }
-                    });
-                }
+                    Nodes = arr, ConciergeDir = conciergeDir, CurrentDir = currentDir,
+                    PinnedBackfill = pinnedBackfill, CurrentDirIds = currentDirIds, Owner = this,
+                };
+                await Application.Current.Dispatcher.InvokeAsync(() => { builder.CollectPinnedExtras(); builder.UpsertSessions(); });
+                hasPendingTitle = builder.HasPendingTitle;
+                var pinnedExtras = builder.PinnedExtras;
                 // 置顶补取且所属当前工作目录的 id 也要保留（否则置顶行会被上面的目录过滤又丢掉）
                 foreach (var s in pinnedExtras) currentDirIds.Add(s.Id);
                 // A kept pinned id is protected only if it is already shown in the list.
@@ -283,7 +272,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 // 保留：每个不在 currentDirIds 也不在置顶会话集合里的会话都是被清除的，否则不在 UI 线程跑
                 // Directory.Exists 会逐条 stat 各会话独立目录（可能数千甚至上万），拖死 UI 线程导致卡顿
                 // StartsWith 会把子路径也算进去，改成精确匹配
-                await Application.Current.Dispatcher.InvokeAsync(() => Sessions.RemoveAll(s => !currentDirIds.Contains(s.Id) && !ConfigService.IsPinned(s.Id) && (!Directory.Exists(s.ProjectDir) || string.Equals(s.ProjectDir, ConciergeService.ConciergeDir, StringComparison.OrdinalIgnoreCase))));
+                await Application.Current.Dispatcher.InvokeAsync(() => Sessions.RemoveAll(s => !currentDirIds.Contains(s.Id) && !ConfigService.IsSessionPinned(s.Id) && (!Directory.Exists(SessionDirOf(s.Id)) || string.Equals(SessionDirOf(s.Id), ConciergeService.ConciergeDir, StringComparison.OrdinalIgnoreCase))));
                 // Subagent rows are always removed, whether or not they are kept or pinned.
                 await Application.Current.Dispatcher.InvokeAsync(() => Sessions.RemoveAll(s => string.Equals(s.MessageKind, "subagent", StringComparison.Ordinal)));
                 // 按规则重排（置顶/流式/最近用户消息），并把新打开的会话持久化标记

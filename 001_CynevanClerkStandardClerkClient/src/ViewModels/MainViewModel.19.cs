@@ -479,6 +479,17 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             }
         }
 
+        /// <summary>
+        /// Lays the user's cloud copy of a skill down under its slug, replacing the local folder,
+        /// and records its origin with the cloud hash so the next sync sees it unchanged.
+        /// </summary>
+        private static async Task DownloadUserSkillToLocalAsync(SkillApiService api, UserSkillItem cs)
+        {
+            var bytes = await api.DownloadUserSkillAsync(cs.Id);
+            SkillLocalStore.ExtractSkill(bytes, cs.Slug);
+            EnsureOriginRecord(cs.Slug, cs);
+        }
+
         private static void EnsureOriginRecord(string slug, UserSkillItem cs)
         {
             var info = SkillSyncStore.Get(slug);

@@ -272,6 +272,12 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
+    /// <summary>Silence, in seconds, after which the watchdog resets the UI; 0 turns it off.</summary>
+    private static int StallDetectionSeconds() => StallPolicy.SilenceLimitSeconds(false);
+
+    /// <summary>True while a tool of the shown session is running, when silence is normal.</summary>
+    private bool HasRunningTool() => StreamsFor(_sessionId).RunningToolCount > 0;
+
     private void StopStallWatchdog()
     {
         _stallCts?.Cancel();

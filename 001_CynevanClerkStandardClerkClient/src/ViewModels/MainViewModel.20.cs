@@ -276,9 +276,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private readonly Dictionary<Guid, RemoteHost> _remoteHosts = new();
     private readonly Dictionary<Guid, Services.RemoteDesktop.RemoteDesktopHost> _rdHosts = new();
     /// <summary>
-    /// Pairs each remote desktop host with a server key and a session directory.
+    /// Pairs each remote desktop host with its controller's machine name and key.
     /// </summary>
-    private readonly Dictionary<Guid, (string ServerKey, string SessionDir)> _rdHostControllers = new();
+    private readonly Dictionary<Guid, (string Machine, string Key)> _rdHostControllers = new();
     private Guid _rdControllerSid = Guid.Empty;
     private JsonArray _rdMonitors = new();
     private string _rdTargetMachine = "";
@@ -466,6 +466,35 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         // A blank detail becomes an empty string, and any other detail is trimmed before encoding.
         var text = string.IsNullOrWhiteSpace(detail) ? "" : detail.Trim();
         return _window.RunScriptAsync("window.clerk && window.clerk.showServerError && window.clerk.showServerError(" + JsStr(text) + ")");
+    }
+
+    /// <summary>
+    /// Runs the start sequence that the page shows as its step list (StartupSteps): model
+    /// configs begin loading, the local server starts in its own step, then the boot tasks of
+    /// _BootAsync run and each step reports one of them. Steps that need the server are skipped
+    /// when it did not come up.
+    /// </summary>
+    public async Task StartAsync()
+    {
+        await WaitForPageReadyAsync();
+        await ShowStepsAsync(StartupSteps.All);
+        _llmConfigTask = LoadLlmConfigsAsync();
+        await RunStartupStepAsync(StartupSteps.StartServer, async () =>
+        {
+            await StartServerAsync();
+            if (!IsReady) throw new InvalidOperationException(LastServerStartError ?? "本地服务未就绪");
+        });
+        var boot = _BootAsync();
+        await Task.WhenAll(
+            RunStartupStepAsync(StartupSteps.RegisterCloud, () => boot.Worker),
+            RunStartupStepAsync(StartupSteps.LoadLlmConfigs, () => boot.Llm),
+            RunStartupStepAsync(StartupSteps.LoadSkills, () => boot.Skills),
+            RunGatedStartupStepAsync(StartupSteps.RestoreSession, Task.CompletedTask, () => boot.Restore),
+            RunGatedStartupStepAsync(StartupSteps.ReconcileTaskSessions, Task.CompletedTask, () => boot.Restore),
+            RunGatedStartupStepAsync(StartupSteps.LoadSessions, Task.CompletedTask, () => boot.Sessions),
+            RunGatedStartupStepAsync(StartupSteps.WaitModels, Task.CompletedTask, () => boot.Models));
+        if (IsReady) await HideLoadingAsync();
+        else await ShowServerErrorAsync(LastServerStartError);
     }
 
     public void Restart()

@@ -505,7 +505,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
         if (_tokenService is null) return;
         var api = new SkillApiService(_tokenService, SkillServiceBaseUrl);
-        var list = await api.GetSkillDraftsAsync(limit: 30);
+        var list = await api.GetSkillDraftsAsync(days: 30);
         // The newest draft is chosen by Date, with GeneratedAt breaking ties. Only that one is
         // ever rendered.
         var draft = list.OrderByDescending(x => x.Date).ThenByDescending(x => x.GeneratedAt).FirstOrDefault();
@@ -556,7 +556,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             var api = new SkillApiService(_tokenService, SkillServiceBaseUrl);
             // Uses the same ordering as rendering, so the first entry is the draft that would be
             // shown.
-            return (await api.GetSkillDraftsAsync(limit: 30))
+            return (await api.GetSkillDraftsAsync(days: 30))
                 .OrderByDescending(x => x.Date).ThenByDescending(x => x.GeneratedAt).ToList();
         }
         catch (Exception ex)

@@ -133,6 +133,35 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
     // 自动续跑：校验会话服务端状态，未完成则中断并发“继续”开新一轮。
+    /// <summary>
+    /// Set when the user stops the shown session's turn (StopAsync) and cleared by the next send,
+    /// so a stop is never undone by an automatic resume.
+    /// </summary>
+    private bool UserStopped { get; set; }
+
+    /// <summary>Retry indicator of the shown session: attempts so far, their limit and the notice.</summary>
+    public int AutoRetryCount { get; set; }
+    public int AutoRetryMax { get; set; }
+    public string AutoRetryMessage { get; set; } = "";
+
+    /// <summary>True while the session has a posted prompt whose turn has not ended.</summary>
+    private bool IsWithinActiveTurn(string sid) => StreamsFor(sid).PromptPostedAtUtc.HasValue;
+
+    /// <summary>
+    /// Ends a turn on the client's side when the server sent no idle: the stream state is reset,
+    /// every surface showing the session closes its assistant bubble and the UI state is pushed.
+    /// Runs on the UI thread.
+    /// </summary>
+    private void SendSessionDoneLocked(string sid)
+    {
+        StreamsFor(sid).Reset();
+        var endMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        foreach (var surface in RenderSurfacesFor(sid))
+            surface.RunScriptAsync($"flushDelta();finishAssistant({endMs})");
+        if (sid == _sessionId) IsProcessing = false;
+        PushUiState();
+    }
+
     private async Task AutoResumeAfterInterruptAsync(string sid, string reason)
     {
         if (string.IsNullOrEmpty(sid)) return;
@@ -159,10 +188,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             if (localByUser) return;
             if (localStreaming) return;
             var info = await GetSessionMetaAsync(sid);
-            // If the metadata read fails or the server reports the session aborted, the session is
-            // marked done and never retried.
-            if (!info.ok) { MarkSessionDone(sid); return; }
-            if (info.aborted) { MarkSessionDone(sid); return; }
+            // If the metadata read fails the session is marked done and never retried; an aborted
+            // turn counts as finished in IsTrulyUnfinishedAsync below.
+            if (!info.exists) { MarkSessionDone(sid); return; }
             if (!await IsTrulyUnfinishedAsync(sid))
             {
                 MarkSessionDone(sid);

@@ -372,6 +372,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     public async Task StopAsync()
     {
         if (!CanStop) return;
+        UserStopped = true;
         MarkSessionStopped(_sessionId);
         var st = StreamsFor(_sessionId);
         FlushTextDeltas(st);

@@ -92,13 +92,13 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 if (isActiveSource) { _lastSseActivity = DateTime.UtcNow; _serverUp = true; PushConnState(); }
                 // Every session's activity is bumped on reconnect, whether or not this is the
                 // active source.
-                BumpSseActivityForAllSessions();
+                ResetStreamingClocks(DateTime.UtcNow);
                 return;
             case "!resync":
                 // long pause: anything may have finished while we weren't looking. Reload the visible session's
                 // persisted transcript (+ live last message) to catch any delta the server aged out of its buffer.
                 if (isActiveSource) { _lastSseActivity = DateTime.UtcNow; _serverUp = true; PushConnState(); }
-                BumpSseActivityForAllSessions();
+                ResetStreamingClocks(DateTime.UtcNow);
                 RequestSessionsRefresh();
                 // The transcript is reloaded only when no turn is in flight for the front session,
                 // so the reload does not collide with live streaming.

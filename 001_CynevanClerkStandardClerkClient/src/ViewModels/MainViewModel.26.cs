@@ -505,6 +505,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         /// </summary>
         public string Kind = "";
         public JsonNode? Props;
+        public string Id => Props?["id"]?.GetValue<string>() ?? "";
     }
 
     /// <summary>会话流式状态：按 sessionId 存放，各会话之间零共享。</summary>
@@ -535,6 +536,18 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         public readonly HashSet<string> AbortedTurnMessageIds = new(StringComparer.Ordinal);
         /// <summary>当前正在运行的工具数。</summary>
         public int RunningToolCount;
+        /// <summary>
+        /// Puts the session into waiting for the reply to a prompt sent on its behalf (auto-resume):
+        /// the turn snapshot starts empty and Streaming is set, unless a turn is already streaming.
+        /// </summary>
+        public void EnterWaitIfCurrent()
+        {
+            if (Streaming) return;
+            Reset();
+            Streaming = true;
+            PromptPostedAtUtc = DateTime.UtcNow;
+        }
+
         /// <summary>复位会话流式状态。</summary>
         public void Reset()
         {

@@ -57,7 +57,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         });
 
 #pragma warning disable CS0618
-        System.Threading.Tasks.Task mcpServersTask = _mcp.GetServersAsync();
+        System.Threading.Tasks.Task mcpServersTask = LoadMcpServersAsync();
 #pragma warning restore CS0618
 
         var llmConfigTask = System.Threading.Tasks.Task.Run(async () =>

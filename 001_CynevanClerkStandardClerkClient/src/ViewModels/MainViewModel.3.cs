@@ -332,7 +332,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     .Min();
                 if (_llmKeyExpiresAtUtc == DateTime.MaxValue) _llmKeyExpiresAtUtc = null;
                 ConfigService.ApplyRemoteConfigs(items);
-                return rotated ? LlmConfigLoadResult.Rotated : LlmConfigLoadResult.Loaded;
+                return rotated ? LlmConfigLoadResult.Rotated : LlmConfigLoadResult.Unchanged;
             }
             catch (Exception ex)
             {

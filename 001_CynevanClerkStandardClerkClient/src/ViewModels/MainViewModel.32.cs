@@ -37,7 +37,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             if (_llmConfigFingerprint == _llmAppliedFingerprint)
             {
                 DebugLog($"[LlmKey] recovery aborted, config load={result}, applied==config");
-                _window?.RunScriptAsync("addMsg('error'," + JsStr((result == LlmConfigLoadResult.Success) ? "模型凭证刷新失败（云端繁忙或限流），已停止自动重试，请稍后手动重新发送。" : "模型凭证校验失败且未更新，已停止自动重试，请稍后手动重新发送。") + ")");
+                _window?.RunScriptAsync("addMsg('error'," + JsStr((result == LlmConfigLoadResult.Unchanged) ? "模型凭证刷新失败（云端繁忙或限流），已停止自动重试，请稍后手动重新发送。" : "模型凭证校验失败且未更新，已停止自动重试，请稍后手动重新发送。") + ")");
                 return;
             }
             // Allows at most three automatic retries: at a count of 3 the call stops here, before

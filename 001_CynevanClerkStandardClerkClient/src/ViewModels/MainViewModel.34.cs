@@ -123,6 +123,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         if (_llmBlockedAll) { await ShowLlmBlockedNoticeAsync(true); return; }
         var raw = (text ?? "").Trim();
         if (string.IsNullOrEmpty(raw)) return;
+        if (isActive) UserStopped = false;
         if (isActive && _messageSpace && string.IsNullOrEmpty(_sessionId))
         {
             NotifyToast("请先在「即时消息」里选择一个角色，再发送消息", "info");

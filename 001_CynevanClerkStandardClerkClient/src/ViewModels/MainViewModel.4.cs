@@ -369,7 +369,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable {
                         // await waits for the share action itself on the UI thread; a non-ok
                         // result is prefixed as a failure.
                         var result = await await Application.Current.Dispatcher.InvokeAsync(() => ShareActionAsync(shareId, action));
-                        return result.ok ? result.message : "失败：" + result.message;
+                        return result.ok ? result.msg : "失败：" + result.msg;
                     } catch (Exception ex) {
                         return "失败：" + ex.Message;
                     }

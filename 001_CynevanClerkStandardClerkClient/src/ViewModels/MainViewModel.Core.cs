@@ -492,7 +492,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             }
         }
 
-        private void OnWecomBindPending(string bindingId, string wecomUserid, string _)
+        private void OnWecomBindPending(string bindingId, string wecomUserid, string machineName)
         {
             // Binding ids that are not GUIDs are dropped. The card is shown fire-and-forget.
             if (!Guid.TryParse(bindingId, out var id)) return;
