@@ -59,7 +59,15 @@ namespace Cynevan.Clerk.Standard.ClerkClient
 
             var window = new MainWindow { DataContext = new MainViewModel() };
             MainWindow = window;
+            ThemeManager.ApplyWpfTheme();
             window.Show();
+            TrayIcon.Create();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            TrayIcon.Current?.Dispose();
+            base.OnExit(e);
         }
 
         /// <summary>
