@@ -266,6 +266,23 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         }
 
         /// <summary>
+        /// Records whether this account may run tasks (ConfigService.CanUseTask, which also
+        /// rewrites the task skills and instructions). With manageWorker the background worker is
+        /// started or stopped to match. Messenger use changes nothing here: its binding is refreshed
+        /// by the caller.
+        /// </summary>
+        private void ApplyTaskCapabilityRoles(bool allowed, bool wecomAllowed, bool manageWorker)
+        {
+            ConfigService.SetCanUseTask(allowed);
+            if (manageWorker)
+            {
+                if (allowed) StartWorker();
+                else StopWorker();
+            }
+            PushUiState();
+        }
+
+        /// <summary>
         /// TaskRunner or admin allows tasks; WecomUsers or admin allows messenger use. Roles are
         /// applied on the UI thread, through InvokeAsync when called from another thread. The
         /// binding is refreshed only when messenger use is allowed; otherwise the current binding
