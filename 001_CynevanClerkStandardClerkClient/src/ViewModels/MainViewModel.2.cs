@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -616,5 +617,324 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             Interlocked.Exchange(ref _imRefreshBusy, 0);
             PushUiState();
         }
+    }
+
+    /// <summary>
+    /// One page of IM messages; matches ImApiService.GetMessagesAsync's default limit, and a full
+    /// page means older messages may follow.
+    /// </summary>
+    private const int ImPageSize = 50;
+
+    /// <summary>打开一条消息会话：切到消息空间（即时），载入最新一页并标记已读。</summary>
+    public void OpenImConversation(string conversationId) => _ = OpenImConversationAsync(conversationId);
+
+    private async Task OpenImConversationAsync(string conversationId)
+    {
+        if (string.IsNullOrEmpty(conversationId)) return;
+        try
+        {
+            if (!_messageSpace || _messageFilter != "instant")
+                await OpenMessageSpaceAsync("instant");
+            await Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                _imActiveConversationId = conversationId;
+                _imMessages.Clear();
+                _imHasMore = false;
+            });
+            PushUiState();
+            var api = ImApi;
+            if (api == null) return;
+            var list = await api.GetMessagesAsync(conversationId, null, ImPageSize);
+            await Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                // Another conversation opened while this page loaded: its view wins.
+                if (_imActiveConversationId != conversationId) return;
+                _imMessages.Clear();
+                _imMessages.AddRange(list.OrderBy(m => m.CreatedAt));
+                _imHasMore = list.Count >= ImPageSize;
+            });
+            await MarkImReadAsync(api, conversationId);
+        }
+        catch (Exception ex) { DebugLog("[IM] open conversation failed: " + ex.Message); }
+        PushUiState();
+    }
+
+    /// <summary>只关当前对话（本地状态），不向 IM 后端发请求；调用方自行刷新界面。</summary>
+    private void CloseImConversation()
+    {
+        _imActiveConversationId = "";
+        _imMessages.Clear();
+        _imHasMore = false;
+        _imLoadingMore = false;
+    }
+
+    /// <summary>在当前对话里发一条文本消息。</summary>
+    public void SendImMessage(string text)
+    {
+        var conv = _imActiveConversationId;
+        if (string.IsNullOrEmpty(conv) || string.IsNullOrWhiteSpace(text)) return;
+        _ = SendImAsync(conv, api => api.SendAsync(conv, "text", text));
+    }
+
+    /// <summary>与某位用户发起（或继续）1:1 聊天，并打开该会话。</summary>
+    public void StartImChat(string peerUserId) => _ = StartImChatAsync(peerUserId);
+
+    private async Task StartImChatAsync(string peerUserId)
+    {
+        var api = ImApi;
+        if (api == null || string.IsNullOrEmpty(peerUserId)) return;
+        try
+        {
+            var conv = await api.GetOrCreateAsync(peerUserId);
+            if (conv == null || string.IsNullOrEmpty(conv.Id)) { NotifyToast("发起聊天失败", "error"); return; }
+            await OpenMessageSpaceAsync("instant", closeIm: true);
+            await RefreshImConversationsAsync();
+            await OpenImConversationAsync(conv.Id);
+        }
+        catch (Exception ex)
+        {
+            DebugLog("[IM] start chat failed: " + ex.Message);
+            NotifyToast("发起聊天失败：" + ex.Message, "error");
+        }
+    }
+
+    /// <summary>载入当前对话中最早一条之前的一页；没有更多或正在载入时不做事。</summary>
+    public void LoadMoreImMessages() => _ = LoadMoreImMessagesAsync();
+
+    private async Task LoadMoreImMessagesAsync()
+    {
+        var conv = _imActiveConversationId;
+        var api = ImApi;
+        if (api == null || string.IsNullOrEmpty(conv) || !_imHasMore || _imLoadingMore || _imMessages.Count == 0) return;
+        _imLoadingMore = true;
+        try
+        {
+            var before = _imMessages.Min(m => m.CreatedAt);
+            var list = await api.GetMessagesAsync(conv, before, ImPageSize);
+            await Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                if (_imActiveConversationId != conv) return;
+                var known = _imMessages.Select(m => m.Id).ToHashSet();
+                _imMessages.InsertRange(0, list.Where(m => !known.Contains(m.Id)).OrderBy(m => m.CreatedAt));
+                _imHasMore = list.Count >= ImPageSize;
+            });
+        }
+        catch (Exception ex) { DebugLog("[IM] load more failed: " + ex.Message); }
+        finally { _imLoadingMore = false; }
+        PushUiState();
+    }
+
+    /// <summary>
+    /// 选图片（kind="image"）或文件发到当前对话。Images over ImMaxImageBytes and files over
+    /// ImMaxFileBytes are skipped with a toast; the rest are sent one by one.
+    /// </summary>
+    public async Task PickImFilesAsync(string kind)
+    {
+        var conv = _imActiveConversationId;
+        if (string.IsNullOrEmpty(conv)) return;
+        var image = kind == ImKindImage;
+        var dlg = new OpenFileDialog
+        {
+            Title = image ? "选择要发送的图片" : "选择要发送的文件",
+            Multiselect = true,
+            Filter = image ? "图片|*.png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp" : "所有文件|*.*",
+        };
+        if (dlg.ShowDialog() != true) return;
+        foreach (var path in dlg.FileNames)
+        {
+            try
+            {
+                var bytes = await File.ReadAllBytesAsync(path);
+                await SendImAttachmentAsync(conv, image ? ImKindImage : ImKindFile, Path.GetFileName(path), bytes, path);
+            }
+            catch (Exception ex) { NotifyToast($"发送「{Path.GetFileName(path)}」失败：{ex.Message}", "error"); }
+        }
+    }
+
+    /// <summary>拖进消息会话的文件（base64 内容）：图片按图片发，其余按文件发。</summary>
+    public void SendImDropped(string name, string base64)
+    {
+        var conv = _imActiveConversationId;
+        if (string.IsNullOrEmpty(conv) || string.IsNullOrEmpty(base64)) return;
+        try
+        {
+            var fileName = string.IsNullOrWhiteSpace(name) ? "file" : Path.GetFileName(name);
+            var kind = IsImageFile(fileName) ? ImKindImage : ImKindFile;
+            _ = SendImAttachmentAsync(conv, kind, fileName, Convert.FromBase64String(base64), null);
+        }
+        catch (Exception ex) { NotifyToast("发送失败：" + ex.Message, "error"); }
+    }
+
+    /// <summary>
+    /// Sends one attachment as a data URL. An empty file or one over the kind's limit is skipped
+    /// with a toast. A local source path is remembered for the sent message, so opening it later
+    /// needs no decode.
+    /// </summary>
+    private async Task SendImAttachmentAsync(string conv, string kind, string name, byte[] bytes, string? localPath)
+    {
+        var limit = kind == ImKindImage ? ImMaxImageBytes : ImMaxFileBytes;
+        if (bytes.Length == 0 || bytes.Length > limit)
+        {
+            NotifyToast($"已跳过「{name}」：为空或超过 {limit / (1024 * 1024)}MB 大小限制", "error");
+            return;
+        }
+        var mime = GetMimeType(name);
+        var dataUrl = $"data:{mime};base64,{Convert.ToBase64String(bytes)}";
+        var sent = await SendImAsync(conv, api => api.SendAttachmentAsync(conv, kind, name, mime, bytes.Length, dataUrl));
+        if (sent != null && !string.IsNullOrEmpty(localPath)) _imAttachmentPaths[sent.Id] = localPath;
+    }
+
+    /// <summary>
+    /// Runs one send and appends the reply to the open conversation when it is still the one
+    /// shown. A failure is shown as a toast and gives null.
+    /// </summary>
+    private async Task<ImMessageItem?> SendImAsync(string conv, Func<ImApiService, Task<ImMessageItem>> send)
+    {
+        var api = ImApi;
+        if (api == null) return null;
+        try
+        {
+            var sent = await send(api);
+            if (sent != null)
+                await Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    if (_imActiveConversationId == conv && !_imMessages.Any(m => m.Id == sent.Id)) _imMessages.Add(sent);
+                });
+            _ = RefreshImConversationsAsync();
+            PushUiState();
+            return sent;
+        }
+        catch (Exception ex)
+        {
+            DebugLog("[IM] send failed: " + ex.Message);
+            NotifyToast("发送失败：" + ex.Message, "error");
+            return null;
+        }
+    }
+
+    /// <summary>用系统默认程序打开消息附件（首次打开时落盘到 im-files）。</summary>
+    public void OpenImAttachment(string messageId)
+    {
+        var path = ImAttachmentFile(messageId);
+        if (path != null) TryOpen(path);
+    }
+
+    /// <summary>把消息附件另存到用户选择的位置。</summary>
+    public void SaveImAttachment(string messageId)
+    {
+        var path = ImAttachmentFile(messageId);
+        if (path == null) return;
+        var dlg = new SaveFileDialog { FileName = Path.GetFileName(path), Filter = "所有文件|*.*" };
+        if (dlg.ShowDialog() != true) return;
+        try
+        {
+            File.Copy(path, dlg.FileName, overwrite: true);
+            Notify($"已保存：{dlg.FileName}");
+        }
+        catch (Exception ex) { NotifyToast("保存失败：" + ex.Message, "error"); }
+    }
+
+    /// <summary>
+    /// Local file of a message's attachment: the remembered path when it still exists, otherwise
+    /// the payload's data URL written once to ImFilesDir/&lt;message id&gt;/&lt;name&gt;. Null (with
+    /// a toast) when the message is not loaded or carries no decodable data.
+    /// </summary>
+    private string? ImAttachmentFile(string messageId)
+    {
+        if (string.IsNullOrEmpty(messageId)) return null;
+        if (_imAttachmentPaths.TryGetValue(messageId, out var known) && File.Exists(known)) return known;
+        try
+        {
+            var msg = _imMessages.FirstOrDefault(m => m.Id == messageId);
+            var payload = string.IsNullOrEmpty(msg?.PayloadJson) ? null : JsonNode.Parse(msg.PayloadJson);
+            var dataUrl = payload?["dataUrl"]?.GetValue<string>() ?? "";
+            var comma = dataUrl.IndexOf(',');
+            if (!dataUrl.StartsWith("data:", StringComparison.OrdinalIgnoreCase) || comma < 0)
+            {
+                NotifyToast("附件不可用", "error");
+                return null;
+            }
+            var name = Storage.SafePathSegment.From(payload?["name"]?.GetValue<string>(), "attachment", 100);
+            var dir = Path.Combine(ImFilesDir, Storage.SafePathSegment.From(messageId, "message", 100));
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, name);
+            if (!File.Exists(path)) File.WriteAllBytes(path, Convert.FromBase64String(dataUrl.Substring(comma + 1)));
+            _imAttachmentPaths[messageId] = path;
+            return path;
+        }
+        catch (Exception ex)
+        {
+            DebugLog("[IM] attachment failed: " + ex.Message);
+            NotifyToast("附件不可用", "error");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Payload JSON as the page gets it: the attachment's data URL is dropped (the file is opened
+    /// or saved through the host), so the UI state stays small. Text messages and unparsable
+    /// payloads pass through unchanged.
+    /// </summary>
+    private static string ImPayloadForUi(ImMessageItem m)
+    {
+        if (string.IsNullOrEmpty(m.PayloadJson)) return "";
+        try
+        {
+            if (JsonNode.Parse(m.PayloadJson) is not JsonObject obj || !obj.Remove("dataUrl")) return m.PayloadJson;
+            return obj.ToJsonString();
+        }
+        catch { return m.PayloadJson; }
+    }
+
+    /// <summary>
+    /// 收到 im-message 通知：刷新会话列表；通知所指的正是当前打开的对话时，拉最新一页补上新消息并标记已读。
+    /// </summary>
+    private async Task OnImMessageAsync(string? conversationId)
+    {
+        try
+        {
+            await RefreshImConversationsAsync();
+            var api = ImApi;
+            if (api == null || string.IsNullOrEmpty(conversationId) || conversationId != _imActiveConversationId) return;
+            var list = await api.GetMessagesAsync(conversationId, null, ImPageSize);
+            await Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                if (_imActiveConversationId != conversationId) return;
+                var known = _imMessages.Select(m => m.Id).ToHashSet();
+                _imMessages.AddRange(list.Where(m => !known.Contains(m.Id)).OrderBy(m => m.CreatedAt));
+            });
+            await MarkImReadAsync(api, conversationId);
+            PushUiState();
+        }
+        catch (Exception ex) { DebugLog("[IM] new message handling failed: " + ex.Message); }
+    }
+
+    /// <summary>Marks a conversation read on the server and zeroes its local unread count.</summary>
+    private async Task MarkImReadAsync(ImApiService api, string conversationId)
+    {
+        try { await api.MarkReadAsync(conversationId); }
+        catch (Exception ex) { DebugLog("[IM] mark read failed: " + ex.Message); return; }
+        await Application.Current.Dispatcher.InvokeAsync(() =>
+        {
+            var conv = _imConversations.FirstOrDefault(c => c.Id == conversationId);
+            if (conv != null) conv.Unread = 0;
+        });
+    }
+
+    /// <summary>
+    /// 重连后的未读提示：刷新消息会话，有未读时弹一个消息气泡，点击打开消息空间（即时）。
+    /// </summary>
+    private async Task ShowUnreadSummaryAsync()
+    {
+        try
+        {
+            await RefreshImConversationsAsync();
+            var unread = _imConversations.Where(c => c.Unread > 0).ToList();
+            if (unread.Count == 0) return;
+            var total = unread.Sum(c => c.Unread);
+            NotifyMessageBalloon("未读消息", $"{unread.Count} 个会话共有 {total} 条未读消息",
+                () => OpenMessageSpace("instant"));
+        }
+        catch (Exception ex) { DebugLog("[IM] unread summary failed: " + ex.Message); }
     }
 }

@@ -68,7 +68,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         else Application.Current.Shutdown();
     }
 
-    private async Task SwitchMessageSpaceAsync(string filter, bool closeIm)
+    private async Task OpenMessageSpaceAsync(string filter, bool closeIm = false)
     {
         try
         {
