@@ -478,6 +478,59 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         });
     }
 
+    /// <summary>
+    /// Creates a session in the current workspace on the local server and makes it the shown one:
+    /// its folder is recorded, the event stream for the folder is ensured, the per-session sync
+    /// marks are cleared so model and agent are sent again, and the page starts empty.
+    /// </summary>
+    public async Task NewSessionAsync()
+    {
+        if (!IsReady || _server == null) return;
+        var dir = _workspacePath;
+        string id;
+        try { id = await _server.CreateSessionAsync(dir); }
+        catch (Exception ex)
+        {
+            DebugLog("[Session] create failed: " + ex.Message);
+            NotifyToast("新建会话失败：" + ex.Message, "error");
+            return;
+        }
+        if (string.IsNullOrEmpty(id)) return;
+        SetSessionDir(id, dir);
+        await EnsureSseForAsync(dir);
+        _sessionId = id;
+        _syncedSessionId = "";
+        _syncedAgentSessionId = "";
+        MarkSessionOpened(id);
+        EnsureSessionInList();
+        SetActiveSession();
+        _window?.RunScriptAsync("window.clerk.clearMessages()");
+        IsProcessing = false;
+        PushUiState();
+    }
+
+    /// <summary>Opens a new session in dir with the text selected on the page as its first message.</summary>
+    public Task<(bool Ok, string Message)> CreateSessionFromSelectionAsync(string dir, string text) =>
+        CreateSessionWithTextAsync(dir, text);
+
+    /// <summary>Opens a new session in dir with a whole assistant reply as its first message.</summary>
+    public Task<(bool Ok, string Message)> CreateSessionFromReplyAsync(string dir, string text) =>
+        CreateSessionWithTextAsync(dir, text);
+
+    private async Task<(bool Ok, string Message)> CreateSessionWithTextAsync(string dir, string text)
+    {
+        var body = (text ?? "").Trim();
+        if (body.Length == 0) return (false, "内容为空");
+        var folder = string.IsNullOrWhiteSpace(dir) ? _workspacePath : dir.Trim();
+        if (!Directory.Exists(folder)) return (false, "目录不存在：" + folder);
+        if (!string.Equals(NormDir(folder), NormDir(_workspacePath), StringComparison.OrdinalIgnoreCase))
+            await SwitchWorkspaceAsync(folder);
+        await NewSessionAsync();
+        if (string.IsNullOrEmpty(_sessionId)) return (false, "新建会话失败");
+        await SendTextAsync(body);
+        return (true, "已新建会话");
+    }
+
     public ICommand NewSessionCommand { get; }
     public ICommand SendCommand { get; }
     public ICommand StopCommand { get; }

@@ -453,6 +453,37 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
+    /// <summary>
+    /// After a reply, asks the light model for follow-up questions to the exchange and shows them
+    /// as the suggestions of every surface showing the session. sig (the reply's length) only
+    /// marks the request in the log. Does nothing when the setting is off or no model is set up.
+    /// </summary>
+    public async Task GenerateFollowupsAsync(string sessionId, string question, string answer, string sig)
+    {
+        if (!ConfigService.ShowReplyFollowups || string.IsNullOrWhiteSpace(answer)) return;
+        var llm = BuildLightLlm() ?? BuildLlm();
+        if (llm == null) return;
+        try
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            var raw = await llm.CompleteAsync(
+                "你是 Clerk 智能助理的追问推荐助手。根据用户的问题和 AI 的回答，推断用户接下来最可能追问的 3 个问题，用简体中文，每个不超过 30 个字，具体、紧扣回答内容。只输出一个 JSON 字符串数组，例如 [\"问题1\",\"问题2\"]，不要输出任何解释或多余文字。",
+                "用户问题：" + (question ?? "") + "\n\nAI 回答：" + answer, 300, cts.Token);
+            var items = ParseSuggestionJson(raw);
+            if (items.Count == 0) return;
+            var json = JsonSerializer.Serialize(items);
+            _ = ClerkApp.Current?.Dispatcher.InvokeAsync(() =>
+            {
+                foreach (var surface in RenderSurfacesFor(sessionId))
+                    surface.RunScriptAsync("window.clerk && window.clerk.setSuggestions && window.clerk.setSuggestions(" + json + ")");
+            });
+        }
+        catch (Exception ex)
+        {
+            DebugLog($"[Followups] {sessionId} sig={sig}: {ex.Message}");
+        }
+    }
+
     // 把目录级建议问题推到 UI（仅当该 ws 仍是当前目录）。
     private void PushSuggestions(string? workspace, List<string> items)
     {

@@ -113,7 +113,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         /// 显示登录弹窗并执行浏览器 OAuth 登录流程。
         /// 返回 null 表示用户取消。
         /// </summary>
-        private async Task<BrowserLoginResult?> LoginAsync(string authUrl, string state)
+        private async Task<BrowserLoginResult?> RunBrowserLoginAsync(string authUrl, string state)
         {
             // The outer finally always clears IsLoggingIn, whether the flow succeeds, is cancelled
             // or throws.

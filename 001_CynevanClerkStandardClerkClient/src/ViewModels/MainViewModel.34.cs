@@ -36,7 +36,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
     /// Never throws: every exception, including one from the API call, comes back as a failure
     /// tuple with a user-facing message.
     /// </summary>
-    public async Task<(bool Success, string Message)> ShareWithUserAsync(string slug, string toUserId, string message)
+    public async Task<(bool Success, string Message)> ShareSkillAsync(string slug, string toUserId, string message)
     {
         try
         {

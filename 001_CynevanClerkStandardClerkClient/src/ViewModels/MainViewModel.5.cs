@@ -779,6 +779,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             }
         }
 
+        /// <summary>Empties the upload list of the shown session and redraws the chips. Runs on the UI thread.</summary>
+        private void ClearUploads()
+        {
+            UploadedFiles.Clear();
+            PushUploads();
+        }
+
         private void RemoveFeedbackShotUpload()
         {
             // The field is cleared before the work is done, so repeated calls become no-ops.

@@ -505,6 +505,24 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             });
         }
 
+        /// <summary>
+        /// One pass of the stall watchdog, run by the health loop: while the server is up,
+        /// sessions that still show streaming but have been silent past StallPolicy's limit are
+        /// collected and reclaimed on the UI thread. While it is down nothing is reclaimed; the
+        /// reconnect restarts the idle clocks.
+        /// </summary>
+        private async Task ReconcileStaleStreamingAsync(CancellationToken ct)
+        {
+            var app = Application.Current;
+            if (app == null || !_serverUp || ct.IsCancellationRequested) return;
+            await app.Dispatcher.InvokeAsync(() =>
+            {
+                var dead = new List<string>();
+                CollectStalledSessions(DateTime.UtcNow, dead);
+                if (dead.Count > 0) ReclaimStalledSessions(dead);
+            });
+        }
+
         private async Task CheckNetworkAsync(CancellationToken ct)
         {
             try

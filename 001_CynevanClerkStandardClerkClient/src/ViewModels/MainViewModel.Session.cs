@@ -32,6 +32,34 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
     {
         // ---- 会话总结 ----
 
+        /// <summary>
+        /// The session's messages as the export's Markdown (## 我 / ## Clerk, without reasoning or
+        /// tool detail), or an error text when they cannot be read.
+        /// </summary>
+        private async Task<(string Transcript, string Error)> ReadSessionTranscriptAsync(string sid)
+        {
+            try
+            {
+                using var resp = await _http.GetAsync("/session/" + Uri.EscapeDataString(sid) + "/message");
+                if (!resp.IsSuccessStatusCode)
+                    return ("", "读取会话记录失败（HTTP " + (int)resp.StatusCode + "）");
+                if (JsonNode.Parse(await resp.Content.ReadAsStringAsync()) is not JsonArray arr)
+                    return ("", "会话记录无法识别");
+                var sb = new StringBuilder();
+                AppendSessionMarkdown(sb, arr);
+                var text = sb.ToString();
+                return (text, string.IsNullOrWhiteSpace(text) ? "会话还没有可总结的内容" : "");
+            }
+            catch (Exception ex)
+            {
+                return ("", "读取会话记录失败：" + ex.Message);
+            }
+        }
+
+        /// <summary>The first prompt of the continuation session: the handoff summary and what to do with it.</summary>
+        private static string BuildSummarySeed(string summary) =>
+            "以下是上一个会话的交接摘要。请先阅读并据此接续工作；需要时再向我确认。\n\n" + summary.Trim();
+
         // 把会话记录压缩成交接摘要；返回 (摘要, 错误说明)，成功时错误为空。
         private async Task<(string Summary, string Error)> SummarizeSessionAsync(string sid)
         {
