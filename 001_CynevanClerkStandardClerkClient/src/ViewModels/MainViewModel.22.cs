@@ -679,6 +679,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         // Returns the same instance, so construction and subscription can be chained in one
         // expression.
         service.RefreshRejected += OnRefreshRejected;
+        // The guide reads its cloud copy through the current sign-in.
+        GuideDocService.Initialize(service, SiteUrl);
         return service;
     }
 
