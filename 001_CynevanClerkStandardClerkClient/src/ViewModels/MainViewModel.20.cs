@@ -469,15 +469,19 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>
-    /// Runs the start sequence that the page shows as its step list (StartupSteps): model
-    /// configs begin loading, the local server starts in its own step, then the boot tasks of
-    /// _BootAsync run and each step reports one of them. Steps that need the server are skipped
-    /// when it did not come up.
+    /// Runs the start sequence that the page shows as its step list (StartupSteps): the realtime
+    /// channel and the MCP proxy come up and model configs begin loading, the local server starts
+    /// in its own step, then the boot tasks of _BootAsync run and each step reports one of them.
+    /// Steps that need the server are skipped when it did not come up. Last, the background
+    /// loops and the one-time sweeps start.
     /// </summary>
     public async Task StartAsync()
     {
+        WarnAboutOtherInstances();
         await WaitForPageReadyAsync();
         await ShowStepsAsync(StartupSteps.All);
+        StartRealtime();
+        EnsureMcpProxy();
         _llmConfigTask = LoadLlmConfigsAsync();
         await RunStartupStepAsync(StartupSteps.StartServer, async () =>
         {
@@ -495,6 +499,20 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             RunGatedStartupStepAsync(StartupSteps.WaitModels, Task.CompletedTask, () => boot.Models));
         if (IsReady) await HideLoadingAsync();
         else await ShowServerErrorAsync(LastServerStartError);
+
+        StartHealthWatcher();
+        StartPolicyWatcher();
+        StartLlmKeyWatcher();
+        StartUserSkillWatcher();
+        StartSessionSyncWatcher();
+        StartStorageMaintenance();
+        _ = SyncSkillsInBackgroundAsync();
+        if (!IsReady) return;
+        _ = ReconcileConciergeSessionsAsync();
+        _ = SweepSharePersonasAsync();
+        _ = SweepLegacyMessageSessionsAsync();
+        _ = RunUpgradeDigestAsync();
+        _ = EnsureSkillMasterShownAsync();
     }
 
     public void Restart()
