@@ -65,35 +65,7 @@ public static class ConciergeOverlayStore
         }
     }
 
-    private static Dictionary<string, List<ConciergeOverlayMessage>> Read()
-    {
-        try
-        {
-            if (!File.Exists(FilePath)) return new Dictionary<string, List<ConciergeOverlayMessage>>(StringComparer.Ordinal);
-            var map = JsonSerializer.Deserialize<Dictionary<string, List<ConciergeOverlayMessage>>>(File.ReadAllText(FilePath), JsonOpts);
-            return map == null
-                ? new Dictionary<string, List<ConciergeOverlayMessage>>(StringComparer.Ordinal)
-                : new Dictionary<string, List<ConciergeOverlayMessage>>(map, StringComparer.Ordinal);
-        }
-        catch (Exception ex)
-        {
-            LogService.Warn("[concierge] overlay read failed: " + ex.Message);
-            return new Dictionary<string, List<ConciergeOverlayMessage>>(StringComparer.Ordinal);
-        }
-    }
+    private static Dictionary<string, List<ConciergeOverlayMessage>> Read() => JsonMapFile.Read<List<ConciergeOverlayMessage>>(FilePath, JsonOpts, "[concierge] overlay");
 
-    private static void Write(Dictionary<string, List<ConciergeOverlayMessage>> map)
-    {
-        try
-        {
-            Directory.CreateDirectory(ConfigService.DataHome);
-            var tmp = FilePath + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(map, JsonOpts));
-            File.Move(tmp, FilePath, true);
-        }
-        catch (Exception ex)
-        {
-            LogService.Warn("[concierge] overlay write failed: " + ex.Message);
-        }
-    }
+    private static void Write(Dictionary<string, List<ConciergeOverlayMessage>> map) => JsonMapFile.Write(FilePath, map, JsonOpts, "[concierge] overlay");
 }

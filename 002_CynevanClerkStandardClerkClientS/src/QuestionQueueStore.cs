@@ -72,35 +72,7 @@ public static class QuestionQueueStore
         }
     }
 
-    private static Dictionary<string, Entry> Read()
-    {
-        try
-        {
-            if (!File.Exists(FilePath)) return new Dictionary<string, Entry>(StringComparer.Ordinal);
-            var map = JsonSerializer.Deserialize<Dictionary<string, Entry>>(File.ReadAllText(FilePath), JsonOpts);
-            return map == null
-                ? new Dictionary<string, Entry>(StringComparer.Ordinal)
-                : new Dictionary<string, Entry>(map, StringComparer.Ordinal);
-        }
-        catch (Exception ex)
-        {
-            LogService.Warn("[Queue] store read failed: " + ex.Message);
-            return new Dictionary<string, Entry>(StringComparer.Ordinal);
-        }
-    }
+    private static Dictionary<string, Entry> Read() => JsonMapFile.Read<Entry>(FilePath, JsonOpts, "[Queue] store");
 
-    private static void Write(Dictionary<string, Entry> map)
-    {
-        try
-        {
-            Directory.CreateDirectory(ConfigService.DataHome);
-            var tmp = FilePath + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(map, JsonOpts));
-            File.Move(tmp, FilePath, true);
-        }
-        catch (Exception ex)
-        {
-            LogService.Warn("[Queue] store write failed: " + ex.Message);
-        }
-    }
+    private static void Write(Dictionary<string, Entry> map) => JsonMapFile.Write(FilePath, map, JsonOpts, "[Queue] store");
 }
