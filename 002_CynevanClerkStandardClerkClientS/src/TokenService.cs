@@ -25,7 +25,6 @@ public sealed class TokenService : IDisposable
 {
     private readonly string _siteUrl;
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
-    private bool _disposed;
 
     /// <summary>Set when a refresh is refused; a new token or a successful refresh clears it.</summary>
     public static bool LoginRequired { get; private set; }
@@ -207,10 +206,11 @@ public sealed class TokenService : IDisposable
         catch (Exception ex) { LogService.Warn("[Auth] clearing the token failed: " + ex.Message); }
     }
 
+    /// <summary>
+    /// Holds nothing that must be released: clients handed out earlier (the MCP proxy's worker API
+    /// among them) may still refresh through a replaced instance.
+    /// </summary>
     public void Dispose()
     {
-        if (_disposed) return;
-        _disposed = true;
-        _refreshGate.Dispose();
     }
 }
