@@ -260,9 +260,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private readonly Dictionary<Guid, RemoteHost> _remoteHosts = new();
     private readonly Dictionary<Guid, Services.RemoteDesktop.RemoteDesktopHost> _rdHosts = new();
     /// <summary>
-    /// Pairs each remote desktop host with a server key and a session directory.
+    /// Pairs each remote desktop host with its controller's machine name and key.
     /// </summary>
-    private readonly Dictionary<Guid, (string ServerKey, string SessionDir)> _rdHostControllers = new();
+    private readonly Dictionary<Guid, (string Machine, string Key)> _rdHostControllers = new();
     private Guid _rdControllerSid = Guid.Empty;
     private JsonArray _rdMonitors = new();
     private string _rdTargetMachine = "";
