@@ -3,12 +3,13 @@
  * change of monitor or size, or a frame where more than half the tiles changed goes out whole as
  * RdFull. Otherwise the frame is cut into 64-pixel tiles, each compared row by row with the frame
  * before, and only the changed tiles go out in one RdTiles message. An unchanged frame gives no
- * message. Images are JPEG by default (WPF's encoder); a caller may hand in another encoder.
+ * message. Images are JPEG by default (GDI+); a caller may hand in another image coder.
  * Messages larger than one fragment are split with RdProtocol.Fragment.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace Cynevan.Clerk.Standard.ClerkClient.Services.RemoteDesktop
 {
@@ -83,20 +84,26 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services.RemoteDesktop
             return false;
         }
 
-        /// <summary>The rectangle as a JPEG through WPF's encoder, at quality 70.</summary>
+        /// <summary>
+        /// The rectangle as a JPEG at quality 70 through GDI+, which, unlike WPF's imaging, does
+        /// not tie itself to the capture thread. The bitmap reads the frame's pixels in place.
+        /// </summary>
         private static byte[] EncodeJpeg(RdScreenFrame frame, int x, int y, int w, int h)
         {
-            var stride = w * 4;
-            var buf = new byte[stride * h];
-            for (var row = 0; row < h; row++)
-                Buffer.BlockCopy(frame.Pixels, (y + row) * frame.Stride + x * 4, buf, row * stride, stride);
-            var bmp = System.Windows.Media.Imaging.BitmapSource.Create(w, h, 96, 96,
-                System.Windows.Media.PixelFormats.Bgr32, null, buf, stride);
-            var encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 70 };
-            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
-            using var ms = new MemoryStream();
-            encoder.Save(ms);
-            return ms.ToArray();
+            var codec = Array.Find(System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders(),
+                c => c.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid)!;
+            var pin = GCHandle.Alloc(frame.Pixels, GCHandleType.Pinned);
+            try
+            {
+                var scan0 = pin.AddrOfPinnedObject() + y * frame.Stride + x * 4;
+                using var bmp = new System.Drawing.Bitmap(w, h, frame.Stride, System.Drawing.Imaging.PixelFormat.Format32bppRgb, scan0);
+                using var quality = new System.Drawing.Imaging.EncoderParameters(1);
+                quality.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 70L);
+                using var ms = new MemoryStream();
+                bmp.Save(ms, codec, quality);
+                return ms.ToArray();
+            }
+            finally { pin.Free(); }
         }
     }
 }
