@@ -47,7 +47,11 @@ public sealed class EventStreamService : IDisposable
             _cts = cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         }
         var first = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        _ = Task.Run(() => LoopAsync(url, cts.Token, first));
+        _ = Task.Run(async () =>
+        {
+            try { await LoopAsync(url, cts.Token, first); }
+            finally { cts.Dispose(); }
+        });
         return first.Task;
     }
 

@@ -97,6 +97,8 @@ public sealed class TokenService : IDisposable
                 ExpiresAt = DateTime.UtcNow.AddSeconds(node?["expires_in"]?.GetValue<int>() ?? 3600),
             };
             LoginRequired = false;
+            // The server may rotate the refresh token, so the cache follows every refresh.
+            SaveCachedToken(Token);
         }
         finally
         {

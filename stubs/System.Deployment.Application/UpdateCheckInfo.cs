@@ -8,13 +8,6 @@ namespace System.Deployment.Application
 {
     public sealed class UpdateCheckInfo
     {
-        internal UpdateCheckInfo(bool updateAvailable, Version? availableVersion, bool isUpdateRequired)
-        {
-            UpdateAvailable = updateAvailable;
-            AvailableVersion = availableVersion;
-            IsUpdateRequired = isUpdateRequired;
-        }
-
         public bool UpdateAvailable { get; }
         public Version? AvailableVersion { get; }
         public bool IsUpdateRequired { get; }

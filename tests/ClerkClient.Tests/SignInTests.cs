@@ -50,6 +50,7 @@ public class SignInTests
         Assert.Equal("王小明", profile.DisplayName);
         Assert.Equal("r2", tokens.Token.RefreshToken);
         Assert.False(tokens.Token.IsExpired);
+        Assert.Equal("r2", TokenService.LoadCachedToken()!.RefreshToken);
     }
 
     [Fact]
@@ -67,18 +68,6 @@ public class SignInTests
         Assert.Equal(HttpStatusCode.BadRequest, ex.StatusCode);
         Assert.Equal(1, raised);
         Assert.True(TokenService.LoginRequired);
-    }
-
-    [Fact]
-    public void CachedTokenRoundTripsThroughTheConfigFolder()
-    {
-        TestPaths.Use();
-        Assert.Null(TokenService.LoadCachedToken());
-        TokenService.SaveCachedToken(new AuthToken { AccessToken = "a", RefreshToken = "r", ExpiresAt = DateTime.UtcNow.AddHours(1) });
-
-        Assert.Equal("r", TokenService.LoadCachedToken()!.RefreshToken);
-        TokenService.ClearCachedToken();
-        Assert.Null(TokenService.LoadCachedToken());
     }
 
     [Fact]

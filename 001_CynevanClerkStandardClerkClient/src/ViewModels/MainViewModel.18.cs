@@ -255,16 +255,33 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 var fetched = await PinnedSessionBackfill.FetchAsync(_http, ConfigService.PinnedSessionIds, listIds, displayedIds, currentDir, id => SessionDirOf(id), (id, d) => SetSessionDir(id, d), id => ConfigService.ForgetSession(id), s => DebugLog(s), TimeSpan.FromSeconds(3));
                 var pinnedBackfill = fetched; // (KeepIds, Nodes, Missing)
                 if (pinnedBackfill.Missing > 0) DebugLog("[Sessions] pinned outside page=" + pinnedBackfill.Missing + " backfilled=" + pinnedBackfill.Nodes.Count);
-                // The page's rows and the pinned backfill become SessionInfo rows through
-                // SessionListBuilder and are merged into Sessions on the UI thread.
+                // SessionListBuilder turns the page's rows and the pinned backfill into SessionInfo
+                // rows and merges them into Sessions.
                 var builder = new SessionListBuilder
                 {
                     Nodes = arr, ConciergeDir = conciergeDir, CurrentDir = currentDir,
                     PinnedBackfill = pinnedBackfill, CurrentDirIds = currentDirIds, Owner = this,
                 };
-                await Application.Current.Dispatcher.InvokeAsync(() => { builder.CollectPinnedExtras(); builder.UpsertSessions(); });
-                hasPendingTitle = builder.HasPendingTitle;
                 var pinnedExtras = builder.PinnedExtras;
+                if (pinnedBackfill.Nodes.Count > 0)
+                {
+                    // UI 线程：Directory.Exists（各会话独立目录可能过万，逐项 stat，需截止时间）→ 注入 pinnedExtras
+                    await Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        // One 2-second deadline covers all nodes. After it passes, built rows are
+                        // no longer added, and task rows or rows without an id are always left
+                        // out.
+                        var dl = DateTime.UtcNow.AddMilliseconds(2000);
+                        foreach (var node in pinnedBackfill.Nodes)
+                        {
+                            var built = builder.ToSessionInfo(node, true);
+                            if (built != null && !built.IsTask && !String.IsNullOrEmpty(built.Id) && DateTime.UtcNow < dl)
+                                pinnedExtras.Add(built);
+                        }
+                    });
+                }
+                await Application.Current.Dispatcher.InvokeAsync(builder.UpsertSessions);
+                hasPendingTitle = builder.HasPendingTitle;
                 // 置顶补取且所属当前工作目录的 id 也要保留（否则置顶行会被上面的目录过滤又丢掉）
                 foreach (var s in pinnedExtras) currentDirIds.Add(s.Id);
                 // A kept pinned id is protected only if it is already shown in the list.

@@ -33,7 +33,6 @@ public partial class ChatWindow : Window, IChatSurface
     {
         InitializeComponent();
         Title = title;
-        IsPopout = isPopout;
         _env = existingEnv;
         _vm = Application.Current?.MainWindow?.DataContext as MainViewModel;
         ChatWebView.ZoomFactor = ConfigService.ChatZoom;
@@ -49,8 +48,6 @@ public partial class ChatWindow : Window, IChatSurface
         TryAttachSession(sessionId);
         Title = title;
     }
-
-    public bool IsPopout { get; }
 
     public string? SessionId => _sessionId;
 
