@@ -399,7 +399,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             return idx < 0 || idx + 1 >= trimmed.Length ? trimmed : trimmed.Substring(idx + 1);
         }
 
-        private static string BuildCompactPartsJson(JsonArray parts)
+        internal static string BuildCompactPartsJson(JsonArray parts)
         {
             // A message with no parts array gives an empty JSON array, so partsJson is always
             // valid JSON.
