@@ -52,7 +52,6 @@ namespace Cynevan.Clerk.Standard.ClerkClient
             ClerkServices.SecretProtector = new SecretProtector();
             ClerkServices.RuntimePlatform = new WindowsRuntimePlatform();
             ClerkServices.UpdateService = new ClickOnceUpdateService();
-            ClerkServices.ProcessGuard = new WindowsProcessGuard();
 
             SecretToolHost.Initialize(ConfigService.DataHome);
             McpProxyService.SecretToolHandler = SecretToolHost.Handle;
@@ -62,6 +61,8 @@ namespace Cynevan.Clerk.Standard.ClerkClient
             ThemeManager.ApplyWpfTheme();
             window.Show();
             TrayIcon.Create();
+            MainViewModel.MessageBalloonHandler = (title, text, onClick) =>
+                Dispatcher.InvokeAsync(() => TrayIcon.Current?.ShowBalloon(title, text, onClick));
         }
 
         protected override void OnExit(ExitEventArgs e)

@@ -79,6 +79,8 @@ public static class GitWorkspaceService
     {
         var info = new GitRepoInfo { Name = Path.GetFileName(dir), Path = dir, IsRoot = isRoot };
         var (code, branch, _) = RunGit(dir, "rev-parse --abbrev-ref HEAD");
+        // Before the first commit HEAD names no commit and rev-parse fails; symbolic-ref still reads the branch.
+        if (code != 0) (code, branch, _) = RunGit(dir, "symbolic-ref --short HEAD");
         if (code == 0) info.Branch = branch.Trim();
         var (rc, remotes, _) = RunGit(dir, "remote");
         if (rc == 0)

@@ -23,7 +23,10 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
 {
     public static class ServerProvisioner
     {
-        public const string SiteUrl = "https://release-site.example";
+        // In test mode the release lookup follows CLERK_SITE_URL, as the sign-in does.
+        public static string SiteUrl => ConfigService.TestMode && !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("CLERK_SITE_URL"))
+            ? Environment.GetEnvironmentVariable("CLERK_SITE_URL").TrimEnd('/')
+            : "https://release-site.example";
 
         /// <summary>
         /// Layout root: each version gets ServerRoot/&lt;version&gt;/, holding the executable named

@@ -1,5 +1,5 @@
 /*
- * The chat-side helpers: a dispatched task's status posted to the chat once, queued follow-up
+ * The chat-side helpers: a dispatched task's status reported when it starts and once when it ends, queued follow-up
  * questions kept across a restart, permission cards drawn and resolved once, the end events of an
  * intended interrupt absorbed, pending asks read per session, and pinned sessions outside the
  * list page fetched back from the agent server.
@@ -13,42 +13,31 @@ namespace ClerkClient.Tests;
 
 public class ChatHelpersTests
 {
-    /// <summary>The report step of the view model: load, check, build, post, mark.</summary>
-    private static string? ReportOnce(string taskId, ChatDispatchStatus status, List<string> posted)
-    {
-        var entry = ChatDispatchStore.LoadAll()[taskId];
-        if (ChatDispatchPlanner.IsTerminalStatus(entry.ReportedStatus)) return null;
-        if (!ChatDispatchPlanner.ShouldReport(entry.ReportedStatus, status.Status)) return null;
-        var directive = ChatDispatchPlanner.BuildResultDirective(entry, status, "https://site.test/");
-        if (directive == null) return null;
-        posted.Add(directive);
-        ChatDispatchStore.MarkReported(taskId, status.Status);
-        return directive;
-    }
-
     [Fact]
-    public void DispatchedTaskStatusIsPostedOnce()
+    public void DispatchedTaskIsReportedWhenItStartsAndOnceWhenItEnds()
     {
         TestPaths.Use();
-        ChatDispatchStore.Upsert(new ChatDispatchStore.Entry
+        var entry = new ChatDispatchStore.Entry
         {
             TaskId = "t1", SessionId = "s1", SessionDir = "/w", Machine = "pc-2", WorkspacePath = "D:/proj", Title = "build it",
-        });
-        var posted = new List<string>();
-
-        ReportOnce("t1", new ChatDispatchStatus { TaskId = "t1", Status = 0 }, posted);
-        ReportOnce("t1", new ChatDispatchStatus { TaskId = "t1", Status = 2 }, posted);
-        ReportOnce("t1", new ChatDispatchStatus { TaskId = "t1", Status = 2 }, posted);
+        };
+        ChatDispatchStore.Upsert(entry);
         var done = new ChatDispatchStatus { TaskId = "t1", Status = 3, ResultMarkdown = "ok, see ![log](/files/log.png)" };
-        ReportOnce("t1", done, posted);
-        ReportOnce("t1", done, posted);
 
-        Assert.Equal(2, posted.Count);
-        Assert.Contains("已开始执行", posted[0]);
-        Assert.Contains("已完成", posted[1]);
-        Assert.Contains("pc-2", posted[1]);
-        Assert.Contains("](https://site.test/files/log.png)", posted[1]);
-        Assert.Equal(3, ChatDispatchStore.LoadAll()["t1"].ReportedStatus);
+        Assert.False(ChatDispatchPlanner.ShouldReport(null, 0));
+        Assert.True(ChatDispatchPlanner.ShouldReport(null, 2));
+        Assert.False(ChatDispatchPlanner.ShouldReport(2, 2));
+        Assert.True(ChatDispatchPlanner.ShouldReport(2, 3));
+        Assert.Contains("已开始执行", ChatDispatchPlanner.BuildResultDirective(entry, new ChatDispatchStatus { TaskId = "t1", Status = 2 }, "https://site.test/"));
+        var directive = ChatDispatchPlanner.BuildResultDirective(entry, done, "https://site.test/");
+        Assert.Contains("已完成", directive);
+        Assert.Contains("pc-2", directive);
+        Assert.Contains("](https://site.test/files/log.png)", directive);
+
+        ChatDispatchStore.MarkReported("t1", 3);
+        var reported = ChatDispatchStore.LoadAll()["t1"].ReportedStatus;
+        Assert.Equal(3, reported);
+        Assert.False(ChatDispatchPlanner.ShouldReport(reported, 3));
     }
 
     [Fact]

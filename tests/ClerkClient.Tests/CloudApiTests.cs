@@ -1,8 +1,9 @@
 /*
- * Cloud API clients against a loopback stand-in for the account server: the help guide comes
- * from the cloud once and then from the cache, a market search is read into its records, a
- * missing market package is told apart from other failures, and the security audit queue
- * survives a refusing server and drains once the server accepts.
+ * Cloud API clients against a loopback stand-in for the account server: the help guide comes from
+ * the copy bundled beside the program until the cloud answers, then from the cloud once and then
+ * from the cache; a market search is read into its records, a missing market package is told apart
+ * from other failures, and the security audit queue survives a refusing server and drains once the
+ * server accepts.
  */
 using System.Text.Json.Nodes;
 using Cynevan.Clerk.Standard.ClerkClient.Models;
@@ -21,9 +22,12 @@ public class CloudApiTests
     }, siteUrl);
 
     [Fact]
-    public async Task GuideIsServedFromTheCloudCopyThenFromTheCache()
+    public async Task GuideIsServedFromTheBundledCopyThenTheCloudCopyThenTheCache()
     {
         var paths = TestPaths.Use();
+        var bundled = await GuideDocService.GetFullAsync();
+        Assert.Equal("bundled", bundled.Source);
+        Assert.Contains("打开远程桌面", await GuideDocService.ReadAsync(null, "远程"));
         const string markdown = "---\nversion: 2.1\nupdatedAt: 2025-01-02\n---\n## 安装\n下载后运行。\n## 登录\n用浏览器登录。";
         using var server = new LoopbackServer(ctx => ctx.Request.Url!.AbsolutePath.EndsWith("/meta")
             ? LoopbackServer.WriteAsync(ctx, "{\"version\":\"2.1\"}")

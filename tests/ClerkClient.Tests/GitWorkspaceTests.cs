@@ -1,6 +1,6 @@
 /*
- * The git helper finds the repositories of a workspace and reads a repository's branch state,
- * through the git command, on repositories the test builds in a temp folder.
+ * The git helper finds the repositories of a workspace (one of them with no commit yet) and reads a
+ * repository's branch state, through the git command, on repositories the test builds in a temp folder.
  */
 using System.Diagnostics;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
@@ -41,12 +41,15 @@ public class GitWorkspaceTests
         Git(repo, "push -u origin main");
         File.WriteAllText(Path.Combine(repo, "a.txt"), "two");
         Git(repo, "commit -am second");
+        Directory.CreateDirectory(Path.Combine(ws, "draft"));
+        Git(Path.Combine(ws, "draft"), "init -b trunk");
 
         var repos = GitWorkspaceService.Scan(ws);
         var status = GitWorkspaceService.GetStatus(repo);
 
-        var info = Assert.Single(repos);
+        var info = repos.Single(r => r.Name == "app");
         Assert.Equal(("app", "main", bare, false), (info.Name, info.Branch, info.Remote, info.IsRoot));
+        Assert.Equal("trunk", repos.Single(r => r.Name == "draft").Branch);
         Assert.True(status.Ok, status.Error);
         Assert.Equal(("main", "origin/main", 1, 0), (status.Branch, status.Remote, status.Ahead, status.Behind));
         Assert.False(GitWorkspaceService.GetStatus(Path.Combine(ws, "notes")).Ok);

@@ -15,7 +15,7 @@ namespace ClerkClient.Tests;
 
 public class RuntimeTests
 {
-    private sealed class TestPlatform : IRuntimePlatform
+    internal sealed class TestPlatform : IRuntimePlatform
     {
         public List<string> Nodes { get; } = new();
         public bool IsWindows => false;

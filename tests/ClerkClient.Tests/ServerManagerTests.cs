@@ -134,6 +134,42 @@ public class ServerManagerTests
         Assert.Null(await server.IsSessionBusyAsync("a", null));
     }
 
+    [Fact]
+    public async Task FirstStartFetchesTheServerReleaseFromTheTestModeSiteAndRejectsABadHash()
+    {
+        TestPaths.Use();
+        Cynevan.Clerk.Standard.ClerkClient.ClerkServices.RuntimePlatform = new RuntimeTests.TestPlatform();
+        var bytes = Encoding.UTF8.GetBytes("#!/bin/bash\necho server");
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant();
+        using var site = new LoopbackServer(async ctx =>
+        {
+            if (ctx.Request.Url!.AbsolutePath == "/files/server") { ctx.Response.OutputStream.Write(bytes); return; }
+            var version = ctx.Request.QueryString["platform"] == "linux-x64" ? "2.0.0" : "";
+            await LoopbackServer.WriteAsync(ctx, $"{{\"version\":\"{version}\",\"url\":\"/files/server\",\"sha256\":\"{hash}\"}}");
+        });
+        Environment.SetEnvironmentVariable("CLERK_TEST_MODE", "1");
+        Environment.SetEnvironmentVariable("CLERK_SITE_URL", site.BaseUrl + "/");
+        try
+        {
+            var latest = await ServerProvisioner.GetLatestAsync("linux-x64");
+            Assert.Equal("2.0.0", latest?.Version);
+            var exe = await ServerProvisioner.EnsureAsync(latest!, null);
+            Assert.Equal(bytes, File.ReadAllBytes(exe));
+            Assert.True(ServerProvisioner.IsServerPresent("2.0.0"));
+
+            latest!.Version = "2.0.1";
+            latest.Sha256 = new string('0', 64);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => ServerProvisioner.EnsureAsync(latest, null));
+            Assert.False(ServerProvisioner.IsServerPresent("2.0.1"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CLERK_TEST_MODE", null);
+            Environment.SetEnvironmentVariable("CLERK_SITE_URL", null);
+            Cynevan.Clerk.Standard.ClerkClient.ClerkServices.RuntimePlatform = null;
+        }
+    }
+
     private static Cynevan.Clerk.Standard.ClerkClient.Abstractions.IAppPaths ClerkServicesPaths =>
         Cynevan.Clerk.Standard.ClerkClient.ClerkServices.AppPaths;
 }

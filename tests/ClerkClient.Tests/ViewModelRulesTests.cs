@@ -1,8 +1,7 @@
 /*
  * The rules under MainViewModel's jobs that run without WPF: the history-to-Markdown export, the
- * share file, the parts shrunk for the session sync upload, the slimming of parts relayed to a
- * controlling machine, the dedupe of live parts already drawn from history, and the silence limits
- * of the stall watchdog and the session liveness badge.
+ * share file, the parts shrunk for the session sync upload, the dedupe of live parts already drawn
+ * from history, and the silence limits of the stall watchdog and the session liveness badge.
  */
 using System.Text;
 using System.Text.Json.Nodes;
@@ -90,38 +89,6 @@ public class ViewModelRulesTests
             "{\"type\":\"tool\",\"tool\":\"bash\",\"state\":{\"title\":\"" + new string('t', 200) + "\",\"input\":{\"name\":\"n\"},\"status\":\"completed\"}}," +
             "{\"type\":\"tool\",\"tool\":\"read\"}]", json);
         Assert.Equal("[]", MainViewModel.BuildCompactPartsJson(null!));
-    }
-
-    [Fact]
-    public void RemoteSlimmerDropsHeavyDataAndRelaysOnlyChanges()
-    {
-        var slimmer = new RemotePartSlimmer();
-        JsonObject TextPart(string text, bool done) => new()
-        {
-            ["id"] = "t1", ["messageID"] = "m1", ["type"] = "text", ["text"] = text,
-            ["time"] = done ? new JsonObject { ["start"] = 1, ["end"] = 2 } : new JsonObject { ["start"] = 1 },
-        };
-        JsonObject ToolPart(string tool, string status) => new()
-        {
-            ["id"] = "x-" + tool, ["type"] = "tool", ["tool"] = tool, ["callID"] = "c",
-            ["state"] = new JsonObject { ["status"] = status, ["title"] = "ls", ["output"] = "long output" },
-        };
-
-        Assert.Null(slimmer.Slim(new JsonObject { ["id"] = "r1", ["type"] = "reasoning", ["text"] = "hmm" }, 0));
-        Assert.Equal("reasoning", slimmer.GetType("r1"));
-        Assert.Equal("Hel", slimmer.Slim(TextPart("Hel", false), 1000)!["text"]!.GetValue<string>());
-        Assert.Null(slimmer.Slim(TextPart("Hello", false), 1499));
-        Assert.NotNull(slimmer.Slim(TextPart("Hello", false), 1500));
-        Assert.NotNull(slimmer.Slim(TextPart("Hello!", true), 1501));
-        var file = slimmer.Slim(new JsonObject { ["id"] = "f1", ["type"] = "file", ["mime"] = "image/png", ["url"] = "data:image/png;base64,AAAA", ["filename"] = "a.png" }, 0)!;
-        Assert.Equal("data:image/png;base64,", file["url"]!.GetValue<string>());
-        Assert.Equal("a.png", file["filename"]!.GetValue<string>());
-        var running = slimmer.Slim(ToolPart("bash", "running"), 0)!;
-        Assert.Null(running["state"]!["output"]);
-        Assert.Null(slimmer.Slim(ToolPart("bash", "running"), 0));
-        Assert.NotNull(slimmer.Slim(ToolPart("bash", "completed"), 0));
-        Assert.Equal("long output", slimmer.Slim(ToolPart("question", "running"), 0)!["state"]!["output"]!.GetValue<string>());
-        Assert.NotNull(slimmer.Slim(ToolPart("question", "running"), 0));
     }
 
     [Fact]

@@ -53,7 +53,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 // The throttle time is recorded before any network call, so an unreachable policy
                 // endpoint is not retried until the 30 seconds have passed.
                 _lastSessionSyncAt = DateTime.UtcNow;
-                batch.Api = new AgentSessionApiService(_tokenService, "https://admin.portal.example");
+                batch.Api = new AgentSessionApiService(_tokenService, SiteUrl);
                 // The policy decides the level and whether machine token usage is sent. A null
                 // policy stops the run before any local data is read.
                 batch.Policy = await batch.Api.GetPolicyAsync();

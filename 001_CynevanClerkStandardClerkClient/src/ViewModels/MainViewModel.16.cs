@@ -427,7 +427,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         private Cynevan.Clerk.Standard.ClerkClient.Services.SessionShareApiService SessionShareApi =>
             _tokenService == null
                 ? null
-                : new Cynevan.Clerk.Standard.ClerkClient.Services.SessionShareApiService(_tokenService, "https://admin.sample-site.example");
+                : new Cynevan.Clerk.Standard.ClerkClient.Services.SessionShareApiService(_tokenService, SiteUrl);
 
         /// <summary>把一个会话分享（摘要 / 完整转录）发给组织内某个用户。</summary>
         public async Task<(bool ok, string message)> ShareSessionAsync(string sessionId, string toUserId, int mode)

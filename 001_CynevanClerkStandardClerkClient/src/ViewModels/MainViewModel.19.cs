@@ -195,7 +195,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             }
             try
             {
-                var api = new SkillApiService(_tokenService, "https://admin.skillhub.example");
+                var api = new SkillApiService(_tokenService, SiteUrl);
                 var cloud = await api.ListUserSkillsAsync();
                 // Tombstoned entries are left out here, so they are neither matched by the upload
                 // loop nor downloaded.
@@ -521,7 +521,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         private async Task QueuePolicySkillInstallsAsync()
         {
             if (_tokenService == null) return;
-            var api = new SkillApiService(_tokenService, "https://admin.skillhub.example");
+            var api = new SkillApiService(_tokenService, SiteUrl);
             var policySkills = await api.GetMyPolicySkillsAsync();
             if (policySkills == null || policySkills.Count == 0) return;
 

@@ -647,7 +647,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
     internal static string ImFilesDir => Path.Combine(ConfigService.DataHome, "im-files");
 
-    private ImApiService? ImApi => _tokenService == null ? null : new ImApiService(_tokenService, "https://admin.portal.example");
+    private ImApiService? ImApi => _tokenService == null ? null : new ImApiService(_tokenService, SiteUrl);
+    internal ClientChangelogApiService? ChangelogApi => _tokenService == null ? null : new ClientChangelogApiService(_tokenService, SiteUrl);
 
     /// <summary>从 Admin 拉取与当前账号绑定的消息会话（跨工作空间）。</summary>
     public async Task RefreshImConversationsAsync()

@@ -315,7 +315,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 // Without a token service no cloud call is made, and the local deletion still
                 // stands.
                 if (_tokenService == null) return;
-                var api = new Services.SkillApiService(_tokenService, "https://admin.skillmarket.example");
+                var api = new Services.SkillApiService(_tokenService, SiteUrl);
                 var items = await api.ListUserSkillsAsync();
                 // Matches the slug exactly (case-sensitive) and skips entries already marked
                 // deleted, so a repeated deletion finds nothing and sends no second request.
@@ -339,7 +339,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             // Callers receive an empty list both when not logged in and on any error, and cannot
             // tell these cases from an empty market.
             if (_tokenService == null) return new List<CloudSkillInfo>();
-            try { return await new Services.SkillApiService(_tokenService, "https://admin.skillmarket.example").ListCloudSkillsAsync(); }
+            try { return await new Services.SkillApiService(_tokenService, SiteUrl).ListCloudSkillsAsync(); }
             catch { return new List<CloudSkillInfo>(); }
         }
 
@@ -367,7 +367,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 // Reuses the stored skill id so the submission updates the existing entry; a
                 // missing or unparsable id leaves updSid null and a new submission is made.
                 if (!string.IsNullOrWhiteSpace(prev?.SourceSkillId) && Guid.TryParse(prev.SourceSkillId, out var sg)) updSid = sg;
-                var api = new Services.SkillApiService(_tokenService, "https://admin.skillmarket.example");
+                var api = new Services.SkillApiService(_tokenService, SiteUrl);
                 var r = await api.SubmitToMarketAsync(zip, slug, System.Environment.MachineName, category, updSid, overwrite);
                 // A conflict returns ok false with conflict true and the existing name, so the
                 // caller can confirm and call again with overwrite true.
@@ -402,7 +402,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             if (_tokenService == null) return new List<MySkillSubmissionItem>();
             try
             {
-                var api = new Services.SkillApiService(_tokenService, "https://admin.skillmarket.example");
+                var api = new Services.SkillApiService(_tokenService, SiteUrl);
                 return await api.ListMySubmissionsAsync();
             }
             catch (Exception ex) { DebugLog("ListMySkillSubmissions failed: " + ex.Message); return new List<MySkillSubmissionItem>(); }
@@ -416,7 +416,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 // Task skills need CanUseTask to be exactly true; null is treated as not enabled.
                 if (ConfigService.IsTaskSkillSlug(slug) && ConfigService.CanUseTask != true)
                     return (false, "当前账号未开通任务功能");
-                var api = new Services.SkillApiService(_tokenService, "https://admin.skillmarket.example");
+                var api = new Services.SkillApiService(_tokenService, SiteUrl);
                 // Guid.Parse throws on a malformed id, and the catch turns that into a download
                 // failure message before anything is extracted.
                 var data = await api.DownloadSkillAsync(Guid.Parse(id));
@@ -441,7 +441,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             if (_tokenService == null) return new Services.MarketSearchResult();
             try
             {
-                var api = new Services.SkillApiService(_tokenService, "https://admin.skillmarket.example");
+                var api = new Services.SkillApiService(_tokenService, SiteUrl);
                 return await api.SearchMarketPagedAsync(keyword, category, sort, requiresApiKey, skipCount, maxResultCount, tier);
             }
             catch { return new Services.MarketSearchResult(); }

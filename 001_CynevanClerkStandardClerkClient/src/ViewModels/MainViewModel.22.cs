@@ -31,7 +31,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels;
 
 public partial class MainViewModel : INotifyPropertyChanged, IDisposable
 {
-    private const string SkillServiceBaseUrl = "https://admin.skills-backend.example";
+    private static string SkillServiceBaseUrl => SiteUrl;
 
     // ===== 技能市场 / 安装（含通知面板深链安装）=====
     public async Task<List<string>> GetMarketCategoriesAsync()

@@ -46,7 +46,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             var sync = SkillSyncStore.Get(slug);
             var skillId = sync?.SourceSkillId;
             if (string.IsNullOrEmpty(skillId)) return (false, "该技能尚未上架到市场，无法分享（仅已审核发布的云端技能可分享）");
-            var api = new SkillShareApiService(_tokenService, "https://admin.skillhub.example");
+            var api = new SkillShareApiService(_tokenService, SiteUrl);
             // A null message is sent as an empty string.
             await api.CreateAsync(toUserId, skillId!, message ?? "");
             return (true, "已分享给用户");

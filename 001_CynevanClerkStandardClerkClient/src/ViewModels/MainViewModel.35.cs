@@ -105,7 +105,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             // Otherwise the stamp is set before any work, even if every skill then fails.
             if (_tokenService == null) return 0;
             _lastMarketVersionSyncUtc = DateTime.UtcNow;
-            var api = new SkillApiService(_tokenService, "https://admin.skillhub.example");
+            var api = new SkillApiService(_tokenService, SiteUrl);
             var lookup = new MarketSkillLookup { Api = api };
             int updated = 0;
             // 我的提交缓存 + 加载标记在一次检查内共用。

@@ -466,7 +466,7 @@ public partial class MainViewModel : System.ComponentModel.INotifyPropertyChange
         // Exceptions from fetching the change list are not caught here and reach the caller; only
         // failures while applying one change are caught below.
         if (_tokenService == null) return 0;
-        var api = new SkillApiService(_tokenService, "https://admin.skills-portal.example");
+        var api = new SkillApiService(_tokenService, SiteUrl);
         var since = SkillSyncStore.GetCursor();
         var changes = await api.GetUserSkillChangesAsync(since);
         if (changes == null || changes.Count == 0) return 0;

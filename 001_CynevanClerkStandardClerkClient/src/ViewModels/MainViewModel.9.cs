@@ -566,7 +566,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             if (_tokenService == null) return new List<ShareUser>();
             // Returns an empty list when not signed in or on any error, so the caller never
             // receives an exception.
-            try { return await new SkillShareApiService(_tokenService, "https://admin.example").SearchUsersAsync(q); }
+            try { return await new SkillShareApiService(_tokenService, SiteUrl).SearchUsersAsync(q); }
             catch { return new List<ShareUser>(); }
         }
 
@@ -575,7 +575,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         {
             if (_tokenService == null) return new List<SkillShareItem>();
             // Returns an empty list when not signed in or on any error.
-            try { return await new SkillShareApiService(_tokenService, "https://admin.example").GetReceivedAsync(); }
+            try { return await new SkillShareApiService(_tokenService, SiteUrl).GetReceivedAsync(); }
             catch { return new List<SkillShareItem>(); }
         }
 
@@ -585,7 +585,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             try
             {
                 if (_tokenService == null) return (false, "未登录");
-                var api = new SkillShareApiService(_tokenService, "https://admin.example");
+                var api = new SkillShareApiService(_tokenService, SiteUrl);
                 // Accept and decline call the API and return fixed messages. Unknown actions
                 // return false with a message.
                 if (action == "accept") { await api.AcceptAsync(id); return (true, "已接受"); }
@@ -596,7 +596,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     var all = await api.GetReceivedAsync();
                     var item = all.FirstOrDefault(x => x.Id == id);
                     if (item == null) return (false, "分享不存在");
-                    var zipBytes = await new SkillApiService(_tokenService, "https://admin.example").DownloadMarketSkillAsync(item.SkillId);
+                    var zipBytes = await new SkillApiService(_tokenService, SiteUrl).DownloadMarketSkillAsync(item.SkillId);
                     var localSlug = MarketSlugify(item.SkillName);
                     // The archive is extracted under a slug derived from the skill name, and that
                     // slug is then linked to the market skill id. If a later step throws, the

@@ -268,12 +268,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         /// <summary>
         /// Records whether this account may run tasks (ConfigService.CanUseTask, which also
         /// rewrites the task skills and instructions). With manageWorker the background worker is
-        /// started or stopped to match. Messenger use changes nothing here: its binding is refreshed
-        /// by the caller.
+        /// started or stopped to match. Messenger use is recorded in ConfigService.CanUseWecom; its
+        /// binding is refreshed by the caller.
         /// </summary>
         private void ApplyTaskCapabilityRoles(bool allowed, bool wecomAllowed, bool manageWorker)
         {
             ConfigService.SetCanUseTask(allowed);
+            ConfigService.SetCanUseWecom(wecomAllowed);
             if (manageWorker)
             {
                 if (allowed) StartWorker();

@@ -704,13 +704,12 @@ public static class HtmlSettingsBridge
         catch (Exception ex) { LogService.Error("[HtmlSettings] open dir failed: " + ex.Message); }
     }
 
-    public static async Task<string> GetChangelogAsync()
+    public static async Task<string> GetChangelogAsync(MainViewModel vm)
     {
         try
         {
-            var token = TokenService.LoadCachedToken();
-            if (token is null) return "未登录";
-            var api = new ClientChangelogApiService(new TokenService(token, "https://admin.vendor-portal.example"), "https://admin.vendor-portal.example");
+            var api = vm.ChangelogApi;
+            if (api is null) return "未登录";
             var range = await api.GetRangeAsync(null, null, 5);
             var sb = new StringBuilder();
             foreach (var release in range)

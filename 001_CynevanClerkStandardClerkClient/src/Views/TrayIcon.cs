@@ -1,7 +1,8 @@
 /*
  * The client's icon in the Windows notification area (a WinForms NotifyIcon showing clerk.ico
  * from beside the executable). App creates it at start and removes it at exit; the view model and
- * App show their notification balloons through it. A double-click brings the main window forward.
+ * App show their notification balloons through it; a click on a balloon runs the action it was shown
+ * with. A double-click brings the main window forward.
  */
 using System;
 using System.IO;
@@ -14,6 +15,7 @@ public sealed class TrayIcon : IDisposable
     public static TrayIcon? Current { get; private set; }
 
     private readonly System.Windows.Forms.NotifyIcon _icon;
+    private Action? _balloonClick;
 
     private TrayIcon()
     {
@@ -25,12 +27,16 @@ public sealed class TrayIcon : IDisposable
             Visible = true
         };
         _icon.DoubleClick += (_, _) => App.BringMainWindowToFront();
+        _icon.BalloonTipClicked += (_, _) => _balloonClick?.Invoke();
     }
 
     public static void Create() => Current ??= new TrayIcon();
 
-    public void ShowBalloon(string title, string text)
-        => _icon.ShowBalloonTip(5000, title, text, System.Windows.Forms.ToolTipIcon.Info);
+    public void ShowBalloon(string title, string text, Action? onClick = null)
+    {
+        _balloonClick = onClick;
+        _icon.ShowBalloonTip(5000, title, text, System.Windows.Forms.ToolTipIcon.Info);
+    }
 
     public void Dispose()
     {
