@@ -2,7 +2,8 @@
  * The chat page (Views/ChatPage.html, copied to the output by the app's build): every script call
  * the C# side makes is defined in it, every ClerkBridge method is reached from it, and, run under
  * Node with a stand-in DOM and host object (chatpage-harness.js), it renders a session, a streamed
- * reply, a permission card and the settings panel.
+ * reply, a permission card and the settings panel, and its controls send what the C# side reads
+ * and show what comes back.
  */
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -55,14 +56,23 @@ public class ChatPageTests
         Assert.True(missing.Count == 0, "never called from the page: " + string.Join(", ", missing));
     }
 
-    [Fact]
-    public void PageRendersSessionStreamedReplyPermissionCardAndSettings()
+    /// <summary>One run of the harness, read by every test below.</summary>
+    private static readonly Lazy<JsonElement> Run = new(() =>
     {
         var (exit, stdout, stderr) = NodeProcess.Run(AppContext.BaseDirectory, "chatpage-harness.js", PagePath);
         Assert.True(exit == 0, stderr);
-        var r = JsonDocument.Parse(stdout).RootElement;
-        string S(string name) => r.GetProperty(name).GetString()!;
-        var calls = r.GetProperty("calls").EnumerateArray().Select(c => c.GetString()).ToList();
+        return JsonDocument.Parse(stdout).RootElement;
+    });
+
+    private static string S(string name) => Run.Value.GetProperty(name).GetString()!;
+
+    private static List<string?> Calls() => Run.Value.GetProperty("calls").EnumerateArray().Select(c => c.GetString()).ToList();
+
+    [Fact]
+    public void PageRendersSessionStreamedReplyPermissionCardAndSettings()
+    {
+        var r = Run.Value;
+        var calls = Calls();
 
         Assert.Equal(1, r.GetProperty("readyCalls").GetInt32());
         Assert.Contains("周报整理", S("sessions"));
@@ -85,5 +95,45 @@ public class ChatPageTests
         Assert.Equal("m1", saved.GetProperty("selectedModel").GetString());
         Assert.True(saved.GetProperty("autoUpgrade").GetBoolean());
         Assert.Equal("已保存", S("status"));
+    }
+
+    [Fact]
+    public void FolderAndFilePicksArriveAsPathsAndCancelsStop()
+    {
+        var calls = Calls();
+        Assert.Contains(@"AddWhitelist|external_directory|C:\work\b", calls);
+        Assert.DoesNotContain(calls, c => c!.StartsWith("AcceptSessionShare"));
+        Assert.Contains("来自 李四", S("shares"));
+        Assert.Equal("\nC:\\ref\\a.md", S("input"));
+        Assert.Single(Regex.Matches(S("toasts"), "已添加参考文件"));
+    }
+
+    [Fact]
+    public void SkillUploadCarriesTheChosenCategoryAndOverwritesOnceConfirmed()
+    {
+        var calls = Calls();
+        Assert.Equal(["UploadSkill|weekly|开发|false", "UploadSkill|weekly|开发|true"], calls.Where(c => c!.StartsWith("UploadSkill")));
+        Assert.Contains("已覆盖", S("toasts"));
+    }
+
+    [Fact]
+    public void GuideAndMachineListShowWhatTheHostSends()
+    {
+        Assert.Equal("# 指南正文知道了", S("guide"));
+        Assert.Contains("机器乙 · 忙", S("machines"));
+        Assert.Contains("RemoteBegin|w1|机器乙|false", Calls());
+        Assert.Contains("远程桌面", S("machines"));
+        Assert.DoesNotContain("远程桌面", S("popoutMachines"));
+    }
+
+    [Fact]
+    public void AnsweredQuestionAndRemoteCardsCloseAndIgnoreRejects()
+    {
+        var calls = Calls();
+        Assert.Contains("ReplyQuestion|q1|[[\"是\"]]", calls);
+        Assert.Contains("ReplyQuestion|q2|[]", calls);
+        Assert.All(Run.Value.GetProperty("questionCards").EnumerateArray(), c => Assert.StartsWith("card done:", c.GetString()));
+        Assert.Contains("RemoteReplyPermission|rp1|once", calls);
+        Assert.Equal(["card done", "card done"], Run.Value.GetProperty("remoteCards").EnumerateArray().Select(c => c.GetString()));
     }
 }

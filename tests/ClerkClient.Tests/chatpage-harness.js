@@ -1,7 +1,9 @@
 /*
  * Runs the script of Views/ChatPage.html under Node with a small stand-in DOM and a recording
  * stand-in for the clerkHost host object, then drives it the way the C# side does: a state push,
- * a history load, a streamed reply, a permission card and the settings panel.
+ * a history load, a streamed reply, a permission card and the settings panel, then the controls
+ * whose answers come back from the host: folder and file pickers, shares, skill upload, the guide,
+ * the machine list and question cards, local and remote.
  * Usage: node chatpage-harness.js <ChatPage.html>. Prints one JSON report of what was rendered
  * and which host methods were called.
  */
@@ -88,12 +90,16 @@ const answers = {
     SettingsSave: JSON.stringify({ success: true, message: '已保存' }),
 };
 const clerkHost = new Proxy({}, {
-    get: (_, name) => (...args) => { calls.push([name].concat(args)); return Promise.resolve(answers[name] === undefined ? '' : answers[name]); },
+    get: (_, name) => (...args) => {
+        calls.push([name].concat(args));
+        const a = answers[name];   // a string, or a function of the arguments
+        return Promise.resolve(a === undefined ? '' : typeof a === 'function' ? a(...args) : a);
+    },
 });
 const posted = [];
 const sandbox = {
     document, console, JSON, Promise, Math, Date, String, Array, Object, RegExp, parseInt,
-    setTimeout: (f, ms) => setTimeout(f, Math.min(ms, 1)),
+    setTimeout: () => 0,   // the page's timers only take toasts and closed cards away: kept, to be read
     confirm: () => true, prompt: () => null,
     chrome: { webview: { hostObjects: { clerkHost }, postMessage: (m) => posted.push(m), addEventListener() {} } },
 };
@@ -151,6 +157,68 @@ const tick = () => new Promise((r) => setTimeout(r, 5));
     button($('pbody'), '保存').click();
     await tick();
     report.status = ($('setstatus') || { textContent: '' }).textContent;
+
+    // PickDirectory answers a JSON string, "" when cancelled.
+    answers.PickDirectory = JSON.stringify('C:\\work\\b');
+    button($('pbody'), '选择目录').click();
+    await tick();
+    button($('pbody'), '添加').click();
+    await tick();
+    answers.GetSessionShares = JSON.stringify([{ id: 'sh1', title: '共享会话', fromName: '李四' }]);
+    $('b-shares').click();
+    await tick();
+    report.shares = $('pbody').textContent;
+    answers.PickDirectory = JSON.stringify('');
+    button($('pbody'), '接受').click();
+    await tick();
+
+    answers.ListLocalSkills = JSON.stringify([{ slug: 'weekly', name: '周报' }]);
+    answers.PickReferenceFiles = '[]';
+    await c.openSkillPanel('local');
+    button($('pbody'), '添加参考文件').click();
+    await tick();
+    answers.PickReferenceFiles = JSON.stringify(['C:\\ref\\a.md']);
+    button($('pbody'), '添加参考文件').click();
+    await tick();
+    report.input = $('input').value;
+    answers.GetMarketCategories = JSON.stringify(['办公', '开发']);
+    answers.UploadSkill = (slug, cat, overwrite) => JSON.stringify(overwrite ? { success: true, message: '已覆盖' } : { success: false, message: '已存在，覆盖？', conflict: true, conflictName: '周报' });
+    button($('pbody'), '上传').click();
+    await tick();
+    button($('pbody'), '开发').click();
+    await tick();
+    report.toasts = $('toasts').textContent;
+
+    answers.GetGuideDoc = JSON.stringify({ version: '3', content: '# 指南正文', source: 'cloud', error: null });
+    await c.openGuideFull();
+    await tick();
+    report.guide = $('pbody').textContent;
+
+    answers.ListMachines = JSON.stringify([{ id: 'w1', machineName: '机器乙', online: true, allowRemoteDesktop: false, remoteBusy: true, remoteBusyRole: 'host', workspaces: [] }]);
+    $('b-remote').click();
+    await tick();
+    report.machines = $('pbody').textContent;
+    button($('pbody'), '远程控制').click();
+    c.setState(Object.assign({}, sandbox.S, { popout: true }));
+    $('b-remote').click();
+    await tick();
+    report.popoutMachines = $('pbody').textContent;
+
+    const q = [{ question: '继续吗？', options: ['是', '否'] }];
+    c.showQuestion('q1', q);
+    const yes = $('cards').all().find((e) => e.type === 'radio');
+    yes.checked = true; yes.dispatch('change');
+    button($('cards'), '提交').click();
+    c.showQuestion('q2', q);
+    button($('cards').lastChild, '忽略').click();
+    report.questionCards = $('cards').children.map((e) => e.className + ':' + e.textContent);
+
+    c.remoteEnter({ machine: '机器乙', workerId: 'w1', allowRemoteDesktop: false });
+    c.remoteEvent({ type: 'permission.asked', payload: { id: 'rp1', permission: 'edit', patterns: ['/x'] } });
+    button($('cards'), '允许一次').click();
+    c.remoteEvent({ type: 'permission.asked', payload: { id: 'rp2', permission: 'bash', patterns: ['ls'] } });
+    c.remoteEvent({ type: 'permission.resolved', payload: { permissionID: 'rp2', reply: 'always', autoApproved: true } });
+    report.remoteCards = $('cards').children.map((e) => e.className);
 
     report.calls = calls.map((x) => x.join('|'));
     console.log(JSON.stringify(report));
