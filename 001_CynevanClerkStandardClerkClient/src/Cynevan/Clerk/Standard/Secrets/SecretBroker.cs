@@ -13,6 +13,7 @@ namespace Cynevan.Clerk.Standard.Secrets
         private readonly SecretAuditLog _audit;
         private readonly Dictionary<string, ISecretAdapter> _adapters = new Dictionary<string, ISecretAdapter>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> _ephemeral = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, SecretVaultItem> _ephemeralItems = new Dictionary<string, SecretVaultItem>(StringComparer.Ordinal);
         private readonly Func<SecretRequestInput, SecretPromptResult> _prompt;
 
         public SecretBroker(SecretVault vault, SecretHandleStore handles, SecretAuditLog audit, Func<SecretRequestInput, SecretPromptResult> prompt)
@@ -152,6 +153,8 @@ namespace Cynevan.Clerk.Standard.Secrets
             var uses = Math.Max(1, input.Uses <= 0 ? 3 : input.Uses);
             var record = _handles.Issue(input.Label, targets, ttl, uses);
             if (!useSavedFill && !prompt.Remember) _ephemeral[record.Handle] = prompt.Secret;
+            if (!useSavedFill && !prompt.Remember && existing == null)
+                _ephemeralItems[record.Handle] = new SecretVaultItem { Label = input.Label, Type = "username_password", Username = username, Targets = targets, AllowedAdapters = effectiveAdapters, AllowedBinaries = promptInput.AllowedBinaries, CreatedAt = DateTimeOffset.Now.ToString("O") };
             _audit.Write(new SecretAuditEvent { Event = "request", Handle = record.Handle, Label = input.Label, Target = string.Join(",", targets), Decision = "allow" });
             return new SecretRequestResult { Ok = true, Handle = record.Handle, Label = input.Label, Username = username, Targets = targets, ExpiresAt = record.ExpiresAt, UsesLeft = record.UsesLeft };
         }
@@ -169,7 +172,7 @@ namespace Cynevan.Clerk.Standard.Secrets
 
             var rec = _handles.Resolve(request.Handle, consumeUse: true);
             if (rec == null) return new SecretScriptResult { Ok = false, Code = "HANDLE_EXPIRED", Message = "handle missing or expired", ScriptHash = hash };
-            var item = _vault.Find(rec.Label);
+            var item = _vault.Find(rec.Label) ?? FindEphemeralItem(request.Handle);
             if (item == null) return new SecretScriptResult { Ok = false, Code = "CREDENTIAL_NOT_FOUND", Message = "credential not found", ScriptHash = hash };
             var target = input.Target.Trim();
             if (!rec.Targets.Contains(target, StringComparer.OrdinalIgnoreCase) || !item.Targets.Contains(target, StringComparer.OrdinalIgnoreCase))
@@ -231,7 +234,7 @@ namespace Cynevan.Clerk.Standard.Secrets
         {
             var rec = _handles.Resolve(handle, consumeUse: true);
             if (rec == null) return Deny("HANDLE_EXPIRED", "handle missing, expired or exhausted", handle, null, target, adapter);
-            var item = _vault.Find(rec.Label);
+            var item = _vault.Find(rec.Label) ?? FindEphemeralItem(handle);
             if (item == null) return Deny("CREDENTIAL_NOT_FOUND", "credential not found", handle, rec.Label, target, adapter);
             if (!rec.Targets.Contains(target, StringComparer.OrdinalIgnoreCase) || !item.Targets.Contains(target, StringComparer.OrdinalIgnoreCase))
                 return Deny("TARGET_NOT_ALLOWED", "target not allowed", handle, item.Label, target, adapter);
@@ -275,7 +278,7 @@ namespace Cynevan.Clerk.Standard.Secrets
         {
             var rec = _handles.Resolve(handle, consumeUse: true);
             if (rec == null) return Deny("HANDLE_EXPIRED", "handle missing, expired or exhausted", handle, null, target, "http");
-            var item = _vault.Find(rec.Label);
+            var item = _vault.Find(rec.Label) ?? FindEphemeralItem(handle);
             if (item == null) return Deny("CREDENTIAL_NOT_FOUND", "credential not found", handle, rec.Label, target, "http");
             if (!rec.Targets.Contains(target, StringComparer.OrdinalIgnoreCase) || !item.Targets.Contains(target, StringComparer.OrdinalIgnoreCase))
                 return Deny("TARGET_NOT_ALLOWED", "target not allowed", handle, item.Label, target, "http");
@@ -332,6 +335,13 @@ namespace Cynevan.Clerk.Standard.Secrets
         {
             _handles.RevokeAll();
             _ephemeral.Clear();
+            _ephemeralItems.Clear();
+        }
+
+        private SecretVaultItem FindEphemeralItem(string handle)
+        {
+            if (string.IsNullOrEmpty(handle)) return null;
+            return _ephemeralItems.TryGetValue(handle, out var eph) ? eph : null;
         }
 
         private string GetSecret(string handle, SecretVaultItem item)
