@@ -255,26 +255,36 @@ public class ConciergeService
         // Returns null when no enforcing policy exists, which lets the caller fall back to
         // auto-allow and the whitelist.
         if ( !SecurityPolicyService.HasEnforcingPolicy ) return null;
-        // Only the first pattern is checked; an empty pattern list is checked as an empty string.
-        var first = patterns.Count > 0 ? patterns[0] : "";
-        // A null permission type becomes an empty string here and is then decided by tool name in
-        // the default branch.
-        switch ( (permType ?? "").ToLowerInvariant() )
+        // Every pattern is checked: a deny for any one wins, otherwise an ask for any one is kept,
+        // so allow needs every pattern allowed; an empty pattern list is checked as an empty string.
+        var overall = "allow";
+        foreach ( var pattern in patterns.Count > 0 ? patterns : new List<string> { "" } )
         {
-            // Shell requests are decided by command text, file and directory tools by path, and
-            // every other type by its tool name.
-            case "bash":
-                return SecurityPolicyService.DecideCommand( first );
-            case "read":
-            case "edit":
-            case "glob":
-            case "grep":
-            case "list":
-            case "external_directory":
-                return SecurityPolicyService.DecidePath( first );
-            default:
-                return SecurityPolicyService.DecideTool( permType );
+            string d;
+            // A null permission type becomes an empty string here and is then decided by tool name
+            // in the default branch.
+            switch ( (permType ?? "").ToLowerInvariant() )
+            {
+                // Shell requests are decided by command text, file and directory tools by path, and
+                // every other type by its tool name.
+                case "bash":
+                    d = SecurityPolicyService.DecideCommand( pattern );
+                    break;
+                case "read":
+                case "edit":
+                case "glob":
+                case "grep":
+                case "list":
+                case "external_directory":
+                    d = SecurityPolicyService.DecidePath( pattern );
+                    break;
+                default:
+                    return SecurityPolicyService.DecideTool( permType );
+            }
+            if ( d == "deny" ) return "deny";
+            if ( d != "allow" ) overall = d;
         }
+        return overall;
     }
 
     /// <summary>
