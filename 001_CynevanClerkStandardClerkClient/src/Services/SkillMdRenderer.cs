@@ -20,13 +20,15 @@ public static class SkillMdRenderer
         var desc = analysis?.Description;
         if (string.IsNullOrWhiteSpace(desc)) desc = analysis?.Intent;
         // The description falls back from Description to Intent to the raw skill name, so the
-        // front matter always gets a description line; it is written unquoted.
+        // front matter always gets a description line. It is written on one line, and single-quoted
+        // when it holds a colon and a space, so the front matter stays valid YAML.
         if (string.IsNullOrWhiteSpace(desc)) desc = skillName;
 
         var sb = new StringBuilder();
         sb.AppendLine("---");
         sb.AppendLine("name: " + name);
-        sb.AppendLine("description: " + desc);
+        desc = desc.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
+        sb.AppendLine("description: " + (desc.Contains(": ") ? "'" + desc.Replace("'", "''") + "'" : desc));
         sb.AppendLine("---");
         sb.AppendLine();
         sb.AppendLine("# " + skillName);
