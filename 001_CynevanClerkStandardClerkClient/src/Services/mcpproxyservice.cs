@@ -169,6 +169,14 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                     var request = await ReadRequestAsync(stream);
                     if (request == null) return;
 
+                    // 只接受本机非浏览器调用：带 Origin 或 Host 不是本机回环地址的请求一律 403
+                    if (!IsLocalCaller(request))
+                    {
+                        await WriteResponseAsync(stream, 403, "application/json",
+                            "{\"error\":\"forbidden\"}");
+                        return;
+                    }
+
                     // 仅接受 MCP JSON-RPC（POST）；其余 GET/OPTIONS 等直接 405，避免 codex 做不必要的请求
                     if (!string.Equals(request.Method, "POST", StringComparison.OrdinalIgnoreCase))
                     {
@@ -1352,11 +1360,21 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
             return token.Substring(0, Math.Min(10, token.Length)) + "…";
         }
 
+        private bool IsLocalCaller(HttpRequestInfo request)
+        {
+            if (!string.IsNullOrEmpty(request.Origin)) return false;
+            if (string.IsNullOrEmpty(request.Host)) return true;
+            return string.Equals(request.Host, "127.0.0.1:" + Port, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(request.Host, "localhost:" + Port, StringComparison.OrdinalIgnoreCase);
+        }
+
         private sealed class HttpRequestInfo
         {
             public string Method { get; set; } = "";
             public string Path { get; set; } = "";
             public string Body { get; set; }
+            public string Host { get; set; } = "";
+            public string Origin { get; set; } = "";
         }
 
         private static async Task<HttpRequestInfo> ReadRequestAsync(NetworkStream stream)
@@ -1393,6 +1411,11 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                 var idx = lines[i].IndexOf(':');
                 if (idx > 0) headers[lines[i].Substring(0, idx).Trim()] = lines[i].Substring(idx + 1).Trim();
             }
+
+            headers.TryGetValue("Host", out var host);
+            headers.TryGetValue("Origin", out var origin);
+            info.Host = host ?? "";
+            info.Origin = origin ?? "";
 
             // curl 默认带 Expect: 100-continue：不回这行 curl 会等一会儿才发送 body。
             // 此处立即回 100 Continue。
@@ -1472,6 +1495,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
             {
                 200 => "OK",
                 400 => "Bad Request",
+                403 => "Forbidden",
                 404 => "Not Found",
                 405 => "Method Not Allowed",
                 502 => "Bad Gateway",
