@@ -177,7 +177,6 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                                     }
                                 }
                             }
-                            startIndex = startIndex > PromptPostGraceSeconds ? startIndex - PromptPostGraceSeconds : 0;
 
                             long tokenTotal = 0L;
                             // The total covers all messages, not only new ones, so it is the
