@@ -321,12 +321,16 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         private async Task RelayEventAsync(RemoteHost host, string type, object payload)
         {
             if (_remoteRelay == null) return;
-            var item = new RelayItem
+            RelayItem item;
+            lock (host.Gate)
             {
-                Seq = ++host.Seq,
-                Type = type,
-                Payload = payload ?? new { }
-            };
+                item = new RelayItem
+                {
+                    Seq = ++host.Seq,
+                    Type = type,
+                    Payload = payload ?? new { }
+                };
+            }
             var relayQueue = host.RelayQueue;
             if (relayQueue == null)
             {
