@@ -60,6 +60,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private RemoteDesktopApiService RdApi =>
             _rdApi ??= new RemoteDesktopApiService(_tokenService!, SiteUrl);
 
+    private readonly SemaphoreSlim _rdHostStartGate = new(1, 1);
+
     /// <summary>
     /// Acts on a request for this machine to be shown. RefId must parse as the session GUID or the
     /// request is dropped silently. Body "view", in any case, means view-only; any other value
@@ -135,24 +137,37 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private async Task StartRemoteDesktopHostAsync(Guid sid, string controllerMachine, string controllerKey, bool requestedViewOnly)
     {
         if (_tokenService is null || _window is null) return;
-        if (_rdHosts.ContainsKey(sid)) return;   // 已有，别重复起
-        await KickOtherRemoteDesktopHostsAsync(sid, controllerMachine, controllerKey, onlyDifferentController: false);
-        await KickOtherRemoteHostsAsync(sid, controllerMachine, controllerKey, true);
-        // One UI object bound to the window dispatcher is created once and shared by all hosts.
-        var ui = _rdUi ??= new WpfRemoteDesktopUi(_window.Dispatcher);
-        var source = new GdiScreenSource();
-        var encoder = new TileEncoder();
-        var host = new RemoteDesktopHost(RdApi, ui, source, encoder, ToWsUrl(SiteUrl));
-        // The host is registered before StartAsync, so a second request for the same sid arriving
-        // during start-up returns early.
-        _rdHosts[sid] = host;
-        _rdHostControllers[sid] = (controllerMachine ?? "", controllerKey ?? "");
-        host.OnClosed += reason => OnRemoteDesktopHostClosed(sid, host, reason);
-        SetRemoteDesktopTitle(true);
-        // On failure only the controller entry is dropped here, and the exception goes back to the
-        // caller.
+        await _rdHostStartGate.WaitAsync();
+        RemoteDesktopHost host;
+        try
+        {
+            if (_rdHosts.ContainsKey(sid)) return;   // 已有，别重复起
+            await KickOtherRemoteDesktopHostsAsync(sid, controllerMachine, controllerKey, onlyDifferentController: false);
+            await KickOtherRemoteHostsAsync(sid, controllerMachine, controllerKey, true);
+            // One UI object bound to the window dispatcher is created once and shared by all hosts.
+            var ui = _rdUi ??= new WpfRemoteDesktopUi(_window.Dispatcher);
+            var source = new GdiScreenSource();
+            var encoder = new TileEncoder();
+            host = new RemoteDesktopHost(RdApi, ui, source, encoder, ToWsUrl(SiteUrl));
+            // The host is registered before StartAsync, so a second request for the same sid
+            // arriving during start-up returns early.
+            _rdHosts[sid] = host;
+            _rdHostControllers[sid] = (controllerMachine ?? "", controllerKey ?? "");
+            host.OnClosed += reason => OnRemoteDesktopHostClosed(sid, host, reason);
+            SetRemoteDesktopTitle(true);
+        }
+        finally { _rdHostStartGate.Release(); }
+        // On failure the host is removed from both maps and disposed, and the exception goes back
+        // to the caller.
         try { await host.StartAsync(sid, controllerMachine, requestedViewOnly); }
-        catch { _rdHostControllers.Remove(sid); throw; }
+        catch
+        {
+            _rdHostControllers.Remove(sid);
+            if (_rdHosts.TryGetValue(sid, out var current) && ReferenceEquals(current, host)) _rdHosts.Remove(sid);
+            try { host.Dispose(); } catch { }
+            if (_rdHosts.Count == 0) SetRemoteDesktopTitle(false);
+            throw;
+        }
     }
 
     /// <summary>
@@ -217,7 +232,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     public async Task RemoteDesktopDisconnectAllAsync()
     {
-        foreach (var host in _rdHosts.Values)
+        foreach (var host in _rdHosts.Values.ToList())
             try { await host.StopAsync("target-disabled"); } catch { }
         _rdHosts.Clear();
         _rdHostControllers.Clear();
