@@ -595,13 +595,14 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
 
         /// <summary>
         /// A blank market version never counts as newer, and a blank local version always loses.
-        /// Otherwise it compares trimmed strings ordinally: "2.0" against "1.9" compares '2' to '1'
-        /// and returns true, and equal strings return false.
+        /// Otherwise two dotted versions compare numerically, so "1.10" is newer than "1.9", and
+        /// any other pair of trimmed strings compares ordinally; equal versions return false.
         /// </summary>
         private static bool IsNewerVersion(string marketVersion, string localVersion)
         {
             if (string.IsNullOrWhiteSpace(marketVersion)) return false;
             if (string.IsNullOrWhiteSpace(localVersion)) return true;
+            if (Version.TryParse(marketVersion.Trim(), out var mv) && Version.TryParse(localVersion.Trim(), out var lv)) return mv > lv;
             return string.CompareOrdinal(marketVersion.Trim(), localVersion.Trim()) > 0;
         }
 
