@@ -245,8 +245,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                         // After this, log and tray messages show the resolved name, or the id when
                         // no real name exists.
                         label = hasRealName ? displayName : p.Id; // 日志处仍可读
-                        // Unlike MarketDownloadAsync, there is no folder-existence check here;
-                        // only the same-source lookup below prevents a second install.
+                        // As in MarketDownloadAsync, an existing folder is never overwritten; the
+                        // same-source lookup below also prevents a second install.
                         var slug = MarketSlugify(hasRealName ? displayName : p.Id);
                         // 服务端保留前缀空间（__app / __bundle / __system / __policy）
                         if (ConfigService.IsManagedSkillSlug(slug) && ConfigService.CanUseTask != true)
@@ -254,6 +254,11 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                             // A skipped item is counted as neither installed nor failed, so it
                             // produces no tray message.
                             DebugLog($"Skip task skill install (no permission): {slug}");
+                            continue;
+                        }
+                        if (SkillLocalStore.Exists(slug))
+                        {
+                            DebugLog($"Market install skipped (folder exists): {slug}");
                             continue;
                         }
                         var sameSourceSlug = SkillSyncStore.FindSlugBySourceSkillId(p.Id);
