@@ -514,13 +514,13 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                     // if a queued turn will follow.
                     st.Reset();
                     // A new queued turn promoted on `idle` must keep 思考中 ON — `idle` is the queue handoff signal.
-                    if (HasQueuedOrPending(_sessionId)) { st.Streaming = true; _queueHeldStreaming.Add(_sessionId); }
+                    if (HasQueuedOrPending(isFront ? _sessionId : sid)) { st.Streaming = true; _queueHeldStreaming.Add(isFront ? _sessionId : sid); }
                     s.RunScriptAsync("flushDelta()");
                     // The end time is passed in Unix milliseconds so the page can close the
                     // assistant message with it.
                     var idleEndMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                     s.RunScriptAsync($"finishAssistant({idleEndMs})");
-                    IsProcessing = st.Streaming;
+                    if (isFront) IsProcessing = st.Streaming;
                     if (!_isProcessing)
                     {
                         // The server restarts for a changed LLM key only when nothing is
@@ -556,10 +556,10 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                     else if (!isAbort)
                         s.RunScriptAsync($"addMsg('error',{JsStr(errInfo.ToString())})");
                     st.Reset();
-                    if (HasQueuedOrPending(_sessionId)) { st.Streaming = true; _queueHeldStreaming.Add(_sessionId); }  // keep spinner on if a queued turn will pick up (see session.idle case)
+                    if (HasQueuedOrPending(isFront ? _sessionId : sid)) { st.Streaming = true; _queueHeldStreaming.Add(isFront ? _sessionId : sid); }  // keep spinner on if a queued turn will pick up (see session.idle case)
                     s.RunScriptAsync("flushDelta()");  // flush any remaining buffered text to the display
                     s.RunScriptAsync("finishAssistant()");
-                    IsProcessing = st.Streaming;
+                    if (isFront) IsProcessing = st.Streaming;
                     break;
                 }
                 case "session.next.step.failed":
