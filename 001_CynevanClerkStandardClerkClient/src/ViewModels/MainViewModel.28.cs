@@ -242,7 +242,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
 
                 // If the call throws, the code below does not run. Cursors stay unsaved and the
                 // collected items stay in the batch.
-                await Api.SyncAsync(payload.ToJsonString());
+                var json = payload.ToJsonString();
+                payload.Clear();
+                await Api.SyncAsync(json);
                 // `TokenSent` becomes true even when policy kept `tokenDays` out of the payload,
                 // so later sends never include it.
                 TokenSent = true;
@@ -258,9 +260,8 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 SessionSyncStore.Save(Cursor);
                 SessionSyncStore.SaveUpdated(LastSyncedUpdated);
 
-                // `Count` counts successful uploads. The arrays are replaced rather than cleared
-                // because System.Text.Json nodes keep their parent: the old arrays now belong to
-                // `payload` and cannot be added to another object.
+                // `Count` counts successful uploads. The arrays are replaced rather than cleared,
+                // so the next batch starts from fresh, parentless arrays.
                 Count++;
                 Sessions = new JsonArray();
                 Messages = new JsonArray();
