@@ -57,15 +57,15 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         string id = payload.TryGetProperty("id", out var pi) ? pi.GetString() ?? "" : "";
                         string reply = payload.TryGetProperty("reply", out var pp) ? pp.GetString() ?? "once" : "once";
                         if (string.IsNullOrEmpty(id)) break;
-                        await _http.PostAsJsonAsync($"/permission/{id}/reply{q}", new { reply });
+                        await _http.PostAsJsonAsync($"/permission/{Uri.EscapeDataString(id)}/reply{q}", new { reply });
                         break;
                     }
                     case "question_reply": {
                         string id = payload.TryGetProperty("id", out var qi) ? qi.GetString() ?? "" : "";
                         string ans = payload.TryGetProperty("answers", out var aa) ? aa.GetString() ?? "" : "";
                         if (string.IsNullOrEmpty(id)) break;
-                        if (string.IsNullOrWhiteSpace(ans)) await _http.PostAsync($"/question/{id}/reject{q}", null);
-                        else await _http.PostAsJsonAsync($"/question/{id}/reply{q}", new { answers = JsonNode.Parse(ans) });
+                        if (string.IsNullOrWhiteSpace(ans)) await _http.PostAsync($"/question/{Uri.EscapeDataString(id)}/reject{q}", null);
+                        else await _http.PostAsJsonAsync($"/question/{Uri.EscapeDataString(id)}/reply{q}", new { answers = JsonNode.Parse(ans) });
                         break;
                     }
                     case "sync":
@@ -109,6 +109,10 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         using var resp = await _http.GetAsync($"/session/{Uri.EscapeDataString(sid)}");
                         if (!resp.IsSuccessStatusCode) {
                             await RelayEventAsync(host, "history_error", new { message = $"会话不存在或已删除（HTTP {(int)resp.StatusCode}）" });
+                            break;
+                        }
+                        if (!await HostSessionBelongsToWorkspaceAsync(host, sid)) {
+                            DebugLog($"[remote] attach ignored (not host workspace): {sid}");
                             break;
                         }
                         host.LocalSessionId = sid;
