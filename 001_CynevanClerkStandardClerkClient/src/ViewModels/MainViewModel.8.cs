@@ -95,14 +95,14 @@ public partial class MainViewModel : System.ComponentModel.INotifyPropertyChange
             // permission sharing an id stay separate. The session's ask state is refreshed even
             // when nothing was removed.
             RefreshSessionAskState(e.SessionId);
-            var visible = string.Equals(e.SessionId, _sessionId, StringComparison.Ordinal);
+            var visible = IsSessionVisible(e.SessionId);
             DebugLog($"[ask] 已答复同步 kind={e.Kind} id={e.AskId} state={e.State} 移除待确认={removed} 会话={e.SessionId} 当前打开={visible}");
             if (!visible) return; // 别的会话：state 已更新，下次切进来再显示
             // Every argument goes through JsStr, and a null state, answers or done text is sent as
-            // an empty string. The card is resolved in place on the main window surface.
+            // an empty string. The card is resolved in place on every surface showing the session.
             var js = "window.clerk && window.clerk.resolveAskCard && window.clerk.resolveAskCard("
                 + JsStr(e.AskId) + "," + JsStr(e.State ?? "") + "," + JsStr(e.AnswersJson ?? "") + "," + JsStr(e.DoneText ?? "") + ")";
-            _window?.RunScriptAsync(js);
+            RunChatScript(e.SessionId, js);
         }
         catch (Exception ex) { DebugLog("[ask] sync resolved failed: " + ex.Message); }
     }
