@@ -2147,9 +2147,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
             EnsureMcpGuardPlugin();
 
             var instructions = new JsonArray();
-            // Only these four written instructions are listed, in this order, and only those that
+            // Only these five written instructions are listed, in this order, and only those that
             // exist; a file skipped because its template was missing is left out.
-            foreach (string path in new[] { GetInstructionPath(), GetShellSafetyInstructionPath(), GetNetFetchInstructionPath(), GetMemoryGuideInstructionPath() })
+            foreach (string path in new[] { GetInstructionPath(), GetShellSafetyInstructionPath(), GetNetFetchInstructionPath(), GetMemoryGuideInstructionPath(), GetMcpGuideInstructionPath() })
             {
                 if (File.Exists(path))
                     instructions.Add(JsonValue.Create(path));
@@ -3650,9 +3650,12 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                     return true;
                 foreach (string p in pats)
                 {
-                    // Plain string prefix ignoring case. Example: rule directory C:\Repo matches
-                    // the pattern C:\repo\src\a.txt.
-                    if (p.StartsWith(r.Directory, StringComparison.OrdinalIgnoreCase))
+                    // Folder prefix ignoring case, with a separator after the rule folder.
+                    // Example: rule directory C:\Repo matches the pattern C:\repo\src\a.txt.
+                    string dir = r.Directory.TrimEnd('\\', '/');
+                    if (string.Equals(p, dir, StringComparison.OrdinalIgnoreCase)
+                        || p.StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase)
+                        || p.StartsWith(dir + "/", StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
             }
