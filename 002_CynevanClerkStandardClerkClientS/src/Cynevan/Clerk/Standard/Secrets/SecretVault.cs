@@ -100,9 +100,19 @@ public sealed class SecretVault
     public IReadOnlyList<SecretVaultItem> List()
         => Load().Items;
 
+    private SecretVaultFile LoadForWrite()
+    {
+        // Read errors propagate here, so a write never starts from a vault that could not be read.
+        if (!File.Exists(Path))
+            return new SecretVaultFile();
+
+        var json = File.ReadAllText(Path, Encoding.UTF8);
+        return JsonSerializer.Deserialize<SecretVaultFile>(json, JsonOptions) ?? new SecretVaultFile();
+    }
+
     public void Upsert(SecretVaultItem item)
     {
-        var file = Load();
+        var file = LoadForWrite();
         // Only the first match is replaced. An item labelled "MAIL" overwrites a stored "Mail",
         // and the new item keeps its own casing.
         var idx = file.Items.FindIndex(x => string.Equals(x.Label, item.Label, StringComparison.OrdinalIgnoreCase));
