@@ -324,11 +324,12 @@ public static class GuideDocService
         return raw != null ? Parse(raw, "bundled") : null;
     }
 
-    /// <summary>按序号比较两份文档的版本字符串，避免旧版反向覆盖缓存。</summary>
+    /// <summary>比较两份文档的版本字符串（点分版本按数值，否则按序号），避免旧版反向覆盖缓存。</summary>
     private static bool IsNewerVersion(string? candidate, string? current)
     {
         if (string.IsNullOrWhiteSpace(candidate)) return false;
         if (string.IsNullOrWhiteSpace(current)) return true;
+        if (Version.TryParse(candidate!.Trim(), out var cv) && Version.TryParse(current!.Trim(), out var v)) return cv > v;
         return string.CompareOrdinal(candidate!.Trim(), current!.Trim()) > 0;
     }
 
