@@ -68,7 +68,6 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
             {
                 var (status, body) = await GetWithRetryAsync(_siteUrl + "/api/agent/llm-configs");
                 Log($"[LLM] status={status} len={body.Length}");
-                if (body.Length < 500) Log($"[LLM] body={body}");
 
                 if (status == HttpStatusCode.Unauthorized) return result;
 
