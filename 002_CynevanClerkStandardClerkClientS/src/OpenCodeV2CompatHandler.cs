@@ -240,7 +240,7 @@ internal sealed class OpenCodeV2CompatHandler : DelegatingHandler
         {
             // A data array is a session list and gets each entry lifted. A data object is the
             // create-session reply and is returned unwrapped.
-            var data = node["data"];
+            var data = (node as JsonObject)?["data"];
             if (data is JsonArray arr)
             {
                 foreach (var s in arr)
@@ -256,7 +256,7 @@ internal sealed class OpenCodeV2CompatHandler : DelegatingHandler
         else if (v1Path.StartsWith("/session/", StringComparison.Ordinal))
         {
             // Single-session responses come as {data:{...}}; unwrap and lift "directory".
-            var data = node["data"];
+            var data = (node as JsonObject)?["data"];
             // Other single-session replies, such as the one for /abort, are rewritten only when
             // data is an object.
             if (data is JsonObject o)
