@@ -79,8 +79,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services.Remote
             // "C:\ws". For example, root "C:\ws" with "../x" resolves to "C:\x", which matches
             // neither test and is refused.
             var rootPrefix = fullRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (!full.Equals(fullRoot, StringComparison.OrdinalIgnoreCase)
-                && !full.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
+            var comparison = Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            if (!full.Equals(fullRoot, comparison)
+                && !full.StartsWith(rootPrefix, comparison))
                 throw new InvalidOperationException("访问被拒绝：路径超出工作区范围。");
 
             // 节点还存在时逐级拒绝 Windows 目录联接 / POSIX 符号链接越界；删除/创建目标这种尚不存在的节点不参与判断。
