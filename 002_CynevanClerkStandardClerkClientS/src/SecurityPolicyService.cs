@@ -189,7 +189,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
             }
             catch
             {
-                return null;
+                return new SecurityPolicyDto { Posture = "deny" }; // fail-closed
             }
         }
 
