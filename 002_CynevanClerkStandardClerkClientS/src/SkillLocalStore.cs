@@ -344,6 +344,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                 // Parent folders are created for nested entries before each file is written.
                 // File.Create overwrites a file of the same name.
                 var dest = Path.Combine(dir, rel.Replace('/', Path.DirectorySeparatorChar));
+                if (rel.EndsWith("/")) { Directory.CreateDirectory(dest); continue; }
                 var parent = Path.GetDirectoryName(dest);
                 if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
                 using var src = entry.Open();
