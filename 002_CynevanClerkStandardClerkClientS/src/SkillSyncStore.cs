@@ -100,6 +100,18 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
             catch { return new Dictionary<string, SkillOriginInfo>(); }
         }
 
+        /// <summary>Like Load, but returns null when an existing file cannot be read or parsed.</summary>
+        private static Dictionary<string, SkillOriginInfo>? LoadForWrite()
+        {
+            try
+            {
+                if (!File.Exists(FilePath)) return new Dictionary<string, SkillOriginInfo>();
+                var json = File.ReadAllText(FilePath);
+                return JsonSerializer.Deserialize<Dictionary<string, SkillOriginInfo>>(json) ?? new();
+            }
+            catch { return null; }
+        }
+
         /// <summary>保存本地技能索引</summary>
         public static void Save(Dictionary<string, SkillOriginInfo> map)
         {
@@ -121,7 +133,8 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
 
         public static void Set(string slug, SkillOriginInfo info)
         {
-            var map = Load();
+            var map = LoadForWrite();
+            if (map == null) return;
             map[slug] = info;
             Save(map);
         }
