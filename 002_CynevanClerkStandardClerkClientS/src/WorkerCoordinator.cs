@@ -561,6 +561,7 @@ public class WorkerCoordinator : IDisposable
         // Takes the single run slot atomically; a concurrent call returns without doing anything,
         // and only the finally block releases the slot.
         if (Interlocked.CompareExchange(ref _running, 1, 0) != 0) return;
+        EventStreamService? sse = null;
         try
         {
             string workspace;
@@ -591,7 +592,7 @@ public class WorkerCoordinator : IDisposable
             try { OnTaskSessionCreated?.Invoke(session); } catch { }
 
             // The idle timeout comes from configuration and is set before connecting.
-            var sse = new EventStreamService(server.HttpClient) { IdleTimeout = TimeSpan.FromSeconds(ConfigService.SseIdleSeconds) };
+            sse = new EventStreamService(server.HttpClient) { IdleTimeout = TimeSpan.FromSeconds(ConfigService.SseIdleSeconds) };
             // Held in a one-element array so the handler always completes the current source;
             // after a server-down wait the loop replaces element 0, and the next terminal event
             // completes the new one.
@@ -789,7 +790,7 @@ public class WorkerCoordinator : IDisposable
             await ReportFailureIfUnsubmittedAsync(taskId, terminal, stallReason);
         }
         catch (Exception ex) { Log("task dispatch failed: " + ex.Message, LogLevel.Error); }
-        finally { TaskRunStore.ClearActive(taskId); ClearSession(); Interlocked.Exchange(ref _running, 0); }
+        finally { sse?.Stop(); TaskRunStore.ClearActive(taskId); ClearSession(); Interlocked.Exchange(ref _running, 0); }
     }
 
     /// <summary>等服务端恢复（最多 20 分钟，每 15 秒探测一次）；等待期间刷新活动时间，不触发静默续跑。</summary>
