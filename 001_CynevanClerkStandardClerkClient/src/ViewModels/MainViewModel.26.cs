@@ -135,22 +135,24 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             return null;
         }
         var permission = props["permission"]?.GetValue<string>() ?? "";
-        var path = "";
+        var paths = new List<string> { "" };
         if (props["patterns"] is JsonArray pats && pats.Count > 0)
         {
-            // Only the first pattern is checked; for example, "edit" with ["src/a.cs","src/b.cs"]
-            // calls DecidePath("src/a.cs").
-            path = pats[0]?.GetValue<string>() ?? "";
+            // Every pattern is checked; for example, "edit" with ["src/a.cs","src/b.cs"] calls
+            // DecidePath for both.
+            paths = pats.Select(p => p?.GetValue<string>() ?? "").ToList();
         }
-        // Matching is case-insensitive. "Bash" sends the first pattern to DecideCommand as command
+        // Matching is case-insensitive. "Bash" sends each pattern to DecideCommand as command
         // text, the file-system tools send it to DecidePath, and every other permission name,
         // including an empty one, is checked as a tool name.
-        return permission.ToLowerInvariant() switch
+        var decisions = paths.Select(path => permission.ToLowerInvariant() switch
         {
             "bash" => SecurityPolicyService.DecideCommand(path),
             "read" or "edit" or "glob" or "grep" or "list" or "external_directory" => SecurityPolicyService.DecidePath(path),
             _ => SecurityPolicyService.DecideTool(permission),
-        };
+        }).ToList();
+        // A deny for any pattern wins, otherwise an ask for any one, so allow needs all allowed.
+        return decisions.Contains("deny") ? "deny" : decisions.FirstOrDefault(d => d != "allow") ?? "allow";
     }
 
     private void ShowPolicyBlocked(string message)
