@@ -229,6 +229,37 @@ public class ConciergeServiceTests
     }
 
     [Fact]
+    public async Task PolicyRejectsAPermissionWhenAnyOfItsCommandsIsDenied()
+    {
+        using var agent = new FakeAgent();
+        var (concierge, server, project, _) = Start(agent);
+        using var _s = server;
+        SecurityPolicyService.ApplyFromServer("{\"posture\":\"ask\",\"commands\":[{\"id\":\"git *\",\"action\":\"allow\"},{\"id\":\"git push\",\"action\":\"deny\"}]}", "1");
+        try
+        {
+            await concierge.HandleMobileMessageAsync("chat-d", "提交并推送");
+            concierge.HandleLocalTool("dispatch", new JsonObject { ["text"] = "commit and push", ["workspace"] = project });
+            await WaitForAsync(() => { lock (agent.Sessions) return agent.Sessions.Count == 2; });
+            var exec = agent.SessionIn(project);
+            await WaitForAsync(() => agent.PromptTexts(exec).Count == 1);
+
+            agent.Push(project, Event("permission.asked", new JsonObject
+            {
+                ["id"] = "per_2", ["sessionID"] = exec, ["permission"] = "bash", ["patterns"] = new JsonArray("git status", "git push origin main"),
+            }));
+
+            await WaitForAsync(() => !agent.Replies.IsEmpty);
+            Assert.Equal("reject", JsonNode.Parse(Assert.Single(agent.Replies).Body)!["reply"]!.GetValue<string>());
+        }
+        finally
+        {
+            SecurityPolicyService.Clear();
+            concierge.StopStreams();
+            ConciergeService.NotifyObserver = null;
+        }
+    }
+
+    [Fact]
     public async Task MessageToATopicWhoseSessionVanishedOnTheServerGoesToARecreatedSession()
     {
         using var agent = new FakeAgent();

@@ -1,5 +1,6 @@
 /*
- * Settings are written to settings.json and read back by LoadSettings.
+ * Settings are written to settings.json and read back by LoadSettings; the permission whitelist
+ * matches whole folders.
  */
 using System.Text.Json.Nodes;
 using Cynevan.Clerk.Standard.ClerkClient.Services;
@@ -46,5 +47,21 @@ public class ConfigServiceTests
 
         Assert.Equal("ask", ConfigService.RichPasteMode);
         Assert.Equal(5.0, ConfigService.ChatZoom);
+    }
+
+    [Fact]
+    public void WhitelistedFolderCoversItsOwnPathsButNotASiblingWithTheSamePrefix()
+    {
+        TestPaths.Use();
+        ConfigService.AddPermissionWhitelist("external_directory", @"C:\work\repo");
+        try
+        {
+            Assert.True(ConfigService.IsPermissionWhitelisted("external_directory", new[] { @"C:\work\repo\src\a.cs" }));
+            Assert.False(ConfigService.IsPermissionWhitelisted("external_directory", new[] { @"C:\work\repo2\a.cs" }));
+        }
+        finally
+        {
+            foreach (var rule in ConfigService.GetPermissionWhitelist().ToList()) ConfigService.RemovePermissionWhitelist(rule.Id);
+        }
     }
 }

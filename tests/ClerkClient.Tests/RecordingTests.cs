@@ -130,6 +130,15 @@ public class RecordingTests
     }
 
     [Fact]
+    public void DescriptionWithAColonOrLineBreak_StaysOneFrontMatterValue()
+    {
+        var md = SkillMdRenderer.Render("Check invoices", new Analysis { Description = "Purpose: check\nthe invoices" }, null);
+
+        Assert.Contains("\ndescription: 'Purpose: check the invoices'\n", md.Replace("\r\n", "\n"));
+        Assert.Equal("Purpose: check the invoices", SkillLocalStore.ParseFrontmatter(md).description);
+    }
+
+    [Fact]
     public void ProseAroundReply_IsParsed_AndUnreadableReplyGivesNull()
     {
         var a = Describer.ParseAnalysis("分析完成，结果如下：\n" + AnalysisJson + "\n以上。");

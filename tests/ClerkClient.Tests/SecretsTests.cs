@@ -28,6 +28,7 @@ public sealed class SecretsTests : IDisposable
     private readonly List<SecretRequestInput> _prompts = new();
     private string _lastBody = "";
     private int _status = 200;
+    private bool _remember = true;
     private readonly LoopbackServer _server;
     private readonly string _target;
 
@@ -39,7 +40,7 @@ public sealed class SecretsTests : IDisposable
         SecretToolHost.Initialize(_paths.DataDir, input =>
         {
             _prompts.Add(input);
-            return new SecretPromptResult { Secret = Secret, Username = "alice", Remember = true };
+            return new SecretPromptResult { Secret = Secret, Username = "alice", Remember = _remember };
         });
         // The login endpoint answers with what it was sent, as a careless server might.
         _server = new LoopbackServer(async ctx =>
@@ -93,6 +94,30 @@ public sealed class SecretsTests : IDisposable
         var stdout = exec["stdout"]!.GetValue<string>();
         Assert.Contains("[secret:erp]", stdout);
         Assert.DoesNotContain("Tr0ub4dor", stdout);
+    }
+
+    [Fact]
+    public void SecretEnteredWithoutRememberingIsUsedButNotSaved()
+    {
+        _remember = false;
+        var request = Request();
+
+        var exec = Exec(request["handle"]!.GetValue<string>());
+
+        Assert.True(exec["ok"]!.GetValue<bool>(), exec.ToJsonString());
+        Assert.Equal(Secret, JsonNode.Parse(_lastBody)!["pass"]!.GetValue<string>());
+        Assert.Null(new SecretVault(Path.Combine(SecretsRoot, "vault.json")).Find("erp"));
+    }
+
+    [Fact]
+    public void VaultThatCannotBeReadIsNotOverwrittenByANewCredential()
+    {
+        var vault = Path.Combine(SecretsRoot, "vault.json");
+        const string halfWritten = "{\"items\":[{\"label\":\"mail\",\"secretCipher\":\"";
+        File.WriteAllText(vault, halfWritten);
+
+        Assert.False(Request()["ok"]!.GetValue<bool>());
+        Assert.Equal(halfWritten, File.ReadAllText(vault));
     }
 
     [Fact]

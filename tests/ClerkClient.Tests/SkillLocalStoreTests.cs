@@ -1,5 +1,6 @@
 /*
- * A local skill folder is listed with its front matter, zipped and extracted again.
+ * A local skill folder is listed with its front matter, zipped and extracted again; its origin
+ * index is kept when it cannot be read.
  */
 using Cynevan.Clerk.Standard.ClerkClient.Services;
 using Xunit;
@@ -36,6 +37,34 @@ public class SkillLocalStoreTests : IDisposable
         var copy = Path.Combine(SkillLocalStore.SkillsRoot, "copy");
         Assert.Equal(md, File.ReadAllText(Path.Combine(copy, "SKILL.md")));
         Assert.Equal("print(1)", File.ReadAllText(Path.Combine(copy, "scripts", "run.py")));
+    }
+
+    [Fact]
+    public void ExtractMakesTheFoldersOfDirectoryEntries()
+    {
+        using var ms = new MemoryStream();
+        using (var archive = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+        {
+            archive.CreateEntry("scripts/");
+            using (var w = new StreamWriter(archive.CreateEntry("scripts/run.py").Open())) w.Write("print(1)");
+        }
+
+        SkillLocalStore.ExtractSkill(ms.ToArray(), "packed");
+
+        Assert.Equal("print(1)", File.ReadAllText(Path.Combine(SkillLocalStore.SkillsRoot, "packed", "scripts", "run.py")));
+    }
+
+    [Fact]
+    public void OriginIndexThatCannotBeReadIsNotOverwritten()
+    {
+        var index = Path.Combine(ConfigService.DataHome, "skills.json");
+        Directory.CreateDirectory(ConfigService.DataHome);
+        const string halfWritten = "{\"weekly\":{\"Origin\":\"market\",\"SourceSkillId\":\"";
+        File.WriteAllText(index, halfWritten);
+
+        SkillSyncStore.MarkLocal("draft");
+
+        Assert.Equal(halfWritten, File.ReadAllText(index));
     }
 
     [Fact]
