@@ -20,7 +20,7 @@ public class ChatPageTests
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir != null && !File.Exists(Path.Combine(dir.FullName, "ClerkClient.sln"))) dir = dir.Parent;
         Assert.NotNull(dir);
-        return Path.Combine(dir!.FullName, "001_CynevanClerkStandardClerkClient", "src");
+        return Path.Combine(dir!.FullName, "Cynevan.Clerk.Standard.ClerkClient", "src");
     }
 
     private static string AllAppSource() => string.Concat(
