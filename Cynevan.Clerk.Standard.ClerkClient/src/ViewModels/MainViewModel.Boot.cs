@@ -100,7 +100,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
         var sessionsTask = System.Threading.Tasks.Task.Run(() => LoadSessionsAsync());
 
-        var modelsTask = System.Threading.Tasks.Task.Run(() => WaitForModelsAsync(SummaryRetryMaxChars));
+        var modelsTask = System.Threading.Tasks.Task.Run(() => WaitForModelsAsync());
 
         return new _BootTasks
         {

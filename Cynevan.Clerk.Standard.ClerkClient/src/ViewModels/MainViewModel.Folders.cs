@@ -864,7 +864,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     var fi = new FileInfo(f.Path);
                     if (fi.Length <= 0 || fi.Length > ImMaxFileBytes)
                         continue;
-                    if (shots.Count >= PromptPostGraceSeconds)
+                    if (shots.Count >= MaxFeedbackAttachments)
                         break;
                     if (payloadBytes + fi.Length > ShareMaxPayloadBytes)
                         break;

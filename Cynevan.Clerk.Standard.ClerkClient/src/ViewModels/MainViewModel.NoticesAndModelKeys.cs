@@ -188,7 +188,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             {
                 try
                 {
-                    var range = await new ClientChangelogApiService(_tokenService, SiteUrl).GetRangeAsync(lastRun, latest, PromptPostGraceSeconds);
+                    var range = await new ClientChangelogApiService(_tokenService, SiteUrl).GetRangeAsync(lastRun, latest, ChangelogReleaseLimit);
                     digest = BuildChangelogDigest(range);
                 }
                 catch { }
@@ -235,7 +235,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             var changelog = new ClientChangelogApiService(_tokenService, SiteUrl);
             // Exceptions from the range fetch are not caught here, so the pending marker survives
             // and the next run retries.
-            var releases = await changelog.GetRangeAsync(from, current, PromptPostGraceSeconds);
+            var releases = await changelog.GetRangeAsync(from, current, ChangelogReleaseLimit);
             if (releases.Count == 0)
             {
                 DebugLog("[Upgrade] no changelog entries for " + from + " -> " + current);

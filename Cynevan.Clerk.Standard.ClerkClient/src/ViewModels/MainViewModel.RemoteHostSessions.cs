@@ -408,9 +408,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
         // 会话拉取失败或为空时，间隔 2 秒重试，次数有上限；设备断开后不再重试。
         private void ScheduleSessionsRetry(RemoteHost host)
         {
-            // The cap is WorkspaceHistoryMax. The counter resets only when a non-empty list is
+            // The cap is MaxSessionsRetries. The counter resets only when a non-empty list is
             // sent.
-            if (host.SessionsRetries >= WorkspaceHistoryMax) return;
+            if (host.SessionsRetries >= MaxSessionsRetries) return;
             host.SessionsRetries++;
             int delay = 2000;
             _ = Task.Run(async () =>

@@ -110,6 +110,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private CancellationTokenSource _sessionsRefreshCts;
     private DispatcherTimer _uiDeltaTimer;
     private const int WorkspaceHistoryMax = 15;
+    private const int MaxSessionsRetries = 15;
     private bool _isSessionsLoading;
     private McpProxyService _mcpProxy;
     private RecordingBarWindow _recordBar;
@@ -228,7 +229,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     internal const long ShareMaxPayloadBytes = 20L * 1024 * 1024;
     internal const long ShareInlineAttachMaxBytes = 64L * 1024;
-    private const int PromptPostGraceSeconds = 10;
+    private const int ChangelogReleaseLimit = 10;
+    private const int MaxFeedbackAttachments = 10;
     private MyCreditsSnapshot _lastCredits;
     private bool _creditsBusy;
     private int _sessionsLoading;
