@@ -223,11 +223,11 @@ public sealed class RdUnlockResult
     public int Attempts { get; set; }
 
     /// <summary>
-    /// Serializes to JSON and uses its UTF-8 bytes as the arguments of an RdCtrlCmd.Unlock control
+    /// Serializes to JSON and uses its UTF-8 bytes as the arguments of an RdControlCmd.UnlockResult control
     /// message. The receiver decodes an RdCtrlMessage and passes its args, read as text, to
     /// FromJson.
     /// </summary>
-    public byte[] Encode() => new RdCtrlMessage(RdCtrlCmd.Unlock, Encoding.UTF8.GetBytes(ToJson())).Encode();
+    public byte[] Encode() => new RdCtrlMessage((byte)RdControlCmd.UnlockResult, Encoding.UTF8.GetBytes(ToJson())).Encode();
     /// <summary>
     /// Default serializer options keep the PascalCase property names; FromJson matches them
     /// case-insensitively, so camelCase input is accepted too.

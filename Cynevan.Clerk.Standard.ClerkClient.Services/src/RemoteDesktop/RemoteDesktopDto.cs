@@ -1,8 +1,8 @@
 /*
  * Numbers of the remote-desktop wire format that both ends of this client share: the message
  * kinds in a frame header's type byte (RdKind, also known as RdMsgType), the header flag bits, the
- * control commands (RdControlCmd, also known as RdCtrlCmd), and the states the server reports for
- * a remote-desktop session (RdState) and a remote-control session (RemoteSessionState).
+ * control commands (RdControlCmd), and the states the server reports for a remote-desktop session
+ * (RdState) and a remote-control session (RemoteSessionState).
  */
 namespace Cynevan.Clerk.Standard.ClerkClient.Services.RemoteDesktop
 {
@@ -87,12 +87,6 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services.RemoteDesktop
         UnlockResult = 12,
         /// <summary>Host: unlock request received and being worked on.</summary>
         UnlockAck = 13,
-    }
-
-    /// <summary>The name RdChannel reads RdControlCmd under.</summary>
-    public static class RdCtrlCmd
-    {
-        public const byte Unlock = (byte)RdControlCmd.UnlockResult;
     }
 
     /// <summary>RemoteDesktopSessionInfo.State as the server sends it.</summary>
