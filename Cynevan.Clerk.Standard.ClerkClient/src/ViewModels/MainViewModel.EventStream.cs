@@ -399,9 +399,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                         var sent = tp?.SentChars ?? 0;
                         // Output is capped at 64,000 characters, and a notice is appended once the
                         // cap is hit.
-                        const int OUT_CAP = 64_000;
-                        var capped = fullOut.Length > OUT_CAP;
-                        var outDisp = capped ? fullOut.Substring(0, OUT_CAP) + "\n…（输出过长，已省略剩余部分）" : fullOut;
+                        const int maxToolOut = HistoryTurnBuilder.MaxToolOutputChars;
+                        var capped = fullOut.Length > maxToolOut;
+                        var outDisp = capped ? fullOut.Substring(0, maxToolOut) + "\n…（输出过长，已省略剩余部分）" : fullOut;
                         // The full output is resent on the first frame, or when the new output is
                         // shorter or no longer starts with the previous output.
                         if (sent == 0 || fullOut.Length < prevOut.Length || !fullOut.StartsWith(prevOut, StringComparison.Ordinal))
@@ -416,9 +416,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                             // and sent at 63,990, avail is min(30, 10) = 10. nowCapped is true,
                             // the notice is appended and SentChars becomes 64,000; later frames
                             // get avail 0.
-                            var avail = Math.Min(fullOut.Length - prevOut.Length, Math.Max(0, OUT_CAP - sent));
+                            var avail = Math.Min(fullOut.Length - prevOut.Length, Math.Max(0, maxToolOut - sent));
                             var outDelta = avail > 0 ? fullOut.Substring(prevOut.Length, avail) : "";
-                            var nowCapped = sent + avail >= OUT_CAP;
+                            var nowCapped = sent + avail >= maxToolOut;
                             if (avail > 0 && nowCapped) outDelta += "\n…（输出过长，已省略剩余部分）";
                             // A delta call is still made without new output when there is a title
                             // or the status has left "running", so status changes reach the card.

@@ -131,8 +131,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         // step collapses whitespace runs to one space.
         joined = System.Text.RegularExpressions.Regex.Replace(joined, @"[\u0000-\u001F\u007F\u200B-\u200F]+", " ");
         joined = System.Text.RegularExpressions.Regex.Replace(joined, @"\s{2,}", " ").Trim();
-        // Mode 0 gets the full-transcript label, and any other mode gets the summary label.
-        if (joined.Length == 0) joined = mode == 0 ? "完整会话转录" : "会话摘要";
+        // ShareModeFull gets the full-transcript label, and any other mode gets the summary label.
+        if (joined.Length == 0) joined = mode == ShareModeFull ? "完整会话转录" : "会话摘要";
         // Caps the preview at 120 characters plus an ellipsis, so it is never longer than 121
         // characters.
         if (joined.Length > 120) joined = joined.Substring(0, 120) + "…";
@@ -592,8 +592,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
             await target.RunScriptAsync("window.clerk.beginHistoryLoad(" + JsStr(token) + "," + JsStr(sessionId) + ")");
 
-            // 196608 is 192 × 1024, the chunk limit named in the summary.
-            var chunkList = Services.HistoryJsBatcher.BuildChunks(timeline, 196608);
+            var chunkList = Services.HistoryJsBatcher.BuildChunks(timeline, Services.HistoryJsBatcher.MaxScriptChars);
 
             foreach (var batch in chunkList)
             {

@@ -42,7 +42,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             }
             // Allows at most three automatic retries: at a count of 3 the call stops here, before
             // the counter is incremented.
-            if (_llmAutoRetryCount >= 3)
+            if (_llmAutoRetryCount >= MaxLlmAutoRetries)
             {
                 DebugLog($"[LlmKey] auto-retry limit reached ({_llmAutoRetryCount})");
                 _window?.RunScriptAsync("addMsg('error'," + JsStr("模型多次重试仍失败，已停止自动重试，请稍后手动重新发送。") + ")");

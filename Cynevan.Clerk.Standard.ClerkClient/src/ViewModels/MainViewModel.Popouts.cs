@@ -169,11 +169,11 @@ public partial class MainViewModel : System.ComponentModel.INotifyPropertyChange
         // the cap check.
         if (_popoutPending.Contains(sessionId)) return;
 
-        const int maxPopouts = 5; // 最大弹窗上限：每窗独立 WebView2
+        // 最大弹窗上限：每窗独立 WebView2
         // The cap counts only registered windows; sessions still pending are not included.
-        if (_popouts.Count >= maxPopouts)
+        if (_popouts.Count >= MaxPopoutWindows)
         {
-            NotifyToast($"最多同时打开 {maxPopouts} 个独立窗口，请先关闭一个", "info");
+            NotifyToast($"最多同时打开 {MaxPopoutWindows} 个独立窗口，请先关闭一个", "info");
             return;
         }
 

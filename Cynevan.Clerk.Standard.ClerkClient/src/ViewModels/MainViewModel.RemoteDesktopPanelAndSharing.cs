@@ -445,9 +445,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
 
             var title = SessionTitleOf(sid);
             string payloadText;
-            // Mode 1 sends a summary the model writes now. Any other mode sends the full Markdown
+            // ShareModeSummary sends a summary the model writes now. Any other mode sends the full Markdown
             // transcript.
-            if (mode == 1)
+            if (mode == ShareModeSummary)
             {
                 NotifyToast("正在生成会话摘要…");
                 var (summary, error) = await SummarizeSessionAsync(sid);
@@ -568,7 +568,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             // instead.
             var attachParts = new List<object>(); // 随这条提问一起下发的附件
             string seed;
-            if (content.Mode == 0)
+            if (content.Mode == ShareModeFull)
             {
                 // 完整转录 → 落盘成文件，交给模型读取。
                 string path = null;

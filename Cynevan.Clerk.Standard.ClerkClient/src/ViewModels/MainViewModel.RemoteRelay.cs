@@ -562,7 +562,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         {
                             string token = "remote-" + Guid.NewGuid().ToString("N");
                             await RunUi("window.clerk.remoteHistoryBegin('" + token + "')");
-                            foreach (string chunk in HistoryJsBatcher.BuildChunks(timeline, 196608))
+                            foreach (string chunk in HistoryJsBatcher.BuildChunks(timeline, HistoryJsBatcher.MaxScriptChars))
                                 await RunUi("window.clerk.appendHistory('" + token + "',[" + chunk + "])");
                             await RunUi("window.clerk.endHistoryLoad('" + token + "')");
                         }

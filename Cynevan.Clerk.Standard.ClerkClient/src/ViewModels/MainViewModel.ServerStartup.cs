@@ -97,9 +97,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable {
     public string LastServerStartError => _lastServerStartError;
 
     private void OnServerStartupProgress(string text) {
-        // Server startup progress is shown as step 3 in the "running" state; the task is discarded
+        // Server startup progress is shown on the StartServer step in the "running" state; the task is discarded
         // so the progress callback never waits on the UI.
-        _ = MarkStepAsync(3, "running", text);
+        _ = MarkStepAsync(StartupSteps.StartServer, "running", text);
     }
 
     /// <summary>

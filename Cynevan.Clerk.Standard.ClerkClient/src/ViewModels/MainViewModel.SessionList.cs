@@ -145,7 +145,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 // Example: a 70,000-character output sends the first 64,000 characters plus the
                 // notice, and the truncated flag is true. SentChars records the length actually
                 // sent, notice included, while PrevOutput keeps the full output.
-                const int maxToolOut = 64000;
+                const int maxToolOut = HistoryTurnBuilder.MaxToolOutputChars;
                 bool trunc = lp.Output.Length > maxToolOut;
                 string safe = trunc ? lp.Output.Substring(0, maxToolOut) + "\n…（输出过长，已省略剩余部分）" : lp.Output;
                 lp.SentChars = safe.Length;
