@@ -14,7 +14,7 @@ using Cynevan.Clerk.Standard.ClerkClient.Models;
 namespace Cynevan.Clerk.Standard.ClerkClient.Services;
 
 /// <summary>
-/// Stage 1 of analysis: reconstruct the user's *intent* and an ordered list of *concrete steps*
+/// First analysis pass: reconstruct the user's *intent* and an ordered list of *concrete steps*
 /// from a recorded session, using the cheap OS signals (no screenshots in this stage).
 /// </summary>
 public class Describer

@@ -16,7 +16,7 @@ using Cynevan.Clerk.Standard.ClerkClient.Abstractions;
 
 namespace Cynevan.Clerk.Standard.ClerkClient.Services
 {
-    // 本地 MCP 代理（步骤 4 方向 A）：
+    // 本地 MCP 代理：
     // 在 127.0.0.1 起一个轻量 HTTP 服务；把收到的 MCP JSON-RPC 原样转发到
     // /api/mcp，并用「本机 worker 身份获得的 workerToken」鉴权（而不是用户 access_token）。
     //
@@ -37,9 +37,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
         public int Port { get; private set; }
         public bool IsRunning { get; private set; }
 
-        // 健康度：步骤 4b 来源提示需要；Chat 仍以 codex JSON-RPC 的工具调用结果为准
+        // 健康度：用于来源提示；Chat 仍以 codex JSON-RPC 的工具调用结果为准
         public bool IsAuthHealthy { get; private set; } = true;
-        /// <summary>最近一次收到上游 401。5b 用它判定「单次工具调用鉴权失败」并自动重连一次。</summary>
+        /// <summary>最近一次收到上游 401。用它判定「单次工具调用鉴权失败」并自动重连一次。</summary>
         public DateTime LastAuthFailureUtc { get; private set; } = DateTime.MinValue;
 
         /// <summary>收到 401 且 worker token 已过期时触发；返回 true 表示已重新获得新 token，可重试一次。</summary>
@@ -75,7 +75,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
         /// <summary>收到企微会话推送 system.moved 时触发，客户端据此刷新企微会话列表。</summary>
         public static Action WecomStateChanged { get; set; }
 
-        /// <summary>本机助理工具集（步骤：本机助理改造）：只处理这几个精确名字，其余工具名原样转发云端。
+        /// <summary>本机助理工具集：只处理这几个精确名字，其余工具名原样转发云端。
         /// 显式枚举，不再用 execution_* 通配——避免云端将来新增的同前缀工具被静默当本机工具拦截。</summary>
         private static readonly string[] ConciergeTools =
         {

@@ -156,7 +156,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             || n.Equals("install skill", StringComparison.OrdinalIgnoreCase);
     }
 
-    // 排队安装 skill：openPanel=true 时（一键安装并打开）装完后把技能面板切到「本地」tab（step6）。
+    // 排队安装 skill：openPanel=true 时（一键安装并打开）装完后把技能面板切到「本地」tab。
     public void QueueMarketInstall(string id, string name, bool openPanel,
         int? policyMode = null)
     {
