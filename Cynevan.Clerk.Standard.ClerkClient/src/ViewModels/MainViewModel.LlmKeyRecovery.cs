@@ -99,7 +99,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             JsonArray workers = JsonNode.Parse(json) as JsonArray;
             // The target must be a listed worker whose status is active and whose name equals the
             // current machine, ignoring case; missing fields count as empty strings.
-            JsonNode worker = workers?.FirstOrDefault((JsonNode x) => string.Equals(x["status"]?.GetValue<string>() ?? "", "active", StringComparison.OrdinalIgnoreCase) && string.Equals(x["name"]?.GetValue<string>() ?? "", machine, StringComparison.OrdinalIgnoreCase));
+            JsonNode worker = workers?.FirstOrDefault(x => string.Equals(x["status"]?.GetValue<string>() ?? "", "active", StringComparison.OrdinalIgnoreCase) && string.Equals(x["name"]?.GetValue<string>() ?? "", machine, StringComparison.OrdinalIgnoreCase));
             if (!Guid.TryParse(worker?["id"]?.GetValue<string>() ?? "", out Guid wid))
             {
                 return FailJson("目标机器已不可用。");

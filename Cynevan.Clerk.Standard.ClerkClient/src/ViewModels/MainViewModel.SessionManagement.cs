@@ -45,7 +45,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             return;
         }
         ConfigService.SetSessionPinned(sessionId, pinned);
-        SessionInfo sessionInfo = Sessions.FirstOrDefault((SessionInfo x) => x.Id == sessionId);
+        SessionInfo sessionInfo = Sessions.FirstOrDefault(x => x.Id == sessionId);
         if (sessionInfo != null)
         {
             sessionInfo.IsPinned = pinned;
@@ -66,7 +66,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             return;
         }
         ConfigService.SetSessionArchived(sessionId, archived);
-        SessionInfo sessionInfo = Sessions.FirstOrDefault((SessionInfo x) => x.Id == sessionId);
+        SessionInfo sessionInfo = Sessions.FirstOrDefault(x => x.Id == sessionId);
         if (sessionInfo != null)
         {
             sessionInfo.IsArchived = archived;
@@ -78,10 +78,10 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         if (archived && sessionId == _sessionId)
         {
             _window?.RunScriptAsync("window.clerk.clearMessages()");
-            SessionInfo sessionInfo2 = Sessions.FirstOrDefault((SessionInfo x) => !x.IsArchived && x.Id != sessionId);
-            if (sessionInfo2 != null)
+            SessionInfo nextSession = Sessions.FirstOrDefault(x => !x.IsArchived && x.Id != sessionId);
+            if (nextSession != null)
             {
-                LoadSessionHistory(sessionInfo2.Id);
+                LoadSessionHistory(nextSession.Id);
             }
             else
             {
@@ -108,35 +108,35 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             {
                 return;
             }
-            JsonArray jsonArray = JsonNode.Parse(await resp.Content.ReadAsStringAsync())?.AsArray();
-            if (jsonArray == null)
+            JsonArray messages = JsonNode.Parse(await resp.Content.ReadAsStringAsync())?.AsArray();
+            if (messages == null)
             {
                 return;
             }
-            List<string> list = new List<string>();
-            bool flag = false;
-            foreach (JsonNode item in jsonArray)
+            List<string> idsToDelete = new List<string>();
+            bool reachedTarget = false;
+            foreach (JsonNode item in messages)
             {
-                string text = item?["info"]?["id"]?.GetValue<string>();
-                // Once the match is seen, the flag stays set, so every later entry is collected
-                // too.
-                if (string.Equals(text, messageId, StringComparison.Ordinal))
+                string id = item?["info"]?["id"]?.GetValue<string>();
+                // Once the match is seen, reachedTarget stays set, so every later entry is
+                // collected too.
+                if (string.Equals(id, messageId, StringComparison.Ordinal))
                 {
-                    flag = true;
+                    reachedTarget = true;
                 }
                 // Entries without an id are skipped rather than ending the walk.
-                if (flag && !string.IsNullOrEmpty(text))
+                if (reachedTarget && !string.IsNullOrEmpty(id))
                 {
-                    list.Add(text);
+                    idsToDelete.Add(id);
                 }
             }
-            foreach (string item2 in list)
+            foreach (string idToDelete in idsToDelete)
             {
                 // A failed single delete is swallowed so the remaining messages are still
                 // attempted; response status codes are not checked here.
                 try
                 {
-                    await _http.DeleteAsync("/session/" + Uri.EscapeDataString(sessionId) + "/message/" + Uri.EscapeDataString(item2));
+                    await _http.DeleteAsync("/session/" + Uri.EscapeDataString(sessionId) + "/message/" + Uri.EscapeDataString(idToDelete));
                 }
                 catch
                 {
@@ -162,7 +162,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             return;
         }
-        string sid = (string.IsNullOrEmpty(sessionId) ? _sessionId : sessionId);
+        string sid = string.IsNullOrEmpty(sessionId) ? _sessionId : sessionId;
         bool primary = string.Equals(sid, _sessionId, StringComparison.Ordinal);
         // A remote controller acting on its main session leaves local history alone. It shows a
         // loading state and relays a resend op with the next sequence number. Sessions other than
@@ -242,30 +242,30 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 NotifyToast("会话不存在或已删除");
                 return;
             }
-            JsonArray jsonArray = JsonNode.Parse(await resp.Content.ReadAsStringAsync())?.AsArray();
+            JsonArray messages = JsonNode.Parse(await resp.Content.ReadAsStringAsync())?.AsArray();
             string lastUserText = null;
             string lastUserId = null;
-            if (jsonArray != null)
+            if (messages != null)
             {
                 // Each user message overwrites lastUserId, but lastUserText changes only when the
                 // message has a text part. Example: u1 with text "hi" followed by u2 with no text
                 // part gives text "hi" and id u2.
-                foreach (JsonNode item in jsonArray)
+                foreach (JsonNode message in messages)
                 {
-                    if (item?["info"]?["role"]?.GetValue<string>() != "user")
+                    if (message?["info"]?["role"]?.GetValue<string>() != "user")
                     {
                         continue;
                     }
                     // Only the first text part of a message is taken.
-                    foreach (JsonNode item2 in item?["parts"]?.AsArray() ?? new JsonArray())
+                    foreach (JsonNode part in message?["parts"]?.AsArray() ?? new JsonArray())
                     {
-                        if (item2?["type"]?.GetValue<string>() == "text")
+                        if (part?["type"]?.GetValue<string>() == "text")
                         {
-                            lastUserText = item2?["text"]?.GetValue<string>() ?? "";
+                            lastUserText = part?["text"]?.GetValue<string>() ?? "";
                             break;
                         }
                     }
-                    lastUserId = item?["info"]?["id"]?.GetValue<string>() ?? "";
+                    lastUserId = message?["info"]?["id"]?.GetValue<string>() ?? "";
                 }
             }
             if (string.IsNullOrEmpty(lastUserText))
@@ -376,7 +376,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
         // The directory defaults to the workspace path and is sent with every delete, including
         // the recursive child deletes.
-        string dir = (string.IsNullOrEmpty(directory) ? _workspacePath : directory);
+        string dir = string.IsNullOrEmpty(directory) ? _workspacePath : directory;
         try
         {
             // Aborting a running stream is best-effort; failures are ignored and the delete
@@ -411,43 +411,43 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // nothing, which copes with children listed before their parents. Example: deleting A
             // where C's parent is B and B's parent is A, with C listed first: pass one adds B,
             // pass two adds C, pass three adds nothing.
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal) { sessionId };
-            bool flag = true;
-            while (flag)
+            HashSet<string> removedIds = new HashSet<string>(StringComparer.Ordinal) { sessionId };
+            bool added = true;
+            while (added)
             {
-                flag = false;
+                added = false;
                 foreach (SessionInfo item in Sessions)
                 {
-                    if (!hashSet.Contains(item.Id) && !string.IsNullOrEmpty(item.ParentId) && hashSet.Contains(item.ParentId))
+                    if (!removedIds.Contains(item.Id) && !string.IsNullOrEmpty(item.ParentId) && removedIds.Contains(item.ParentId))
                     {
-                        hashSet.Add(item.Id);
-                        flag = true;
+                        removedIds.Add(item.Id);
+                        added = true;
                     }
                 }
             }
-            foreach (string s in hashSet)
+            foreach (string s in removedIds)
             {
                 // Popouts of removed sessions are taken out of the map before closing. ChatWindow
                 // uses CloseSilently, other surfaces use CloseWindow, and errors are ignored.
-                if (_popouts.TryGetValue(s, out var value))
+                if (_popouts.TryGetValue(s, out var popout))
                 {
                     _popouts.Remove(s);
                     try
                     {
-                        if (value is ChatWindow chatWindow)
+                        if (popout is ChatWindow chatWindow)
                         {
                             chatWindow.CloseSilently();
                         }
                         else
                         {
-                            value.CloseWindow();
+                            popout.CloseWindow();
                         }
                     }
                     catch
                     {
                     }
                 }
-                SessionInfo sessionInfo = Sessions.FirstOrDefault((SessionInfo x) => x.Id == s);
+                SessionInfo sessionInfo = Sessions.FirstOrDefault(x => x.Id == s);
                 if (sessionInfo != null)
                 {
                     Sessions.Remove(sessionInfo);
@@ -461,9 +461,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 _questionQueues.Remove(s);
                 _queueHeldStreaming.Remove(s);
                 _drainingSessions.Remove(s);
-                if (_queueDrainDebounce.TryGetValue(s, out var value2))
+                if (_queueDrainDebounce.TryGetValue(s, out var debounceCts))
                 {
-                    value2.Cancel();
+                    debounceCts.Cancel();
                     _queueDrainDebounce.Remove(s);
                 }
                 QuestionQueueStore.RemoveSession(s);
@@ -476,14 +476,14 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // If the main window showed any removed session, its id is blanked and the transcript
             // cleared. The first remaining session not open in a popout is then loaded, or the UI
             // resets to no active session.
-            if (hashSet.Contains(_sessionId))
+            if (removedIds.Contains(_sessionId))
             {
                 _sessionId = "";
                 _window?.RunScriptAsync("window.clerk.clearMessages()");
-                SessionInfo sessionInfo2 = Sessions.FirstOrDefault((SessionInfo s) => !_popouts.ContainsKey(s.Id));
-                if (sessionInfo2 != null)
+                SessionInfo nextSession = Sessions.FirstOrDefault(s => !_popouts.ContainsKey(s.Id));
+                if (nextSession != null)
                 {
-                    LoadSessionHistory(sessionInfo2.Id);
+                    LoadSessionHistory(nextSession.Id);
                 }
                 else
                 {
@@ -540,12 +540,12 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             }
             progress?.Invoke($"待删除 {targets.Count} 个会话…");
             List<string> deletedIds = new List<string>();
-            foreach (SessionRef item2 in targets)
+            foreach (SessionRef target in targets)
             {
                 ct.ThrowIfCancellationRequested();
-                if (await DeleteSessionAsync(item2.Id, item2.Directory))
+                if (await DeleteSessionAsync(target.Id, target.Directory))
                 {
-                    deletedIds.Add(item2.Id);
+                    deletedIds.Add(target.Id);
                     res.DeletedSessions++;
                     progress?.Invoke($"已删除 {res.DeletedSessions}/{targets.Count} 个会话…");
                 }
@@ -587,7 +587,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     private async Task DeleteChildSessionsAsync(string sessionId, string directory = null)
     {
-        string dir = (string.IsNullOrEmpty(directory) ? _workspacePath : directory);
+        string dir = string.IsNullOrEmpty(directory) ? _workspacePath : directory;
         try
         {
             using HttpResponseMessage resp = await _http.GetAsync("/session/" + Uri.EscapeDataString(sessionId) + "/children");
@@ -595,15 +595,15 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             {
                 return;
             }
-            JsonArray jsonArray = JsonNode.Parse(await resp.Content.ReadAsStringAsync())?.AsArray();
-            if (jsonArray == null)
+            JsonArray children = JsonNode.Parse(await resp.Content.ReadAsStringAsync())?.AsArray();
+            if (children == null)
             {
                 return;
             }
-            foreach (JsonNode item in jsonArray)
+            foreach (JsonNode item in children)
             {
                 string cid = item?["id"]?.GetValue<string>();
-                if (!string.IsNullOrEmpty(cid) && !(cid == sessionId))
+                if (!string.IsNullOrEmpty(cid) && cid != sessionId)
                 {
                     await DeleteChildSessionsAsync(cid, dir);
                     try
