@@ -415,12 +415,12 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     // payload 可能携带 sessionId / model / supportsImage 字段。
                     _remoteWorkspace = payload.TryGetProperty("workspace", out var ws) ? ws.GetString() ?? "" : _remoteWorkspace;
                     if (payload.TryGetProperty("sessionId", out var sidEl)) _remoteCurrentSessionId = sidEl.GetString() ?? "";
-                    if (payload.TryGetProperty("model", out var mEl)) _remoteModelName = mEl.GetString() ?? "";
-                    if (payload.TryGetProperty("supportsImage", out var siEl2) && siEl2.ValueKind == JsonValueKind.True)
+                    if (payload.TryGetProperty("model", out var modelEl)) _remoteModelName = modelEl.GetString() ?? "";
+                    if (payload.TryGetProperty("supportsImage", out var supportsImageEl) && supportsImageEl.ValueKind == JsonValueKind.True)
                     {
                         _remoteModelSupportsImage = true;
                     }
-                    else if (payload.TryGetProperty("supportsImage", out var siElF) && siElF.ValueKind == JsonValueKind.False)
+                    else if (payload.TryGetProperty("supportsImage", out var supportsImageFalseEl) && supportsImageFalseEl.ValueKind == JsonValueKind.False)
                     {
                         _remoteModelSupportsImage = false;
                     }
@@ -440,7 +440,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 case "history_error":
                     // 加载失败时撤销 history-pending 标志，并提示错误。
                     {
-                        var emsg = payload.TryGetProperty("message", out var emEl) ? emEl.GetString() ?? "" : "";
+                        var emsg = payload.TryGetProperty("message", out var messageEl) ? messageEl.GetString() ?? "" : "";
                         RunUi("window.clerk.remoteHistoryLoaded();"
                             + "window.clerk.toast(" + JsonSerializer.Serialize("加载会话失败：" + emsg) + ",'error')");
                         break;
@@ -454,20 +454,20 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     break;
                 case "ws_file_begin":
                     {
-                        var root = payload.TryGetProperty("root", out var r0) ? r0.GetString() ?? "" : "";
-                        var p = payload.TryGetProperty("path", out var p0) ? p0.GetString() ?? "" : "";
-                        var name = payload.TryGetProperty("name", out var n0) ? n0.GetString() ?? "" : "";
-                        var size = payload.TryGetProperty("size", out var s0) ? s0.GetInt64() : 0;
-                        var count = payload.TryGetProperty("count", out var c0) ? c0.GetInt32() : 0;
+                        var root = payload.TryGetProperty("root", out var rootEl) ? rootEl.GetString() ?? "" : "";
+                        var p = payload.TryGetProperty("path", out var pathEl) ? pathEl.GetString() ?? "" : "";
+                        var name = payload.TryGetProperty("name", out var nameEl) ? nameEl.GetString() ?? "" : "";
+                        var size = payload.TryGetProperty("size", out var sizeEl) ? sizeEl.GetInt64() : 0;
+                        var count = payload.TryGetProperty("count", out var countEl) ? countEl.GetInt32() : 0;
                         _rdDownloads[RemoteFsKey(root, p)] = new RemoteDownloadState { Name = name, Size = size, Count = count };
                         break;
                     }
                 case "ws_file_chunk":
                     {
-                        var root = payload.TryGetProperty("root", out var r1) ? r1.GetString() ?? "" : "";
-                        var p = payload.TryGetProperty("path", out var p1) ? p1.GetString() ?? "" : "";
-                        var idx = payload.TryGetProperty("index", out var i1) ? i1.GetInt32() : -1;
-                        var b64 = payload.TryGetProperty("b64", out var b1) ? b1.GetString() ?? "" : "";
+                        var root = payload.TryGetProperty("root", out var rootEl) ? rootEl.GetString() ?? "" : "";
+                        var p = payload.TryGetProperty("path", out var pathEl) ? pathEl.GetString() ?? "" : "";
+                        var idx = payload.TryGetProperty("index", out var indexEl) ? indexEl.GetInt32() : -1;
+                        var b64 = payload.TryGetProperty("b64", out var b64El) ? b64El.GetString() ?? "" : "";
                         if (idx >= 0 && !string.IsNullOrEmpty(b64) && _rdDownloads.TryGetValue(RemoteFsKey(root, p), out var st))
                         {
                             // 分片序号不得超出 ws_file_begin 声明的分片数；每个分片至少 1 字节，亦不得超出声明的大小。
@@ -485,17 +485,17 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     }
                 case "ws_file_end":
                     {
-                        var root = payload.TryGetProperty("root", out var r2) ? r2.GetString() ?? "" : "";
-                        var p = payload.TryGetProperty("path", out var p2) ? p2.GetString() ?? "" : "";
-                        var name = payload.TryGetProperty("name", out var n2) ? n2.GetString() ?? "" : "";
+                        var root = payload.TryGetProperty("root", out var rootEl) ? rootEl.GetString() ?? "" : "";
+                        var p = payload.TryGetProperty("path", out var pathEl) ? pathEl.GetString() ?? "" : "";
+                        var name = payload.TryGetProperty("name", out var nameEl) ? nameEl.GetString() ?? "" : "";
                         _ = SaveRemoteDownloadAsync(RemoteFsKey(root, p), p, name);
                         break;
                     }
                 case "ws_file_error":
                     {
-                        var root = payload.TryGetProperty("root", out var r3) ? r3.GetString() ?? "" : "";
-                        var p = payload.TryGetProperty("path", out var p3) ? p3.GetString() ?? "" : "";
-                        var err = payload.TryGetProperty("error", out var e3) ? e3.GetString() ?? "" : "下载失败";
+                        var root = payload.TryGetProperty("root", out var rootEl) ? rootEl.GetString() ?? "" : "";
+                        var p = payload.TryGetProperty("path", out var pathEl) ? pathEl.GetString() ?? "" : "";
+                        var err = payload.TryGetProperty("error", out var errorEl) ? errorEl.GetString() ?? "" : "下载失败";
                         _rdDownloads.Remove(RemoteFsKey(root, p));
                         RunUi("window.clerk.rdFileDownloaded(" + JsonSerializer.Serialize(p) + "," + JsonSerializer.Serialize("") + "," + JsonSerializer.Serialize("") + ",'error'," + JsonSerializer.Serialize(err) + ")");
                         break;
