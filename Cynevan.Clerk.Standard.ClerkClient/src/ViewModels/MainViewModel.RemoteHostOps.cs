@@ -25,11 +25,11 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             try {
                 switch (op) {
                     case "prompt": {
-                        string text = payload.TryGetProperty("text", out var tx) ? tx.GetString() ?? "" : "";
-                        string agent = payload.TryGetProperty("agent", out var ag) ? ag.GetString() : null;
+                        string text = payload.TryGetProperty("text", out var textEl) ? textEl.GetString() ?? "" : "";
+                        string agent = payload.TryGetProperty("agent", out var agentEl) ? agentEl.GetString() : null;
                         JsonArray? partsArr = null;
-                        if (payload.TryGetProperty("parts", out var pr) && pr.ValueKind == JsonValueKind.Array) {
-                            partsArr = JsonNode.Parse(pr.GetRawText()) as JsonArray;
+                        if (payload.TryGetProperty("parts", out var partsEl) && partsEl.ValueKind == JsonValueKind.Array) {
+                            partsArr = JsonNode.Parse(partsEl.GetRawText()) as JsonArray;
                         }
                         var parts = BuildRemotePromptParts(host, partsArr, text, out var notice);
                         if (!string.IsNullOrEmpty(notice)) _ = RelayEventAsync(host, "host_notice", new { text = notice, level = "warn" });
@@ -54,15 +54,15 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         await _http.PostAsync($"/session/{Uri.EscapeDataString(host.LocalSessionId)}/abort", null);
                         break;
                     case "perm_reply": {
-                        string id = payload.TryGetProperty("id", out var pi) ? pi.GetString() ?? "" : "";
-                        string reply = payload.TryGetProperty("reply", out var pp) ? pp.GetString() ?? "once" : "once";
+                        string id = payload.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
+                        string reply = payload.TryGetProperty("reply", out var replyEl) ? replyEl.GetString() ?? "once" : "once";
                         if (string.IsNullOrEmpty(id)) break;
                         await _http.PostAsJsonAsync($"/permission/{Uri.EscapeDataString(id)}/reply{q}", new { reply });
                         break;
                     }
                     case "question_reply": {
-                        string id = payload.TryGetProperty("id", out var qi) ? qi.GetString() ?? "" : "";
-                        string ans = payload.TryGetProperty("answers", out var aa) ? aa.GetString() ?? "" : "";
+                        string id = payload.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
+                        string ans = payload.TryGetProperty("answers", out var answersEl) ? answersEl.GetString() ?? "" : "";
                         if (string.IsNullOrEmpty(id)) break;
                         if (string.IsNullOrWhiteSpace(ans)) await _http.PostAsync($"/question/{Uri.EscapeDataString(id)}/reject{q}", null);
                         else await _http.PostAsJsonAsync($"/question/{Uri.EscapeDataString(id)}/reply{q}", new { answers = JsonNode.Parse(ans) });
@@ -73,7 +73,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         await SendHostHistoryAsync(host);
                         break;
                     case "set_model": {
-                        var modelId = payload.TryGetProperty("modelId", out var mid) ? mid.GetString() ?? "" : "";
+                        var modelId = payload.TryGetProperty("modelId", out var modelIdEl) ? modelIdEl.GetString() ?? "" : "";
                         ModelInfo? match = Models.FirstOrDefault(m => string.Equals(m.Id, modelId, StringComparison.Ordinal));
                         if (match == null) break;
                         try {
@@ -104,7 +104,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         break;
                     }
                     case "attach": {
-                        string sid = payload.TryGetProperty("sessionId", out var si) ? si.GetString() ?? "" : "";
+                        string sid = payload.TryGetProperty("sessionId", out var sessionIdEl) ? sessionIdEl.GetString() ?? "" : "";
                         if (string.IsNullOrWhiteSpace(sid)) break;
                         using var resp = await _http.GetAsync($"/session/{Uri.EscapeDataString(sid)}");
                         if (!resp.IsSuccessStatusCode) {
@@ -124,8 +124,8 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         break;
                     }
                     case "resend": {
-                        string messageId = payload.TryGetProperty("messageId", out var mi2) ? mi2.GetString() ?? "" : "";
-                        string text = payload.TryGetProperty("text", out var tx2) ? tx2.GetString() ?? "" : "";
+                        string messageId = payload.TryGetProperty("messageId", out var messageIdEl) ? messageIdEl.GetString() ?? "" : "";
+                        string text = payload.TryGetProperty("text", out var textEl) ? textEl.GetString() ?? "" : "";
                         if (string.IsNullOrEmpty(messageId)) break;
                         await DeleteMessagesFromAsync(host.LocalSessionId, messageId);
                         ResetHostSessionCache(host);
@@ -149,8 +149,8 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         break;
                     }
                     case "set_pin": {
-                        string sid = payload.TryGetProperty("sessionId", out var si2) ? si2.GetString() ?? "" : "";
-                        bool pinned = payload.TryGetProperty("pinned", out var pv) && pv.ValueKind == JsonValueKind.True;
+                        string sid = payload.TryGetProperty("sessionId", out var sessionIdEl) ? sessionIdEl.GetString() ?? "" : "";
+                        bool pinned = payload.TryGetProperty("pinned", out var pinnedEl) && pinnedEl.ValueKind == JsonValueKind.True;
                         if (string.IsNullOrWhiteSpace(sid)) break;
                         if (!await HostSessionBelongsToWorkspaceAsync(host, sid)) {
                             DebugLog($"[remote] set pin ignored (not host workspace): {sid}");
@@ -179,7 +179,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         break;
                     }
                     case "delete_session": {
-                        string sid = payload.TryGetProperty("sessionId", out var si3) ? si3.GetString() ?? "" : "";
+                        string sid = payload.TryGetProperty("sessionId", out var sessionIdEl) ? sessionIdEl.GetString() ?? "" : "";
                         if (string.IsNullOrWhiteSpace(sid)) break;
                         await DeleteRemoteSessionTreeAsync(host.Workspace, sid);
                         if (string.Equals(sid, host.LocalSessionId, StringComparison.Ordinal)) {
@@ -209,8 +209,8 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         string root = ReadPayloadString(payload, "root");
                         string path = ReadPayloadString(payload, "path");
                         string name = ReadPayloadString(payload, "name");
-                        long size = payload.TryGetProperty("size", out var se) ? se.GetInt64() : 0;
-                        int count = payload.TryGetProperty("count", out var ce) ? ce.GetInt32() : 0;
+                        long size = payload.TryGetProperty("size", out var sizeEl) ? sizeEl.GetInt64() : 0;
+                        int count = payload.TryGetProperty("count", out var countEl) ? countEl.GetInt32() : 0;
                         if (string.IsNullOrWhiteSpace(name) || count <= 0) break;
                         try {
                             RemoteWorkspaceFs.ResolveRoot(root, host.Workspace, RemoteFileRoots(host));
@@ -231,13 +231,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         string root = ReadPayloadString(payload, "root");
                         string path = ReadPayloadString(payload, "path");
                         string name = ReadPayloadString(payload, "name");
-                        int index = payload.TryGetProperty("index", out var ie) ? ie.GetInt32() : -1;
-                        string b64 = payload.TryGetProperty("b64", out var be) ? be.GetString() ?? "" : "";
+                        int index = payload.TryGetProperty("index", out var indexEl) ? indexEl.GetInt32() : -1;
+                        string b64 = payload.TryGetProperty("b64", out var b64El) ? b64El.GetString() ?? "" : "";
                         if (index < 0 || string.IsNullOrEmpty(b64)) break;
-                        if (!host.Uploads.TryGetValue(RemoteWorkspaceFs.Key(root, path, name), out var up)) break;
-                        if (index >= up.Parts.Length) break;
+                        if (!host.Uploads.TryGetValue(RemoteWorkspaceFs.Key(root, path, name), out var upload)) break;
+                        if (index >= upload.Parts.Length) break;
                         try {
-                            up.Parts[index] = Convert.FromBase64String(b64);
+                            upload.Parts[index] = Convert.FromBase64String(b64);
                         }
                         catch {
                             break;
@@ -249,9 +249,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                         string path = ReadPayloadString(payload, "path");
                         string name = ReadPayloadString(payload, "name");
                         string key = RemoteWorkspaceFs.Key(root, path, name);
-                        if (!host.Uploads.TryGetValue(key, out var up)) break;
+                        if (!host.Uploads.TryGetValue(key, out var upload)) break;
                         host.Uploads.Remove(key);
-                        string? err = await SaveRemoteUploadAsync(host, root, path, name, up);
+                        string? err = await SaveRemoteUploadAsync(host, root, path, name, upload);
                         await RelayEventAsync(host, "ws_uploaded", new {
                             root,
                             path,
