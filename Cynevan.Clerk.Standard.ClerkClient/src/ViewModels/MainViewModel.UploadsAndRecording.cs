@@ -385,9 +385,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private void PushRecordState()
     {
         if (_window == null || !_window.WebViewReady) return;
-        var re = _recorder.IsRecording ? "true" : "false";
-        var an = _recorder.State == RecorderState.Analyzing ? "true" : "false";
-        _window.RunScriptAsync($"window.clerk && window.clerk.setRecording && window.clerk.setRecording({re},{an})");
+        var recording = _recorder.IsRecording ? "true" : "false";
+        var analyzing = _recorder.State == RecorderState.Analyzing ? "true" : "false";
+        _window.RunScriptAsync($"window.clerk && window.clerk.setRecording && window.clerk.setRecording({recording},{analyzing})");
     }
 
     private ILlmCompletion BuildLlm()
@@ -449,10 +449,10 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             var wsSb = new StringBuilder();
             foreach (var w in input.Workspaces.Take(20))
             {
-                var tag = "";
-                try { tag = Path.GetFileName(w.TrimEnd('\\', '/')); } catch { tag = w; }
-                var aka = string.IsNullOrEmpty(tag) || string.Equals(tag, w, StringComparison.OrdinalIgnoreCase) ? "" : "（简称：" + tag + "）";
-                wsSb.AppendLine("- " + w + aka);
+                var shortName = "";
+                try { shortName = Path.GetFileName(w.TrimEnd('\\', '/')); } catch { shortName = w; }
+                var aliasSuffix = string.IsNullOrEmpty(shortName) || string.Equals(shortName, w, StringComparison.OrdinalIgnoreCase) ? "" : "（简称：" + shortName + "）";
+                wsSb.AppendLine("- " + w + aliasSuffix);
             }
             var wsDirs = wsSb.Length > 0 ? wsSb.ToString() : "(无)\n";
 
@@ -462,8 +462,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 string ptag = "";
                 try { ptag = Path.GetFileName((t.Project ?? "").TrimEnd('\\', '/')); } catch { ptag = t.Project ?? ""; }
                 if (string.IsNullOrEmpty(ptag)) ptag = t.Project ?? "";
-                var lab = string.IsNullOrWhiteSpace(t.Label) ? "(默认话题)" : t.Label;
-                topicSb.AppendLine($"- 项目「{ptag}」话题「{lab}」 最近 {t.MinutesAgo} 分钟前 (topicId={t.TopicId})");
+                var label = string.IsNullOrWhiteSpace(t.Label) ? "(默认话题)" : t.Label;
+                topicSb.AppendLine($"- 项目「{ptag}」话题「{label}」 最近 {t.MinutesAgo} 分钟前 (topicId={t.TopicId})");
             }
             var topicLines = topicSb.Length > 0 ? topicSb.ToString() : "(无)\n";
 
@@ -499,17 +499,17 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             string newLabel = (obj["topicLabel"]?.GetValue<string>()?.Trim());
             var intent = ((obj["intent"]?.GetValue<string>()?.Trim()?.ToLowerInvariant() ?? "work") == "answer")
                 ? ConciergeIntent.Answer : ConciergeIntent.Work;
-            var cont = false;
-            try { cont = obj["continue"]?.GetValue<bool>() ?? false; } catch { }
-            var amb = false;
-            try { amb = obj["ambiguous"]?.GetValue<bool>() ?? false; } catch { }
+            var continues = false;
+            try { continues = obj["continue"]?.GetValue<bool>() ?? false; } catch { }
+            var ambiguous = false;
+            try { ambiguous = obj["ambiguous"]?.GetValue<bool>() ?? false; } catch { }
             var reply = CleanInstant(obj["text"]?.GetValue<string>() ?? "", intent == ConciergeIntent.Answer ? 300 : 40);
 
             List<string> candidates = null;
             if (obj["candidates"] is JsonArray arr)
             {
                 candidates = new List<string>();
-                foreach (var c in arr) { var cs = c?.GetValue<string>(); if (!string.IsNullOrWhiteSpace(cs)) candidates.Add(cs); }
+                foreach (var c in arr) { var candidate = c?.GetValue<string>(); if (!string.IsNullOrWhiteSpace(candidate)) candidates.Add(candidate); }
             }
 
             string scope;
@@ -525,14 +525,14 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 else scope = Directory.Exists(scopeStr) ? scopeStr : null;
             }
 
-            if (amb && (candidates == null || candidates.Count < 2)) amb = false;
+            if (ambiguous && (candidates == null || candidates.Count < 2)) ambiguous = false;
             if (string.IsNullOrEmpty(topicId)) topicId = null;
             if (string.IsNullOrEmpty(newLabel)) newLabel = null;
             else if (newLabel.Length > 12) newLabel = newLabel.Substring(0, 12);
 
             if (intent == ConciergeIntent.Answer && string.IsNullOrWhiteSpace(reply))
-                return new ConciergeRouteResult(scope, topicId, newLabel, ConciergeIntent.Work, "收到，我这就去办", cont, amb, candidates);
-            return new ConciergeRouteResult(scope, topicId, newLabel, intent, reply, cont, amb, candidates);
+                return new ConciergeRouteResult(scope, topicId, newLabel, ConciergeIntent.Work, "收到，我这就去办", continues, ambiguous, candidates);
+            return new ConciergeRouteResult(scope, topicId, newLabel, intent, reply, continues, ambiguous, candidates);
         }
         catch
         {
