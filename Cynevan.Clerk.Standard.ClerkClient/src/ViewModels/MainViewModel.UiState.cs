@@ -69,9 +69,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 var ws = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 // Same aggregation as StatusOf, applied to every workspace in history so the
                 // sidebar can colour each group.
-                foreach (var wk in _workspaceHistory)
+                foreach (var workspace in _workspaceHistory)
                 {
-                    string d = NormDir(wk);
+                    string d = NormDir(workspace);
                     bool streaming = false, unread = false, ask = false;
                     foreach (var kv in _sessionStreams)
                     {
@@ -83,13 +83,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     }
                     if (!ask) foreach (var s in _unreadSessions)
                         if (wsMap.TryGetValue(s, out string w) && string.Equals(w, d, StringComparison.OrdinalIgnoreCase)) { unread = true; break; }
-                    ws[wk] = new { streaming, unread, ask };
+                    ws[workspace] = new { streaming, unread, ask };
                 }
                 // 虚拟工作区（工作台/消息）：位于侧栏固定区，须单独汇总否则配色恒为 0。
-                string cd = Services.ConciergeService.ConciergeDir;
+                string conciergeDir = Services.ConciergeService.ConciergeDir;
                 // The virtual workspaces are added after the history loop, so their computed
                 // status always wins over any history entry with the same key.
-                ws[cd] = StatusOf(cd);
+                ws[conciergeDir] = StatusOf(conciergeDir);
                 string md = Services.ConfigService.MessagesDir;
                 ws[md] = StatusOf(md);
                 // 侧栏「消息会话」未读徽章：私聊（ConversationId）+ 企微（SessionId）。
@@ -115,11 +115,11 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 // tbUnread stays 0.
                 if (Services.ConfigService.CanUseWecom == true && _wecomHost)
                 {
-                    string cdn = NormDir(cd);
+                    string conciergeDirNorm = NormDir(conciergeDir);
                     var tbSids = new HashSet<string>(StringComparer.Ordinal);
                     foreach (var kv in wsMap)
                     {
-                        if (string.Equals(kv.Value, cdn, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(kv.Value, conciergeDirNorm, StringComparison.OrdinalIgnoreCase))
                             tbSids.Add(kv.Key);
                     }
                     // Topic session ids from the concierge are merged into the same set, so a
@@ -237,12 +237,12 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 // then left empty.
                 sb.AppendLine($"ServerPath: {_server?.ServerPath ?? _serverPath}");
                 sb.AppendLine($"ServerPort: {_server?.Port}");
-                var srv = _server?.ServerPath;
+                var serverPath = _server?.ServerPath;
                 // The file version is read only when the server path points to an existing file,
                 // and any failure leaves that line out.
-                if (!string.IsNullOrEmpty(srv) && System.IO.File.Exists(srv))
+                if (!string.IsNullOrEmpty(serverPath) && System.IO.File.Exists(serverPath))
                 {
-                    try { sb.AppendLine($"ServerFileVersion: {System.Diagnostics.FileVersionInfo.GetVersionInfo(srv).FileVersion}"); } catch { }
+                    try { sb.AppendLine($"ServerFileVersion: {System.Diagnostics.FileVersionInfo.GetVersionInfo(serverPath).FileVersion}"); } catch { }
                 }
                 sb.AppendLine($"opencode 配置: {System.IO.Path.Combine(ConfigService.ConfigHome, "opencode", "opencode.jsonc")}");
                 sb.AppendLine($"Node: {DescribeRuntime(_runtimeNode)}");
@@ -366,7 +366,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 Guid? updSid = null;
                 // Reuses the stored skill id so the submission updates the existing entry; a
                 // missing or unparsable id leaves updSid null and a new submission is made.
-                if (!string.IsNullOrWhiteSpace(prev?.SourceSkillId) && Guid.TryParse(prev.SourceSkillId, out var sg)) updSid = sg;
+                if (!string.IsNullOrWhiteSpace(prev?.SourceSkillId) && Guid.TryParse(prev.SourceSkillId, out var parsedSkillId)) updSid = parsedSkillId;
                 var api = new Services.SkillApiService(_tokenService, SiteUrl);
                 var r = await api.SubmitToMarketAsync(zip, slug, System.Environment.MachineName, category, updSid, overwrite);
                 // A conflict returns ok false with conflict true and the existing name, so the
