@@ -102,7 +102,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                 case "message.part.updated":
                 {
                     var part = e.Data?["properties"]?["part"];
-                    string pid0 = part?["id"]?.GetValue<string>() ?? "";
+                    string partId = part?["id"]?.GetValue<string>() ?? "";
                     string pmid = part?["messageID"]?.GetValue<string>() ?? "";
                     string ptype = part?["type"]?.GetValue<string>() ?? "";
                     // 判定「用户消息的 part 不转发」：messageID 已知为用户消息，或结构性检测命中
@@ -117,21 +117,21 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                                      || HistoryTurnBuilder.IsUserOwnedPart(part, host.UserMsgIds);
                         if (isUserPart)
                         {
-                            if (!string.IsNullOrEmpty(pid0))
+                            if (!string.IsNullOrEmpty(partId))
                             {
-                                host.UserPartIds.Add(pid0);
-                                host.PendingByPart.Remove(pid0);   // 用户 part 的缓存增量丢弃
+                                host.UserPartIds.Add(partId);
+                                host.PendingByPart.Remove(partId);   // 用户 part 的缓存增量丢弃
                             }
                         }
-                        else if (!string.IsNullOrEmpty(pid0))
+                        else if (!string.IsNullOrEmpty(partId))
                         {
                             // Once the part is in KnownPartIds, later deltas for it are relayed
                             // straight away instead of cached.
-                            host.KnownPartIds.Add(pid0);
-                            host.Slimmer.SetType(pid0, ptype);
-                            if (host.PendingByPart.TryGetValue(pid0, out var p))
+                            host.KnownPartIds.Add(partId);
+                            host.Slimmer.SetType(partId, ptype);
+                            if (host.PendingByPart.TryGetValue(partId, out var p))
                             {
-                                host.PendingByPart.Remove(pid0);
+                                host.PendingByPart.Remove(partId);
                                 merged = p;
                             }
                         }
@@ -146,7 +146,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
                     if (!string.IsNullOrEmpty(merged) && (ptype.Length == 0 || ptype == "text"))
                     {
                         // 先补发缓存的增量，再转发 part
-                        _ = RelayEventAsync(host, "message.part.delta", new { partID = pid0, delta = merged });
+                        _ = RelayEventAsync(host, "message.part.delta", new { partID = partId, delta = merged });
                     }
                     // Slim gets the current UTC time in milliseconds, and a null result means this
                     // update is not relayed.
