@@ -211,33 +211,33 @@ public static class TaskRunStore
 
         // Line endings are normalized first, so the returned text always uses \n.
         var lines = detailMd.Replace("\r\n", "\n").Split('\n').ToList();
-        var h1 = lines.FindIndex(l => l.TrimStart().StartsWith(OutputDirHeading, StringComparison.Ordinal));
-        if (h1 < 0)
+        var outputDirHeadingIdx = lines.FindIndex(l => l.TrimStart().StartsWith(OutputDirHeading, StringComparison.Ordinal));
+        if (outputDirHeadingIdx < 0)
         {
-            h1 = lines.FindIndex(l => l.TrimStart().StartsWith(LegacyWorkDirHeading, StringComparison.Ordinal));
+            outputDirHeadingIdx = lines.FindIndex(l => l.TrimStart().StartsWith(LegacyWorkDirHeading, StringComparison.Ordinal));
         }
 
         var section = BuildSection(dir);
 
-        if (h1 >= 0)
+        if (outputDirHeadingIdx >= 0)
         {
-            var end = lines.FindIndex(h1 + 1, l => l.StartsWith("## ", StringComparison.Ordinal));
+            var end = lines.FindIndex(outputDirHeadingIdx + 1, l => l.StartsWith("## ", StringComparison.Ordinal));
             if (end < 0)
             {
                 end = lines.Count;
             }
 
-            lines.RemoveRange(h1, end - h1);
-            lines.InsertRange(h1, section);
+            lines.RemoveRange(outputDirHeadingIdx, end - outputDirHeadingIdx);
+            lines.InsertRange(outputDirHeadingIdx, section);
         }
         else
         {
             // With no existing section, the new one goes directly above this heading; if that
             // heading is also absent, the section is appended at the end.
-            var gr = lines.FindIndex(l => l.Trim() == "## 禁止事项");
-            if (gr >= 0)
+            var prohibitedHeadingIdx = lines.FindIndex(l => l.Trim() == "## 禁止事项");
+            if (prohibitedHeadingIdx >= 0)
             {
-                lines.InsertRange(gr, section);
+                lines.InsertRange(prohibitedHeadingIdx, section);
             }
             else
             {
