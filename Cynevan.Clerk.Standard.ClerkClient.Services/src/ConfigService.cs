@@ -2100,19 +2100,19 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
             try
             {
                 // Compares length first, then byte by byte. Example: two 4,096-byte files that
-                // differ at byte 10 leave the loop there with xa != xb and return false; identical
-                // files end with both reads at -1.
+                // differ at byte 10 leave the loop there with byteA != byteB and return false;
+                // identical files end with both reads at -1.
                 if (new FileInfo(a).Length != new FileInfo(b).Length)
                     return false;
-                using FileStream fa = File.OpenRead(a), fb = File.OpenRead(b);
-                int xa, xb;
+                using FileStream streamA = File.OpenRead(a), streamB = File.OpenRead(b);
+                int byteA, byteB;
                 do
                 {
-                    xa = fa.ReadByte();
-                    xb = fb.ReadByte();
+                    byteA = streamA.ReadByte();
+                    byteB = streamB.ReadByte();
                 }
-                while (xa == xb && xa != -1);
-                return xa == xb;
+                while (byteA == byteB && byteA != -1);
+                return byteA == byteB;
             }
             catch
             {
@@ -2777,9 +2777,9 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
             WriteImageEnvFile(configs);
 
             string path = GetGlobalConfigPath();
-            string? dir2 = Path.GetDirectoryName(path);
-            if (!string.IsNullOrEmpty(dir2) && !Directory.Exists(dir2))
-                Directory.CreateDirectory(dir2);
+            string? configDir = Path.GetDirectoryName(path);
+            if (!string.IsNullOrEmpty(configDir) && !Directory.Exists(configDir))
+                Directory.CreateDirectory(configDir);
 
             var provider = new JsonObject();
             foreach (LlmConfigItem cfg in configs)
