@@ -216,9 +216,9 @@ public static class HtmlSettingsBridge
             }
 
             var allowRemoteDesktop = root["allowRemoteDesktop"]?.GetValue<bool>();
-            if (allowRemoteDesktop is { } rd && rd != ConfigService.AllowRemoteDesktop)
+            if (allowRemoteDesktop is { } allow && allow != ConfigService.AllowRemoteDesktop)
             {
-                if (rd)
+                if (allow)
                 {
                     // 开启远程桌面时，若锁屏控制组件版本过低/缺文件 → 先提示更新，避免无声无息或断开。
                     if (LockServiceInstaller.IsInstalled && LockServiceInstaller.AnyNeedsUpdate)
@@ -253,8 +253,8 @@ public static class HtmlSettingsBridge
             }
 
             var unattended = root["remoteDesktopUnattended"]?.GetValue<bool>();
-            if (unattended is { } ud && ud != ConfigService.RemoteDesktopUnattended)
-                ConfigService.SetRemoteDesktopUnattended(ud);
+            if (unattended is { } unattendedValue && unattendedValue != ConfigService.RemoteDesktopUnattended)
+                ConfigService.SetRemoteDesktopUnattended(unattendedValue);
 
             var allowLo = root["allowLockedUnlock"]?.GetValue<bool>();
             if (allowLo is { } lo)
@@ -377,7 +377,7 @@ public static class HtmlSettingsBridge
 
             // 退出前先做清理；失败不阻断升级。
             try { await vm.PrepareClientUpgradeAsync(); }
-            catch (Exception cx) { LogService.Warn("[settings-upgrade] prepare failed: " + cx.Message); }
+            catch (Exception ex) { LogService.Warn("[settings-upgrade] prepare failed: " + ex.Message); }
 
             // ⚠️ 必须异步并发，不能 await：BeginUpgradeAsync() 要“退出程序并重启”，
             // 所以前端会在等回复时进程就被杀掉，await 回包永远收不到。
@@ -422,8 +422,8 @@ public static class HtmlSettingsBridge
     {
         try
         {
-            var rk = string.Equals(kind, "python", StringComparison.OrdinalIgnoreCase) ? RuntimeKind.Python : RuntimeKind.Node;
-            var r = await RuntimeProvisioner.GetStatusAsync(rk);
+            var runtimeKind = string.Equals(kind, "python", StringComparison.OrdinalIgnoreCase) ? RuntimeKind.Python : RuntimeKind.Node;
+            var r = await RuntimeProvisioner.GetStatusAsync(runtimeKind);
             return r is null || !r.IsAvailable ? "未安装" : r.Version + "（" + r.SourceLabel + "）";
         }
         catch (Exception ex)
@@ -438,13 +438,13 @@ public static class HtmlSettingsBridge
         {
             if (vm is null)
                 return "客户端尚未就绪，请稍后重试。";
-            var rk = string.Equals(kind, "python", StringComparison.OrdinalIgnoreCase)
+            var runtimeKind = string.Equals(kind, "python", StringComparison.OrdinalIgnoreCase)
                 ? RuntimeKind.Python
                 : RuntimeKind.Node;
             var dispatcher = System.Windows.Application.Current?.Dispatcher;
             if (dispatcher is not null && !dispatcher.CheckAccess())
-                return await await dispatcher.InvokeAsync(() => vm.InstallRuntimeAsync(rk)).Task;
-            return await vm.InstallRuntimeAsync(rk);
+                return await await dispatcher.InvokeAsync(() => vm.InstallRuntimeAsync(runtimeKind)).Task;
+            return await vm.InstallRuntimeAsync(runtimeKind);
         }
         catch (Exception ex)
         {
@@ -478,8 +478,8 @@ public static class HtmlSettingsBridge
             catch { }
             try
             {
-                var oc = Path.Combine(ConfigService.DataHome, "opencode", "log", "opencode.log");
-                if (File.Exists(oc)) { sb.AppendLine(); sb.AppendLine("--- opencode.log ---"); sb.AppendLine(LogService.ReadTail(oc, 200)); }
+                var opencodeLogPath = Path.Combine(ConfigService.DataHome, "opencode", "log", "opencode.log");
+                if (File.Exists(opencodeLogPath)) { sb.AppendLine(); sb.AppendLine("--- opencode.log ---"); sb.AppendLine(LogService.ReadTail(opencodeLogPath, 200)); }
             }
             catch { }
             var dlg = new Microsoft.Win32.SaveFileDialog
