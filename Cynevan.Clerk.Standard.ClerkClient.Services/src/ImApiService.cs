@@ -74,7 +74,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                             Id = GetString(peerEl, "id"),
                             UserName = GetString(peerEl, "userName"),
                             DisplayName = GetString(peerEl, "displayName"),
-                            Online = peerEl.TryGetProperty("online", out JsonElement onl) && onl.ValueKind == JsonValueKind.True,
+                            Online = peerEl.TryGetProperty("online", out JsonElement onlineEl) && onlineEl.ValueKind == JsonValueKind.True,
                         };
                     }
                     if (el.TryGetProperty("lastMessage", out JsonElement lmEl))
@@ -137,7 +137,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                         Id = GetString(el, "id"),
                         ConversationId = GetString(el, "conversationId"),
                         SenderId = GetString(el, "senderId"),
-                        Mine = el.TryGetProperty("mine", out JsonElement mn) && mn.ValueKind == JsonValueKind.True,
+                        Mine = el.TryGetProperty("mine", out JsonElement mineEl) && mineEl.ValueKind == JsonValueKind.True,
                         Kind = GetString(el, "kind"),
                         Text = GetString(el, "text"),
                         PayloadJson = GetString(el, "payloadJson"),
@@ -197,7 +197,7 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                     Id = GetString(el, "id"),
                     ConversationId = GetString(el, "conversationId"),
                     SenderId = GetString(el, "senderId"),
-                    Mine = el.TryGetProperty("mine", out JsonElement mn) && mn.ValueKind == JsonValueKind.True,
+                    Mine = el.TryGetProperty("mine", out JsonElement mineEl) && mineEl.ValueKind == JsonValueKind.True,
                     Kind = GetString(el, "kind"),
                     Text = GetString(el, "text"),
                     PayloadJson = GetString(el, "payloadJson"),
