@@ -625,15 +625,15 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private async Task<EventStreamService> EnsureSseForAsync(string dir)
     {
         if (string.IsNullOrEmpty(dir)) return null;
-        var nd = NormDir(dir);
+        var normDir = NormDir(dir);
         var activeNorm = NormDir(_workspacePath);
-        var isActive = string.Equals(nd, activeNorm, StringComparison.OrdinalIgnoreCase);
+        var isActive = string.Equals(normDir, activeNorm, StringComparison.OrdinalIgnoreCase);
         EventStreamService svc;
         // Lookup, creation and registration share one lock, so concurrent calls for the same
         // folder get one instance. Connecting happens outside the lock because it awaits.
         lock (_sseLock)
         {
-            if (_sseByDir.TryGetValue(nd, out svc))
+            if (_sseByDir.TryGetValue(normDir, out svc))
             {
                 if (isActive) _activeSse = svc;
                 return svc;
@@ -642,7 +642,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // ConnectAsync runs.
             svc = new EventStreamService(_http) { IdleTimeout = TimeSpan.FromSeconds(ConfigService.SseIdleSeconds) };
             svc.OnEvent += OnSseEvent;
-            _sseByDir[nd] = svc;
+            _sseByDir[normDir] = svc;
             if (isActive) _activeSse = svc;
         }
         // A failed connect is swallowed and the instance stays in the map, so the next reconcile
@@ -655,13 +655,13 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>停掉某目录的 SSE；若它是活动 SSE，则重新取当前工作目录的。</summary>
     private void StopSseFor(string dir)
     {
-        var nd = NormDir(dir);
+        var normDir = NormDir(dir);
         EventStreamService svc;
         lock (_sseLock)
         {
             // An unknown folder is a no-op.
-            if (!_sseByDir.TryGetValue(nd, out svc)) return;
-            _sseByDir.Remove(nd);
+            if (!_sseByDir.TryGetValue(normDir, out svc)) return;
+            _sseByDir.Remove(normDir);
             if (ReferenceEquals(_activeSse, svc)) _activeSse = null;
         }
         // The handler is removed before Stop and Dispose. Errors during teardown are ignored.
@@ -736,9 +736,9 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
         // (empty, live) give {C:/A, C:/B, C:/C}.
         var want = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         if (!string.IsNullOrEmpty(workspacePath)) want.Add(NormDir(workspacePath));
-        foreach (var sa in sessionActivity)
-            if (sa.live || sa.hasPending)
-                if (!string.IsNullOrEmpty(sa.dir)) want.Add(NormDir(sa.dir));
+        foreach (var activity in sessionActivity)
+            if (activity.live || activity.hasPending)
+                if (!string.IsNullOrEmpty(activity.dir)) want.Add(NormDir(activity.dir));
         return want;
     }
 }
