@@ -232,14 +232,14 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                     try
                     {
                         var api = new SkillApiService(_tokenService, SkillServiceBaseUrl);
-                        MarketSkillItem? mkt = null;
+                        MarketSkillItem? marketItem = null;
                         // Missing metadata is not fatal. Category and version are then recorded as
                         // null.
-                        try { mkt = await api.GetMarketItemAsync(p.Id); } catch { /* 拿不到元数据也继续用 name/id */ }
+                        try { marketItem = await api.GetMarketItemAsync(p.Id); } catch { /* 拿不到元数据也继续用 name/id */ }
                         var displayName = (p.Name ?? "").Trim();
                         // 深链 name 常是 JS fallback「安装」→ 用市场名并规范 slug，避免生成 inst 等碎片目录
-                        if (IsGenericSkillLinkName(displayName) && !string.IsNullOrWhiteSpace(mkt?.Name))
-                            displayName = mkt!.Name!;
+                        if (IsGenericSkillLinkName(displayName) && !string.IsNullOrWhiteSpace(marketItem?.Name))
+                            displayName = marketItem!.Name!;
                         // 根目录名：真实展示名优先；没有真实名时才退化到安装项估算的 slug。
                         bool hasRealName = !IsGenericSkillLinkName(displayName);
                         // After this, log and tray messages show the resolved name, or the id when
@@ -275,7 +275,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                         // The queued policy mode is recorded here; the direct download path always
                         // records null.
                         SkillSyncStore.MarkMarket(slug, p.Id, null, displayName: hasRealName ? displayName : null,
-                            policyMode: p.PolicyMode, category: mkt?.Category, version: mkt?.Version);
+                            policyMode: p.PolicyMode, category: marketItem?.Category, version: marketItem?.Version);
                         installedNames.Add(label);
                         DebugLog($"Market install done: {slug}");
                         // Runs after each success with the growing list, so the page always gets
