@@ -191,49 +191,49 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                     {
                         cur.Error = ErrorText(m?["info"]?["error"]);
                     }
-                    foreach (JsonNode p2 in m?["parts"]?.AsArray() ?? new JsonArray())
+                    foreach (JsonNode part in m?["parts"]?.AsArray() ?? new JsonArray())
                     {
-                        string type = p2?["type"]?.GetValue<string>() ?? "";
+                        string type = part?["type"]?.GetValue<string>() ?? "";
                         switch (type)
                         {
                             case "reasoning":
                                 {
-                                    string rt = p2?["text"]?.GetValue<string>() ?? "";
-                                    if (string.IsNullOrWhiteSpace(rt))
+                                    string reasoningText = part?["text"]?.GetValue<string>() ?? "";
+                                    if (string.IsNullOrWhiteSpace(reasoningText))
                                     {
                                         // Inside the switch, this continue moves to the next part.
                                         // Whitespace-only reasoning is neither counted nor shown.
                                         continue;
                                     }
-                                    string rid = p2?["id"]?.GetValue<string>() ?? "";
-                                    if (!string.IsNullOrEmpty(rid))
+                                    string reasoningId = part?["id"]?.GetValue<string>() ?? "";
+                                    if (!string.IsNullOrEmpty(reasoningId))
                                     {
-                                        cur.PartIds.Add(rid);
+                                        cur.PartIds.Add(reasoningId);
                                     }
                                     cur.ProcessParts++;
-                                    cur.ProcessChars += rt.Length;
+                                    cur.ProcessChars += reasoningText.Length;
                                     // Under skipProcess the raw node is stored instead of a
                                     // string. The string is built later only if flush does not
                                     // collapse the turn.
                                     if (skipProcess)
                                     {
-                                        cur.LazyAll.Add(new(null, p2));
+                                        cur.LazyAll.Add(new(null, part));
                                     }
                                     else
                                     {
-                                        cur.LazyAll.Add(new("{type:'reasoning',text:" + Js(rt) + ",start:" + Ms(p2?["time"]?["start"]) + ",end:" + Ms(p2?["time"]?["end"]) + ",pid:" + Js(rid) + "}", null));
+                                        cur.LazyAll.Add(new("{type:'reasoning',text:" + Js(reasoningText) + ",start:" + Ms(part?["time"]?["start"]) + ",end:" + Ms(part?["time"]?["end"]) + ",pid:" + Js(reasoningId) + "}", null));
                                     }
                                     break;
                                 }
                             case "tool":
                             case "subtask":
                                 {
-                                    string tool = p2?["tool"]?.GetValue<string>() ?? type;
+                                    string tool = part?["tool"]?.GetValue<string>() ?? type;
                                     // Question parts are always visible and never counted as
                                     // process parts.
                                     if (tool == "question")
                                     {
-                                        string q = BuildQuestionPart(p2);
+                                        string q = BuildQuestionPart(part);
                                         if (q != null)
                                         {
                                             cur.Visible.Add(q);
@@ -246,31 +246,31 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                                     {
                                         break;
                                     }
-                                    string callId = p2?["callID"]?.GetValue<string>() ?? p2?["id"]?.GetValue<string>() ?? "";
+                                    string callId = part?["callID"]?.GetValue<string>() ?? part?["id"]?.GetValue<string>() ?? "";
                                     if (!string.IsNullOrEmpty(callId))
                                     {
                                         cur.PartIds.Add(callId);
                                     }
-                                    string inStr = InputText(p2?["state"]?["input"]);
-                                    string outStr = p2?["state"]?["output"]?.GetValue<string>() ?? "";
+                                    string inStr = InputText(part?["state"]?["input"]);
+                                    string outStr = part?["state"]?["output"]?.GetValue<string>() ?? "";
                                     cur.ProcessParts++;
                                     // Counts the full input text and the untruncated output,
                                     // before ToolJs cuts it.
                                     cur.ProcessChars += outStr.Length + inStr.Length;
                                     if (skipProcess)
                                     {
-                                        cur.LazyAll.Add(new(null, p2));
+                                        cur.LazyAll.Add(new(null, part));
                                     }
                                     else
                                     {
-                                        cur.LazyAll.Add(new(ToolJs(p2), null));
+                                        cur.LazyAll.Add(new(ToolJs(part), null));
                                     }
                                     break;
                                 }
                             case "text":
                                 {
-                                    string txt = p2?["text"]?.GetValue<string>() ?? "";
-                                    string pid = p2?["id"]?.GetValue<string>() ?? "";
+                                    string txt = part?["text"]?.GetValue<string>() ?? "";
+                                    string pid = part?["id"]?.GetValue<string>() ?? "";
                                     if (!string.IsNullOrEmpty(pid))
                                     {
                                         cur.PartIds.Add(pid);
@@ -714,25 +714,25 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                 return null;
             }
             bool live = status == "completed" || status == "error";
-            JsonArray qs = part?["state"]?["input"]?["questions"]?.AsArray();
-            if (qs == null || qs.Count == 0)
+            JsonArray questionNodes = part?["state"]?["input"]?["questions"]?.AsArray();
+            if (questionNodes == null || questionNodes.Count == 0)
             {
                 return null;
             }
             List<object> questions = new List<object>();
-            foreach (JsonNode q in qs)
+            foreach (JsonNode q in questionNodes)
             {
                 List<string> opts = new List<string>();
                 // If options is not an array it is ignored, leaving an empty option list.
-                JsonArray os = q?["options"] as JsonArray;
-                if (os != null)
+                JsonArray optionNodes = q?["options"] as JsonArray;
+                if (optionNodes != null)
                 {
-                    foreach (JsonNode o in os)
+                    foreach (JsonNode o in optionNodes)
                     {
-                        string lb = o?["label"]?.GetValue<string>();
-                        if (!string.IsNullOrEmpty(lb))
+                        string label = o?["label"]?.GetValue<string>();
+                        if (!string.IsNullOrEmpty(label))
                         {
-                            opts.Add(lb);
+                            opts.Add(label);
                         }
                     }
                 }
@@ -744,10 +744,10 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                 });
             }
             List<List<string>> answers = new List<List<string>>();
-            JsonArray ma = part?["state"]?["metadata"]?["answers"] as JsonArray;
-            if (ma != null)
+            JsonArray answerNodes = part?["state"]?["metadata"]?["answers"] as JsonArray;
+            if (answerNodes != null)
             {
-                foreach (JsonNode item in ma)
+                foreach (JsonNode item in answerNodes)
                 {
                     List<string> row = new List<string>();
                     // A non-array answer item becomes an empty row, so rows stay aligned with
@@ -858,13 +858,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                             {
                                 continue;
                             }
-                            JsonObject np = new JsonObject { ["type"] = "text", ["text"] = txt };
+                            JsonObject textPart = new JsonObject { ["type"] = "text", ["text"] = txt };
                             string id = part["id"]?.GetValue<string>();
                             if (!string.IsNullOrEmpty(id))
                             {
-                                np["id"] = id;
+                                textPart["id"] = id;
                             }
-                            parts.Add(np);
+                            parts.Add(textPart);
                             continue;
                         }
                         if (type == "file")
@@ -874,23 +874,23 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                             {
                                 mime = MimeFromDataUrl(part["url"]?.GetValue<string>());
                             }
-                            JsonObject nf = new JsonObject
+                            JsonObject filePart = new JsonObject
                             {
                                 ["type"] = "file",
                                 ["mime"] = mime,
                                 ["url"] = "data:" + ((mime.Length > 0) ? (mime + ";") : "") + "base64,"
                             };
-                            string id2 = part["id"]?.GetValue<string>();
-                            if (!string.IsNullOrEmpty(id2))
+                            string fileId = part["id"]?.GetValue<string>();
+                            if (!string.IsNullOrEmpty(fileId))
                             {
-                                nf["id"] = id2;
+                                filePart["id"] = fileId;
                             }
-                            string fn = part["filename"]?.GetValue<string>();
-                            if (!string.IsNullOrEmpty(fn))
+                            string fileName = part["filename"]?.GetValue<string>();
+                            if (!string.IsNullOrEmpty(fileName))
                             {
-                                nf["filename"] = fn;
+                                filePart["filename"] = fileName;
                             }
-                            parts.Add(nf);
+                            parts.Add(filePart);
                             continue;
                         }
                         if (type == "tool" || type == "subtask")
@@ -904,12 +904,12 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                 }
                 // A message without info keeps only its parts. Build would then read its role as
                 // user.
-                JsonObject nm = new JsonObject { ["parts"] = parts };
+                JsonObject slimMessage = new JsonObject { ["parts"] = parts };
                 if (info != null)
                 {
-                    nm["info"] = info.DeepClone();
+                    slimMessage["info"] = info.DeepClone();
                 }
-                arr.Add(nm);
+                arr.Add(slimMessage);
             }
             return arr;
         }
