@@ -674,19 +674,19 @@ internal sealed class OpenCodeV2CompatHandler : DelegatingHandler
     private static string JoinToolContent(JsonArray contentArr)
     {
         var sb = new StringBuilder();
-        foreach (var cn in contentArr)
+        foreach (var contentNode in contentArr)
         {
-            if (cn is not JsonObject cc) continue;
-            var t = cc["type"]?.GetValue<string>();
+            if (contentNode is not JsonObject content) continue;
+            var t = content["type"]?.GetValue<string>();
             if (t == "text")
             {
                 if (sb.Length > 0) sb.Append('\n');
-                sb.Append(cc["text"]?.GetValue<string>() ?? "");
+                sb.Append(content["text"]?.GetValue<string>() ?? "");
             }
             else if (t == "file")
             {
                 if (sb.Length > 0) sb.Append('\n');
-                sb.Append("[file] " + (cc["name"]?.GetValue<string>() ?? cc["uri"]?.GetValue<string>() ?? ""));
+                sb.Append("[file] " + (content["name"]?.GetValue<string>() ?? content["uri"]?.GetValue<string>() ?? ""));
             }
         }
         return sb.ToString();
@@ -737,25 +737,25 @@ internal sealed class OpenCodeV2CompatHandler : DelegatingHandler
         var modelsByProvider = new Dictionary<string, JsonObject>();
         foreach (var m in modelsArr)
         {
-            if (m is not JsonObject mo) continue;
+            if (m is not JsonObject model) continue;
             // Models without a providerID are skipped entirely.
-            var pid = mo["providerID"]?.GetValue<string>() ?? "";
+            var pid = model["providerID"]?.GetValue<string>() ?? "";
             if (pid.Length == 0) continue;
             // The provider's bag is created before the model id is checked, so a provider may end
             // up with an empty models dictionary.
             if (!modelsByProvider.TryGetValue(pid, out var bag))
                 modelsByProvider[pid] = bag = new JsonObject();
             // modelID is preferred over id, and models with neither are skipped.
-            var mid = mo["modelID"]?.GetValue<string>() ?? mo["id"]?.GetValue<string>() ?? "";
+            var mid = model["modelID"]?.GetValue<string>() ?? model["id"]?.GetValue<string>() ?? "";
             if (mid.Length == 0) continue;
             // name falls back to the model id.
             var info = new JsonObject
             {
                 ["id"] = mid,
-                ["name"] = mo["name"]?.DeepClone() ?? mid,
+                ["name"] = model["name"]?.DeepClone() ?? mid,
             };
             // Preserve capabilities.input (image/text).
-            if (mo["capabilities"] is JsonObject caps)
+            if (model["capabilities"] is JsonObject caps)
             {
                 var rebuilt = new JsonObject();
                 // Only the image and text flags survive. Example: input {image:true, text:true,
@@ -773,14 +773,14 @@ internal sealed class OpenCodeV2CompatHandler : DelegatingHandler
         var providersPlusModels = new JsonArray();
         // Each listed provider gets its model dictionary, or {} when it has none; models whose
         // provider is not listed are dropped.
-        foreach (var pa in providersArr)
+        foreach (var providerNode in providersArr)
         {
-            if (pa is not JsonObject po) continue;
-            var pid = po["id"]?.GetValue<string>() ?? "";
+            if (providerNode is not JsonObject provider) continue;
+            var pid = provider["id"]?.GetValue<string>() ?? "";
             providersPlusModels.Add(new JsonObject
             {
                 ["id"] = pid,
-                ["name"] = po["name"]?.DeepClone() ?? pid,
+                ["name"] = provider["name"]?.DeepClone() ?? pid,
                 ["models"] = modelsByProvider.TryGetValue(pid, out var ms) ? ms : new JsonObject(),
             });
         }
