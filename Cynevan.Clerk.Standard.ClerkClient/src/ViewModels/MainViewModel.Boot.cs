@@ -28,7 +28,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// 启动子任务集合：工作进程启动 / 云端 skill / LLM 配置落定 / 会话恢复 / 模型等待。
     /// </summary>
-    private sealed class _BootTasks
+    private sealed class BootTasks
     {
         public System.Threading.Tasks.Task Worker { get; set; } = null!;
         public System.Threading.Tasks.Task Skills { get; set; } = null!;
@@ -41,7 +41,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// Nothing here is awaited, so all six tasks and the helpers they depend on run at the same
     /// time.
     /// </summary>
-    private _BootTasks _BootAsync()
+    private BootTasks StartBootTasks()
     {
         System.Threading.Tasks.Task serverWork = Task.Run(async () =>
         {
@@ -102,7 +102,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
         var modelsTask = System.Threading.Tasks.Task.Run(() => WaitForModelsAsync(SummaryRetryMaxChars));
 
-        return new _BootTasks
+        return new BootTasks
         {
             Worker = workerTask,
             Skills = skillTask,

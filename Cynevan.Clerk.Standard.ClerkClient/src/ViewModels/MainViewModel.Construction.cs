@@ -471,7 +471,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Runs the start sequence that the page shows as its step list (StartupSteps): the realtime
     /// channel and the MCP proxy come up and model configs begin loading, the local server starts
-    /// in its own step, then the boot tasks of _BootAsync run and each step reports one of them.
+    /// in its own step, then the boot tasks of StartBootTasks run and each step reports one of them.
     /// Steps that need the server are skipped when it did not come up. Last, the background
     /// loops and the one-time sweeps start.
     /// </summary>
@@ -488,7 +488,7 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             await StartServerAsync();
             if (!IsReady) throw new InvalidOperationException(LastServerStartError ?? "本地服务未就绪");
         });
-        var boot = _BootAsync();
+        var boot = StartBootTasks();
         await Task.WhenAll(
             RunStartupStepAsync(StartupSteps.RegisterCloud, () => boot.Worker),
             RunStartupStepAsync(StartupSteps.LoadLlmConfigs, () => boot.Llm),
