@@ -86,7 +86,10 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
         }
 
         /// <summary>加载本地技能索引</summary>
-        public static Dictionary<string, SkillOriginInfo> Load()
+        public static Dictionary<string, SkillOriginInfo> Load() => LoadForWrite() ?? new Dictionary<string, SkillOriginInfo>();
+
+        /// <summary>Reads the index; null when an existing file cannot be read or parsed.</summary>
+        private static Dictionary<string, SkillOriginInfo>? LoadForWrite()
         {
             try
             {
@@ -95,18 +98,6 @@ namespace Cynevan.Clerk.Standard.ClerkClient.Services
                 // Deserialized without options, so property names must match the PascalCase names
                 // Save writes. The resulting dictionary compares keys case-sensitively, so slugs
                 // that differ only in case are separate entries.
-                return JsonSerializer.Deserialize<Dictionary<string, SkillOriginInfo>>(json) ?? new();
-            }
-            catch { return new Dictionary<string, SkillOriginInfo>(); }
-        }
-
-        /// <summary>Like Load, but returns null when an existing file cannot be read or parsed.</summary>
-        private static Dictionary<string, SkillOriginInfo>? LoadForWrite()
-        {
-            try
-            {
-                if (!File.Exists(FilePath)) return new Dictionary<string, SkillOriginInfo>();
-                var json = File.ReadAllText(FilePath);
                 return JsonSerializer.Deserialize<Dictionary<string, SkillOriginInfo>>(json) ?? new();
             }
             catch { return null; }

@@ -51,13 +51,9 @@ public sealed class SecretVault
     public SecretVaultFile Load()
     {
         // A missing, unreadable or malformed file gives an empty vault, not an exception.
-        if (!File.Exists(Path))
-            return new SecretVaultFile();
-
         try
         {
-            var json = File.ReadAllText(Path, Encoding.UTF8);
-            return JsonSerializer.Deserialize<SecretVaultFile>(json, JsonOptions) ?? new SecretVaultFile();
+            return LoadForWrite();
         }
         catch
         {
