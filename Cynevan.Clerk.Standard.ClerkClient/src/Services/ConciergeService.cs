@@ -250,7 +250,7 @@ public class ConciergeService
     }
 
     /// <summary>按安全策略决定授权：allow / deny / null（无强制策略或未命中）。</summary>
-    static string? DecideAskByPolicy( string permType, List<string> patterns )
+    internal static string? DecideAskByPolicy( string permType, List<string> patterns )
     {
         // Returns null when no enforcing policy exists, which lets the caller fall back to
         // auto-allow and the whitelist.

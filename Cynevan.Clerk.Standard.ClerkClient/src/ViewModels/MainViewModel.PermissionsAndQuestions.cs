@@ -129,30 +129,12 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>按企业安全策略判定 permission.asked；无生效策略时返回 null。</summary>
     private static string? DecideAskByPolicy(JsonNode? props)
     {
-        // Null means no policy decision: props is null or no enforcing policy is active.
-        if (props is null || !SecurityPolicyService.HasEnforcingPolicy)
-        {
-            return null;
-        }
-        var permission = props["permission"]?.GetValue<string>() ?? "";
-        var paths = new List<string> { "" };
-        if (props["patterns"] is JsonArray pats && pats.Count > 0)
-        {
-            // Every pattern is checked; for example, "edit" with ["src/a.cs","src/b.cs"] calls
-            // DecidePath for both.
-            paths = pats.Select(p => p?.GetValue<string>() ?? "").ToList();
-        }
-        // Matching is case-insensitive. "Bash" sends each pattern to DecideCommand as command
-        // text, the file-system tools send it to DecidePath, and every other permission name,
-        // including an empty one, is checked as a tool name.
-        var decisions = paths.Select(path => permission.ToLowerInvariant() switch
-        {
-            "bash" => SecurityPolicyService.DecideCommand(path),
-            "read" or "edit" or "glob" or "grep" or "list" or "external_directory" => SecurityPolicyService.DecidePath(path),
-            _ => SecurityPolicyService.DecideTool(permission),
-        }).ToList();
-        // A deny for any pattern wins, otherwise an ask for any one, so allow needs all allowed.
-        return decisions.Contains("deny") ? "deny" : decisions.FirstOrDefault(d => d != "allow") ?? "allow";
+        // Null means no policy decision: props is null or no enforcing policy is active. The
+        // request is judged as the concierge judges its own: every pattern is checked, a deny for
+        // any one wins, otherwise an ask for any one, so allow needs all of them allowed.
+        if (props is null) return null;
+        var patterns = props["patterns"] is JsonArray pats ? pats.Select(p => p?.GetValue<string>() ?? "").ToList() : new List<string>();
+        return Services.ConciergeService.DecideAskByPolicy(props["permission"]?.GetValue<string>() ?? "", patterns);
     }
 
     private void ShowPolicyBlocked(string message)
