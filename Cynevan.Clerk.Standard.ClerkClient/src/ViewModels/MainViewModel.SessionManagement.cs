@@ -247,9 +247,8 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
             string lastUserId = null;
             if (messages != null)
             {
-                // Each user message overwrites lastUserId, but lastUserText changes only when the
-                // message has a text part. Example: u1 with text "hi" followed by u2 with no text
-                // part gives text "hi" and id u2.
+                // The last user message with a text part gives both the text and the id. Example:
+                // u1 with text "hi" followed by u2 with no text part gives text "hi" and id u1.
                 foreach (JsonNode message in messages)
                 {
                     if (message?["info"]?["role"]?.GetValue<string>() != "user")
@@ -262,10 +261,10 @@ public partial class MainViewModel : INotifyPropertyChanged, IDisposable
                         if (part?["type"]?.GetValue<string>() == "text")
                         {
                             lastUserText = part?["text"]?.GetValue<string>() ?? "";
+                            lastUserId = message?["info"]?["id"]?.GetValue<string>() ?? "";
                             break;
                         }
                     }
-                    lastUserId = message?["info"]?["id"]?.GetValue<string>() ?? "";
                 }
             }
             if (string.IsNullOrEmpty(lastUserText))
