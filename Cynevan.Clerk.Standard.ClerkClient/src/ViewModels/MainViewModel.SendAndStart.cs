@@ -175,12 +175,13 @@ namespace Cynevan.Clerk.Standard.ClerkClient.ViewModels
             EnqueueQuestion(raw, hiddenDirective, sid);
             return;
         }
-        // Inactive sessions use their stored agent mode and their stored model, falling back to
-        // the selected model.
+        // Inactive sessions use their stored agent mode and the model their pop-out shows
+        // (ModelIdFor), falling back to the selected model.
         var agentModeNow = isActive ? _agentMode : ConfigService.GetAgentMode(sid);
+        var sessionModelId = ModelIdFor(sid);
         var modelForThis = isActive
             ? _selectedModel
-            : (Models.FirstOrDefault(m => m.Id == ConfigService.GetSessionModel(sid)) ?? _selectedModel);
+            : (Models.FirstOrDefault(m => m.Id == sessionModelId) ?? _selectedModel);
 
         var uploads = UploadsFor(sid);
         var sendSessionDir = SessionDirOf(sid); if (string.IsNullOrEmpty(sendSessionDir)) sendSessionDir = _workspacePath;
